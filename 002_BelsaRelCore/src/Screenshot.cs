@@ -1,0 +1,52 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace BelsaRel.Core;
+
+public enum CodeFormat { QrCode, Aztec, DataMatrix, Pdf417, Ean8, Ean13, UpcA, UpcE, Code39, Code128, Itf }
+
+/// <summary>Which kind of text was found.</summary>
+public enum RedactionKind { Email, Phone, Url, Ip, Iban, Card, Custom }
+
+public enum IndexStatus
+{
+    Text,
+    NoText,
+    NoLanguage,
+    Unreadable,
+}
+
+public enum BeforeAfterShow
+{
+    WithoutThenWithMarkup,
+    FirstThenAddedPicture,
+}
+
+public enum MotionPart
+{
+    Shadow,
+    CardFrame,
+    WhiteCard,
+    Picture,
+    Hologram,
+    Back,
+    Flash,
+    Iris,
+    Ring,
+    Beam,
+    ScanLine,
+}
+
+/// <summary>How a picture file was recognised.</summary>
+public enum PictureFormat { Unknown, Png, Jpeg, Heic, WebP, Bmp, Gif, Tiff }
+
+/// <summary>Why a picture could not be opened, so the choice says what would help.
+/// <see cref="NeedsHeifExtensions"/> and <see cref="NeedsHevcExtensions"/> are not a damaged file; the Store extensions are what these kinds of picture need.</summary>
+public enum PictureProblem { Unreadable, NeedsHeifExtensions, NeedsHevcExtensions, NeedsWebpExtensions }
+
+/// <summary>The marker of BelsaRel's own data. <see cref="Marker"/> is the ASCII string "AESH".</summary>
+public static class BelsaRelInput
+{
+    /// <summary>“AESH”, as four bytes.</summary>
+    public const int Marker = 0x41455348;
+}
