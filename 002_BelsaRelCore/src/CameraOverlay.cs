@@ -18,7 +18,7 @@ public enum CameraSize
 // Whether the recording shows every key pressed or only shortcuts.
 public enum KeystrokeMode
 {
-	ShortcutsOnly,
+	Shortcut,
 	AllKeys,
 }
 

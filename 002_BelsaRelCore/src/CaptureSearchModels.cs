@@ -1,9 +1,5 @@
 namespace BelsaRel.Core;
 
-// One capture's worth of OCR, keyed on its path. Path plus length plus modification time identifies one capture;
-// a file that changes is simply recognized again.
-public sealed record SearchEntry(string Path, long Length, DateTime ModifiedUtc, int Width, int Height, IReadOnlyList<OcrLine> Lines, string Codes = null, IReadOnlyList<OcrBox> CodeBoxes = null);
-
 // A match with its context: the text around the hit, with marked ranges for emphasis, and the boxes of the lines that matched.
 public sealed record SearchHit(RecentFile File, SearchEntry Entry, IReadOnlyList<OcrBox> Boxes, SearchExcerpt Excerpt, int TextTerms, int Terms)
 {

@@ -20,6 +20,6 @@ public static class CodeScan
         {
             CodeContent.WiFi => null,
             CodeContent.WebAddress => (codes[0].Text, Copied.Link),
-            _ => (codes[0].Text, codes[0].Format == CodeFormat.QrCode ? Copied.QrCode : Copied.Code),
+            _ => (codes[0].Text, codes[0].Format == ZXing.BarcodeFormat.QR_CODE ? Copied.QrCode : Copied.Code),
         } : null;
 }

@@ -49,6 +49,7 @@ public sealed record FoundCode(string Text, BarcodeFormat Format, CodeBox Box)
     public bool IsLink => CaptureTextResult.IsWebLink(Text);
     public WifiCode? Wifi => WifiCode.TryParse(Text);
     public string FormatName => CodeFormats.Name(Format);
+    public CodeContent Content => CodeContent.Of(Text);
 }
 
 public static class CodeFormats
@@ -61,14 +62,14 @@ public static class CodeFormats
 
     public static readonly BarcodeFormat[] TwoDimensional =
     [
-        BarcodeFormat.QR_CODE, BarcodeFormat.MICRO_QR_CODE, BarcodeFormat.DATA_MATRIX,
+        BarcodeFormat.QR_CODE, BarcodeFormat.DATA_MATRIX,
         BarcodeFormat.PDF_417, BarcodeFormat.AZTEC,
     ];
 
     public static bool IsLinear(BarcodeFormat format) => Array.IndexOf(Linear, format) >= 0;
 
     /// <summary>
-    /// Formats not listed, such as MICRO_QR_CODE, fall back to the enum name.
+    /// Formats not listed, such as MAXICODE, fall back to the enum name.
     /// </summary>
     public static string Name(BarcodeFormat format) => format switch
     {

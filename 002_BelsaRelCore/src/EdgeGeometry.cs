@@ -37,7 +37,7 @@ public static class EdgeGeometry
         bool[] active =
         [
             sides == TornSides.All,
-            sides is TornSides.Left or TornSides.Right,
+            sides is TornSides.All or TornSides.Right,
             sides == TornSides.Bottom || sides == TornSides.All,
             sides == TornSides.All,
         ];

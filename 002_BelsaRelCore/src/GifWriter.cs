@@ -416,6 +416,33 @@ public static partial class GifWriter
 		return boxCount;
 	}
 
+	/// <summary>A box over cells[start..start+length): its population and its longest channel.</summary>
+	static Box MakeBox(int[] cells, int[] histogram, int start, int length)
+	{
+		var box = new Box { Start = start, Length = length };
+		int[] low = [63, 63, 63], high = [0, 0, 0];
+		for (var i = start; i < start + length; i++)
+		{
+			box.Population += histogram[cells[i]];
+			for (var c = 0; c < 3; c++)
+			{
+				low[c] = Math.Min(low[c], Channel(cells[i], c));
+				high[c] = Math.Max(high[c], Channel(cells[i], c));
+			}
+		}
+
+		for (var c = 0; c < 3; c++)
+		{
+			if (high[c] - low[c] > box.LongestRange)
+			{
+				box.LongestRange = high[c] - low[c];
+				box.LongestChannel = c;
+			}
+		}
+
+		return box;
+	}
+
 	struct Box
 	{
 		public int Start;

@@ -18,6 +18,11 @@ public sealed record RecentFile(
         Gif,
     }
 
+    /// <summary>The key of a capture kept unsaved in the edit store; null for a file on disk.</summary>
+    public string? UnsavedKey { get; init; }
+
+    public bool IsUnsaved => UnsavedKey is not null;
+
     /// <summary>The playable media the player accepts, by extension. Null for anything else.</summary>
     public static RecentFile From(string path, DateTime date) => System.IO.Path.GetExtension(path).ToLowerInvariant() switch
     {

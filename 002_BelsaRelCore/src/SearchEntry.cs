@@ -2,7 +2,8 @@ namespace BelsaRel.Core;
 
 /// <summary>
 /// What the search engine knows about one capture: the file it reads, its size and
-/// modification time, and what it read.
+/// modification time, and what it read. One capture's worth of OCR, keyed on its path. Path plus
+/// length plus modification time identifies one capture; a file that changes is simply recognized again.
 /// </summary>
 public sealed record SearchEntry(
     string Path,
