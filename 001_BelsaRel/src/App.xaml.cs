@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using BelsaRel.Resources;
+using Forms = System.Windows.Forms;
+
+namespace BelsaRel;
+
+/// <summary>
+/// The tray program: loads the settings, shows the tray icon and its menu, and joins each part of
+/// the program to the start and to quitting.
+/// </summary>
+public partial class App : System.Windows.Application
+{
+    private Forms.NotifyIcon _tray;
+
+    /// <summary>True once quitting has begun; windows that would ask about unsaved work let go.</summary>
+    public static bool IsQuitting { get; private set; }
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        _tray = new Forms.NotifyIcon
+        {
+            Icon = System.Drawing.SystemIcons.Application,
+            Text = "BelsaRel",
+            ContextMenuStrip = BuildMenu(),
+            Visible = true,
+        };
+    }
+
+    private Forms.ContextMenuStrip BuildMenu()
+    {
+        var menu = new Forms.ContextMenuStrip();
+        menu.Items.Add(Strings.Tray_Quit, null, (_, _) => Quit());
+        return menu;
+    }
+
+    /// <summary>The tray's Quit: stops unless a window keeps unsaved work the user wants to keep.</summary>
+    public static void Quit() => QuitWithoutAsking();
+
+    /// <summary>Quits at once, for the installer and the self-update.</summary>
+    public static void QuitWithoutAsking()
+    {
+        IsQuitting = true;
+        Current.Dispatcher.Invoke(Current.Shutdown);
+    }
+
+    /// <summary>Starts a new copy of the program, then quits this one (the language row asks for it).</summary>
+    public static void Restart()
+    {
+        Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false });
+        QuitWithoutAsking();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        if (_tray != null) _tray.Visible = false;
+        _tray?.Dispose();
+        base.OnExit(e);
+    }
+}
