@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using BelsaRel.Foundation;
 using BelsaRel.Resources;
 using Forms = System.Windows.Forms;
 
@@ -8,7 +9,7 @@ namespace BelsaRel;
 /// The tray program: loads the settings, shows the tray icon and its menu, and joins each part of
 /// the program to the start and to quitting.
 /// </summary>
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     private Forms.NotifyIcon _tray;
 
@@ -18,9 +19,17 @@ public partial class App : System.Windows.Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        DispatcherUnhandledException += (_, args) =>
+        {
+            AppLog.Write(args.Exception.ToString());
+            MessageDialog.Show(args.Exception.Message, Strings.App_UnexpectedErrorTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            args.Handled = true;
+        };
+        _ = Preferences.Shared;
+        AppAccent.Install(this);
         _tray = new Forms.NotifyIcon
         {
-            Icon = System.Drawing.SystemIcons.Application,
+            Icon = AppIcons.TrayIcon(),
             Text = "BelsaRel",
             ContextMenuStrip = BuildMenu(),
             Visible = true,

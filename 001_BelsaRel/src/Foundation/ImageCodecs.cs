@@ -50,9 +50,9 @@ internal static partial class ImageCodecs
     private static Guid? Container(BelsaRel.Core.PictureFormat format) =>
         format switch
         {
-            BelsaRel.Core.PictureFormat.Heif =>
+            BelsaRel.Core.PictureFormat.Heic =>
                 new(0xE1E62521, 0x6787, 0x405B, 0xA3, 0x39, 0x50, 0x07, 0x15, 0xB5, 0x76, 0x3F),
-            BelsaRel.Core.PictureFormat.Webp =>
+            BelsaRel.Core.PictureFormat.WebP =>
                 new(0xE094B0E2, 0x67F2, 0x45B3, 0xB0, 0xEA, 0x11, 0x53, 0x37, 0xCA, 0x7C, 0xF3),
             _ => null,
         };

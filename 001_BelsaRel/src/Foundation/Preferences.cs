@@ -200,7 +200,7 @@ public sealed class Preferences : INotifyPropertyChanged, ISettingsSyncState
     public bool RecordWindowsAlone { get => _recordWindowsAlone; set => Set(ref _recordWindowsAlone, value); }
     private bool _recordShowKeystrokes;
     private KeystrokeMode _keystrokeMode;
-    private KeystrokePosition _keystrokePosition = KeystrokePosition.BottomCenter;
+    private KeystrokePosition _keystrokePosition = KeystrokePosition.Bottom;
     private bool _recordShowCamera;
     private string _cameraDeviceId;
     private CameraShape _cameraShape;

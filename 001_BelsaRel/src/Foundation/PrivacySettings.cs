@@ -39,7 +39,7 @@ public static class PrivacySettings
     /// give the application permission again.
     /// </summary>
     public static void Open(Device device)
-        => Process.Start(new ProcessStartInfo(device == Device.Webcam
+        => Process.Start(new ProcessStartInfo(device == Device.Camera
             ? "ms-settings:privacy-webcam"
             : "ms-settings:privacy-microphone")
         { UseShellExecute = true });
@@ -48,7 +48,7 @@ public static class PrivacySettings
     /// Every device other than Webcam is treated as the microphone.
     /// </summary>
     private static string Capability(Device device)
-        => device == Device.Webcam ? "webcam" : "microphone";
+        => device == Device.Camera ? "webcam" : "microphone";
 
     /// <summary>
     /// Returns null for a missing key, a non-string value or any registry error, so a failure reads

@@ -1,4 +1,5 @@
 using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace BelsaRel.Foundation;
 

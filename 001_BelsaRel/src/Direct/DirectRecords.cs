@@ -1,0 +1,10 @@
+namespace BelsaRel.Direct;
+
+/// <summary>A review being written, kept in the settings until it is sent.</summary>
+public sealed record ReviewDraft(int Rating, string Name, string Text);
+
+/// <summary>The update the last check found: its version, the installer's address and its notes.</summary>
+public sealed record StoredUpdate(string Version, string Download, string Notes);
+
+/// <summary>A notice the update check flagged critical, shown until the version it names is installed.</summary>
+public sealed record UpdateAlert(string Version, string Title, string Text);
