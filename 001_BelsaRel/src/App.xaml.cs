@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using BelsaRel.Foundation;
+using BelsaRel.QuickAccess;
 using BelsaRel.Resources;
 using Forms = System.Windows.Forms;
 
@@ -27,6 +28,7 @@ public partial class App : Application
         };
         _ = Preferences.Shared;
         AppAccent.Install(this);
+        CaptureFlight.KeepReady(Preferences.Shared);
         _tray = new Forms.NotifyIcon
         {
             Icon = AppIcons.TrayIcon(),
@@ -62,6 +64,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        CaptureFlight.Release();
         if (_tray != null) _tray.Visible = false;
         _tray?.Dispose();
         base.OnExit(e);

@@ -24,17 +24,17 @@ public enum BeforeAfterShow
 
 public enum MotionPart
 {
-    Shadow,
-    CardFrame,
-    WhiteCard,
+    Halo,
+    Card,
+    ContentBackground,
     Picture,
     Hologram,
     Back,
-    Flash,
-    Iris,
+    MaskFill,
+    CornerMask,
     Ring,
     Beam,
-    ScanLine,
+    Scan,
 }
 
 /// <summary>How a picture file was recognised.</summary>

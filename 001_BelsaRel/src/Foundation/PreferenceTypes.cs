@@ -36,9 +36,8 @@ public sealed record CameraPosition(double X, double Y);
 public sealed class CaptureAnimationJson : JsonConverter<CaptureAnimation>
 {
     public override CaptureAnimation Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
-        reader.TokenType == JsonTokenType.String && Enum.TryParse<CaptureAnimation>(reader.GetString(), true, out var animation)
-            && Enum.IsDefined(animation) ? animation : default;
+        reader.TokenType == JsonTokenType.String && CaptureMotion.FromId(reader.GetString()) is { } animation ? animation : default;
 
     public override void Write(Utf8JsonWriter writer, CaptureAnimation value, JsonSerializerOptions options) =>
-        writer.WriteStringValue(value.ToString().ToLowerInvariant());
+        writer.WriteStringValue(CaptureMotion.Id(value));
 }

@@ -242,7 +242,7 @@ internal sealed class FlightWindow : Window
         {
             // Keeps the click-through styles when something tries to drop them.
             int styles = System.Runtime.InteropServices.Marshal.ReadInt32(lParam, 4);
-            System.Runtime.InteropServices.Marshal.WriteInt32(lParam, 4, styles | Native.WS_EX_TRANSPARENT | Native.WS_EX_LAYERED);
+            System.Runtime.InteropServices.Marshal.WriteInt32(lParam, 4, (int)(styles | Native.WS_EX_TRANSPARENT | Native.WS_EX_LAYERED));
             handled = true;
         }
         return IntPtr.Zero;

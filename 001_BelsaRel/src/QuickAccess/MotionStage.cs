@@ -63,7 +63,7 @@ internal sealed class MotionStage : FrameworkElement
 
 		_children = new VisualCollection(this);
 
-		if (hologram is null && animation == CaptureAnimation.Holographic && !reduced && picture.IsFrozen)
+		if (hologram is null && animation == CaptureAnimation.Hologram && !reduced && picture.IsFrozen)
 		{
 			Task.Run(() => HologramBitmap.Make(picture)).ContinueWith(made =>
 			{
