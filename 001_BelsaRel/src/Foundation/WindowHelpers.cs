@@ -8,7 +8,7 @@ namespace BelsaRel.Foundation;
 public static class WindowHelpers
 {
     /// <summary>The window's handle, made now if it has none yet.</summary>
-    public static nint Handle(Window window) => new WindowInteropHelper(window).EnsureHandle();
+    public static nint Handle(this Window window) => new WindowInteropHelper(window).EnsureHandle();
 
     /// <summary>Physical pixels per DIP where the element is shown.</summary>
     public static double Scale(Visual visual) => VisualTreeHelper.GetDpi(visual).DpiScaleX;
@@ -41,6 +41,10 @@ public static class WindowHelpers
         for (var pass = 0; pass < (exact ? 2 : 1); pass++)
             Native.SetWindowPos(handle, after, bounds.X, bounds.Y, bounds.Width, bounds.Height, Native.SWP_NOACTIVATE);
     }
+
+    /// <summary>The window's rectangle on the desktop, in physical pixels.</summary>
+    public static Rectangle PixelBounds(this Window window) =>
+        Native.GetWindowRect(Handle(window), out var rect) ? rect.ToRectangle() : Rectangle.Empty;
 
     /// <summary>The visible frame without the invisible resize borders, or empty.</summary>
     public static Rectangle FrameOf(nint handle)

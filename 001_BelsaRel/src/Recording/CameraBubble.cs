@@ -168,10 +168,10 @@ internal sealed class CameraBubble
                     _preferences.CameraShape);
                 _frame = CameraBubbleGeometry.Clamped(
                     new Box(
-                        _frame.CenterX - size.width / 2,
-                        _frame.CenterY - size.height / 2,
-                        size.width,
-                        size.height),
+                        _frame.CenterX - size.Width / 2,
+                        _frame.CenterY - size.Height / 2,
+                        size.Width,
+                        size.Height),
                     Allowed);
                 Layout();
                 break;
