@@ -235,7 +235,7 @@ public sealed class RecordingSession
 
     private VideoRecorder.Settings VideoSettings(Preferences preferences) => new(preferences.RecordSystemAudio,
         preferences.RecordMicrophone, preferences.RecordShowCursor,
-        preferences.RecordingFps > 0 ? preferences.RecordingFps : RecordingNative.RefreshRate(_monitor.DeviceName),
+        preferences.RecordingFps > 0 ? preferences.RecordingFps : DisplayRates.RefreshRate(_monitor.DeviceName),
         preferences.RecordingQuality, _useGraphicsCapture, _forceH264);
 
     /// A failure shortly after start in the automatic format retries first with H.264 (when HEVC
