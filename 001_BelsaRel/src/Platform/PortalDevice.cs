@@ -1,8 +1,5 @@
 using System.Text.Json;
 using BelsaRel.Core;
-using Avalonia;
-using Avalonia.Media.Imaging;
-using BelsaRel.Abstractions;
 using Tmds.DBus.Protocol;
 
 namespace BelsaRel.Platform;

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.IO;
 
 namespace BelsaRel.Recording;
 
