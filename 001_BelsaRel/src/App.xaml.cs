@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Globalization;
+using BelsaRel.Direct;
 using BelsaRel.Foundation;
 using BelsaRel.Resources;
 using Forms = System.Windows.Forms;
@@ -16,6 +18,9 @@ public partial class App : Application
     /// <summary>True once quitting has begun; windows that would ask about unsaved work let go.</summary>
     public static bool IsQuitting { get; private set; }
 
+    /// <summary>Whether a capture is under way; the capture join sets it to the coordinator's busy flag.</summary>
+    public static Func<bool> IsCapturing { get; set; } = () => false;
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -26,6 +31,7 @@ public partial class App : Application
             args.Handled = true;
         };
         _ = Preferences.Shared;
+        CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = AppLanguage.Current;
         AppAccent.Install(this);
         _tray = new Forms.NotifyIcon
         {
@@ -34,11 +40,17 @@ public partial class App : Application
             ContextMenuStrip = BuildMenu(),
             Visible = true,
         };
+        DirectApp.Start(() => IsCapturing());
+        DirectApp.Updates.Announce += _ => _tray.ShowBalloonTip(10000, Strings.Update_Title, Strings.Update_Available, Forms.ToolTipIcon.Info);
+        _tray.BalloonTipClicked += (_, _) => DirectApp.Updates?.Offer();
     }
 
     private Forms.ContextMenuStrip BuildMenu()
     {
         var menu = new Forms.ContextMenuStrip();
+        var update = menu.Items.Add(Strings.Tray_UpdateAvailable, null, (_, _) => DirectApp.Updates?.Offer());
+        menu.Items.Add(Strings.Tray_CheckForUpdates, null, (_, _) => DirectApp.Updates?.CheckNow());
+        menu.Opening += (_, _) => update.Visible = DirectApp.Updates?.Available != null;
         menu.Items.Add(Strings.Tray_Quit, null, (_, _) => Quit());
         return menu;
     }
@@ -62,6 +74,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        DirectApp.Stop();
         if (_tray != null) _tray.Visible = false;
         _tray?.Dispose();
         base.OnExit(e);

@@ -7,6 +7,14 @@ public static class Website
 {
 	public const string Home = "https://belsarel.example";
 
+	// Where the update feed, the installation count and the reviews are served: one base for all
+	// three. BELSAREL_SERVICE replaces it, so a test run points them at this machine.
+	public static string Service { get; set; } =
+		Environment.GetEnvironmentVariable("BELSAREL_SERVICE") is { Length: > 0 } service ? service : $"{Home}/api";
+
+	// An address under Service, for a path such as "reviews" or "update?platform=windows".
+	public static Uri ServiceUrl(string path) => new($"{Service.TrimEnd('/')}/{path}");
+
 	public enum Page
 	{
 		WhatsNew,

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Windows.Automation;
+using System.Windows.Controls;
 using System.Windows.Media;
 using BelsaRel.Foundation;
 using BelsaRel.Recording;
@@ -101,7 +102,7 @@ public sealed class ReviewWindow : Window {
 		// Focuses the first field that still needs input: the rating if it is 0, then an empty
 		// name, else the text.
 		Loaded += (_, _) =>
-			(_rating.Value == 0 ? _rating : string.IsNullOrEmpty(_name.Text) ? _name : _text).Focus();
+			(_rating.Value == 0 ? (UIElement)_rating : string.IsNullOrEmpty(_name.Text) ? _name : _text).Focus();
 		// Only clear the shared slot if it still holds this window. The draft is kept on every
 		// close; KeepDraft skips it after a send.
 		Closed += (_, _) => {

@@ -91,7 +91,7 @@ public sealed class SelfUpdate {
 
 	/// <summary>What the writer can still do after a failed check or download.</summary>
 	static async void Failed(UpdateInfo update) {
-		var alert = new AlertDialog(Strings.Update_FailedTitle, Strings.Update_FailedText, [Strings.Update_Download, Strings.Common_Cancel], primary: 1, cancel: 0);
+		var alert = new AlertDialog(Strings.Update_FailedTitle, Strings.Update_FailedText, [Strings.Update_Download, Strings.Common_Cancel], primary: 0, cancel: 1);
 		// Opens the installer file when known, else update.Download.
 		if (await alert.Present() == 0) ThisPC.Open(update.Installer?.File ?? update.Download);
 	}

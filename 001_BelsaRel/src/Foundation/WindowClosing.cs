@@ -33,7 +33,7 @@ internal static class WindowClosing
     /// <summary>
     /// Close, if not already closing or closed.
     /// </summary>
-    public static void CloseSafely(Window window)
+    public static void CloseSafely(this Window window)
     {
         if (!IsClosingOrClosed(window))
         {
