@@ -147,6 +147,7 @@ public sealed partial class UpdateNotifier
     {
         if (_checking) return;
         var (update, error) = await AskAsync();
+        if (_stopping.IsCancellationRequested) return;
         if (error is not null)
         {
             await new AlertDialog(Strings.Update_CheckFailedTitle, error, [Strings.Update_OK], primary: 0, cancel: 0).Present();
