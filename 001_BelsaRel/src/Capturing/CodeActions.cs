@@ -43,7 +43,7 @@ internal sealed class CodeActions
     /// Only OK opens; every other result counts as a refusal.
     /// </summary>
     public static bool AskToOpenAddress(Window owner, Uri address) =>
-        MessageDialog.Ask(owner, Strings.Codes_OpenTitle, OpenMessage(address), defaultResult: OpenDefault, choices: OpenChoices)
+        MessageDialog.Ask(owner, Strings.Codes_OpenTitle, OpenMessage(address), MessageBoxImage.Question, defaultResult: OpenDefault, buttons: OpenChoices)
         == MessageBoxResult.OK;
 
     /// <summary>The dialog's body: the address in full, then why it is being asked about.</summary>

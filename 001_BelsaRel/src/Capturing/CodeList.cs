@@ -80,7 +80,7 @@ internal sealed class CodeList : StackPanel
     {
         // Wi-Fi is checked first, so a Wi-Fi QR code reads as a network rather than as a QR code.
         if (code.Content is CodeContent.WiFi) return Strings.Codes_WiFiNetwork;
-        if (code.Format == CodeFormat.QRCode) return Strings.Codes_QrCode;
+        if (code.Format == ZXing.BarcodeFormat.QR_CODE) return Strings.Codes_QrCode;
         return CodeFormats.IsLinear(code.Format)
             ? Strings.Codes_Barcode
             : string.Format(Strings.Codes_FormatCode, CodeFormats.Name(code.Format));

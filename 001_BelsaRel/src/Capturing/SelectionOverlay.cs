@@ -1,6 +1,7 @@
 using BelsaRel.Core;
 using BelsaRel.Foundation;
 using BelsaRel.Resources;
+using System.Windows.Input;
 using System.Windows.Interop;
 
 namespace BelsaRel.Capturing;
@@ -305,7 +306,7 @@ internal sealed class SelectionCanvas : FrameworkElement
         }
 
         // Hover is tracked in both modes, in physical coordinates.
-        _session.UpdateHover(ToPhysical(p), follow: false);
+        _session.UpdateHover(ToPhysical(p));
         UpdateGuides();
     }
 
