@@ -134,7 +134,7 @@ public sealed class CaptureCoordinator {
 		// Cleared before Deliver, so a command can start while a save, dialog or editor from this
 		// delivery is still open.
 		_busy = false;
-		Deliver(new(ScreenCapture.ToBitmap(frame, monitor.Scale), monitor.Scale) { Region = monitor.Bounds });
+		Deliver(new Capture(ScreenCapture.ToBitmap(frame, monitor.Scale), monitor.Scale) { Region = monitor.Bounds });
 	}
 	
 	///Starts a selection (area or window pick; scrolling, text and recording reuse the area pick); the picked area
