@@ -37,7 +37,8 @@ public static class WindowHelpers
             return;
         }
         var handle = Handle(window);
-        var after = topmost ? Native.HWND_TOPMOST : Native.HWND_NOTOPMOST;
+        // A window WPF already keeps topmost stays so; HWND_NOTOPMOST would take that from it.
+        var after = topmost || window.Topmost ? Native.HWND_TOPMOST : Native.HWND_NOTOPMOST;
         for (var pass = 0; pass < (exact ? 2 : 1); pass++)
             Native.SetWindowPos(handle, after, bounds.X, bounds.Y, bounds.Width, bounds.Height, Native.SWP_NOACTIVATE);
     }
