@@ -287,6 +287,141 @@ public sealed class EditStore
 		}
 	}
 
+	// MARK: - Unsaved captures
+
+	/// <summary>
+	/// A capture kept while it has no file: its key and when it was taken.
+	/// </summary>
+	public sealed record UnsavedCapture(string Key, DateTime Captured);
+
+	/// <summary>
+	/// A fresh key for an unsaved capture. It has the shape of a <see cref="RecentEdits"/> id (32 hex
+	/// digits), so it never collides with the 64-digit key of a file.
+	/// </summary>
+	public static string NewUnsavedKey() => RecentEdits.NewId();
+
+	/// <summary>Whether a key is one <see cref="NewUnsavedKey"/> gave.</summary>
+	public static bool IsUnsavedKey(string key) => key is { Length: 32 } && key.All(Uri.IsHexDigit);
+
+	/// <summary>The folder a record is kept in: for an unsaved capture, what stands in for its file.</summary>
+	public string RecordFolder(string key) => Record(key);
+
+	string Preview(string key) => Path.Combine(Record(key), "preview.png");
+
+	/// <summary>
+	/// <para>
+	/// Keep a capture that has no file: its original (encoded only the first time), the state, the
+	/// pictures its annotations show (by their keys) and a small preview for its tile.
+	/// </para>
+	/// <para>
+	/// The record is an ordinary one: <see cref="EditFor"/> and <see cref="OriginalData"/> read it, and
+	/// <see cref="Keep"/> moves it under the file's key when the capture is saved. Never throws.
+	/// </para>
+	/// </summary>
+	public void KeepUnsaved(string key, Func<byte[]> encodeOriginal, double scale, DateTime captured, string state,
+		byte[]? preview, IReadOnlyDictionary<string, byte[]>? pictures = null)
+	{
+		if (!IsUnsavedKey(key))
+			return;
+		try
+		{
+			var records = new RecentEdits(Folder);
+			if (!File.Exists(Original(key)) && !records.Add(key, encodeOriginal(), scale, captured))
+				return;
+			// The pictures are filed under names EditFor takes back: their key with ".png".
+			var images = (pictures ?? new Dictionary<string, byte[]>())
+				.ToDictionary(p => IsImageName(p.Key) ? p.Key : p.Key + ".png", p => p.Value);
+			records.Update(key, state, images, CurrentVersion);
+			if (preview is not null)
+				WriteAtomically(Preview(key), preview);
+		}
+		catch
+		{
+			// Not kept this time; the next change tries again.
+		}
+	}
+
+	/// <summary>The preview kept for an unsaved capture, or <see langword="null"/>.</summary>
+	public byte[]? PreviewData(string key)
+	{
+		try
+		{
+			return File.ReadAllBytes(Preview(key));
+		}
+		catch
+		{
+			return null;
+		}
+	}
+
+	/// <summary>Drops the preview of a record, once it belongs to a saved file that shows itself.</summary>
+	public void ForgetPreview(string key)
+	{
+		try
+		{
+			File.Delete(Preview(key));
+		}
+		catch
+		{
+		}
+	}
+
+	/// <summary>Removes an unsaved capture's record.</summary>
+	public void Forget(string key)
+	{
+		if (IsUnsavedKey(key))
+			TryDelete(Record(key));
+	}
+
+	/// <summary>The unsaved captures kept, newest first.</summary>
+	public IReadOnlyList<UnsavedCapture> UnsavedCaptures() =>
+		new RecentEdits(Folder).List().Select(info => new UnsavedCapture(info.Id, info.Captured)).ToList();
+
+	/// <summary>Removes every unsaved capture, leaving the records of saved files.</summary>
+	public void RemoveUnsaved()
+	{
+		try
+		{
+			if (!Directory.Exists(Folder))
+				return;
+			foreach (var directory in Directory.EnumerateDirectories(Folder))
+				if (IsUnsavedKey(Path.GetFileName(directory)))
+					TryDelete(directory);
+		}
+		catch
+		{
+		}
+	}
+
+	/// <summary>
+	/// Thins out the unsaved captures as <see cref="RecentEdits"/> keeps its records: the newest
+	/// <see cref="RecentEdits.Limit"/> taken within <see cref="RecentEdits.KeepsFor"/> stay. One that
+	/// can't be read goes once its folder is that old.
+	/// </summary>
+	public void PruneUnsaved(DateTime? now = null)
+	{
+		var current = now ?? DateTime.Now;
+		try
+		{
+			if (!Directory.Exists(Folder))
+				return;
+			var listed = UnsavedCaptures();
+			var kept = listed.Where(u => current - u.Captured <= RecentEdits.KeepsFor).Take(RecentEdits.Limit)
+				.Select(u => u.Key).ToHashSet();
+			foreach (var directory in Directory.EnumerateDirectories(Folder))
+			{
+				var key = Path.GetFileName(directory);
+				if (!IsUnsavedKey(key) || kept.Contains(key))
+					continue;
+				if (listed.Any(u => u.Key == key) || current - Directory.GetCreationTime(directory) > RecentEdits.KeepsFor)
+					TryDelete(directory);
+			}
+		}
+		catch
+		{
+		}
+	}
+
 	/// <summary>Write to a sibling temporary file and rename it over: nobody else can see a half-written file.</summary>
 	static void WriteAtomically(string path, byte[] data)
 	{

@@ -16,12 +16,19 @@ public sealed record RecentFile(
         Image,
         Video,
         Gif,
+        /// <summary>The names the editor and search use: a picture captured (or kept unsaved), a recording, a file of pictures.</summary>
+        Captured = Image,
+        Recording = Video,
+        File = Image,
     }
 
     /// <summary>The key of a capture kept unsaved in the edit store; null for a file on disk.</summary>
     public string? UnsavedKey { get; init; }
 
     public bool IsUnsaved => UnsavedKey is not null;
+
+    /// <summary>A capture kept unsaved in the edit store, standing in its record's folder.</summary>
+    public static RecentFile Unsaved(string key, string folder, DateTime date) => new(folder, date, Kinds.Image) { UnsavedKey = key };
 
     /// <summary>The playable media the player accepts, by extension. Null for anything else.</summary>
     public static RecentFile From(string path, DateTime date) => System.IO.Path.GetExtension(path).ToLowerInvariant() switch

@@ -6,7 +6,17 @@ namespace BelsaRel.Core;
 public enum CodeFormat { QrCode, Aztec, DataMatrix, Pdf417, Ean8, Ean13, UpcA, UpcE, Code39, Code128, Itf }
 
 /// <summary>Which kind of text was found.</summary>
-public enum RedactionKind { Email, Phone, Url, Ip, Iban, Card, Custom }
+public enum RedactionKind
+{
+    Email, Phone, Url, Ip, Iban, Card, Custom,
+    /// <summary>Phone, card and account numbers, as the editor's smart redact groups them.</summary>
+    Number,
+    FilePath,
+    HexHash,
+    /// <summary>UUIDs and access tokens.</summary>
+    UuidToken,
+    IpAddress = Ip,
+}
 
 public enum IndexStatus
 {
@@ -20,6 +30,10 @@ public enum BeforeAfterShow
 {
     WithoutThenWithMarkup,
     FirstThenAddedPicture,
+    /// <summary>The names the editor's GIF sheet and GIF maker use.</summary>
+    WithoutWith = WithoutThenWithMarkup,
+    FirstAdded = FirstThenAddedPicture,
+    FirstAndAdd = FirstThenAddedPicture,
 }
 
 public enum MotionPart
@@ -38,7 +52,15 @@ public enum MotionPart
 }
 
 /// <summary>How a picture file was recognised.</summary>
-public enum PictureFormat { Unknown, Png, Jpeg, Heic, WebP, Bmp, Gif, Tiff }
+public enum PictureFormat
+{
+    Unknown, Png, Jpeg, Heic, WebP, Bmp, Gif, Tiff,
+    /// <summary>A HEIF image sequence, whose first decoded frame may be only a placeholder.</summary>
+    HeifSequence,
+    /// <summary>A stereo picture (two views) and a series of views, kept in their own bytes.</summary>
+    StereoPair,
+    StereoSeries,
+}
 
 /// <summary>Why a picture could not be opened, so the choice says what would help.
 /// <see cref="NeedsHeifExtensions"/> and <see cref="NeedsHevcExtensions"/> are not a damaged file; the Store extensions are what these kinds of picture need.</summary>

@@ -6,6 +6,9 @@ namespace BelsaRel.Core;
 
 public sealed record SensitiveMatch(SensitiveKind Kind, string Text, OcrBox Box);
 
+/// <summary>A sensitive run in one line of text, [Start, End) counted in characters (text elements).</summary>
+public sealed record SensitiveHit(RedactionKind Kind, int Start, int End, string Text);
+
 /// <summary>Finds sensitive information in recognised text.</summary>
 /// <remarks>
 /// Every detector is a local pattern check. Card and IBAN matches pass a checksum;
@@ -43,6 +46,80 @@ public static class SensitiveText
         @"[ .\-/][ .\-/]|[.\-/][ ]|[ ][.\-/]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex NorthAmerican = new(
         @"^\(?[2-9][0-9]{2}\)?[ .\-]?[0-9]{3}[ .\-][0-9]{4}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+
+    private static readonly Regex UuidPattern = new(
+        @"(?<![0-9A-Za-z])[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}(?![0-9A-Za-z])", Options);
+    // Access tokens: long runs mixing upper case, lower case and digits, as keys and secrets are.
+    private static readonly Regex TokenPattern = new(
+        @"(?<![A-Za-z0-9_\-])(?=[A-Za-z0-9_\-]*[0-9])(?=[A-Za-z0-9_\-]*[A-Z])(?=[A-Za-z0-9_\-]*[a-z])[A-Za-z0-9_\-]{24,}(?![A-Za-z0-9_\-])", Options);
+    // Hashes: 16 or more hex digits, with at least one letter and one digit among them.
+    private static readonly Regex HexPattern = new(
+        @"(?<![0-9A-Za-z])(?:0x)?(?=[0-9A-Fa-f]*[A-Fa-f])(?=[0-9A-Fa-f]*[0-9])[0-9A-Fa-f]{16,}(?![0-9A-Za-z])", Options);
+    // Drive paths, network shares and home-style absolute paths of two or more parts.
+    private static readonly Regex PathPattern = new(
+        @"(?<![\w])(?:[A-Za-z]:\\|\\\\[\w.$-]+\\)[^\s<>""|?*]*|(?<![\w/.:~])~?/(?:[\w.@+-]+/)+[\w.@+-]*", Options);
+
+    /// <summary>
+    /// The sensitive runs in one line of text, by the kinds the editor's smart redact offers, plus
+    /// the literal occurrences of <paramref name="findText"/>. Offsets are in characters.
+    /// </summary>
+    public static IReadOnlyList<SensitiveHit> Find(string text, string? findText)
+    {
+        // Lower rank wins an overlap: addresses first, then the long codes, then the numbers.
+        var candidates = new List<(int Rank, RedactionKind Kind, int Start, int Length)>();
+        foreach (var (kind, start, length) in Detect(text))
+            candidates.Add(kind switch
+            {
+                SensitiveKind.Email => (0, RedactionKind.Email, start, length),
+                SensitiveKind.WebAddress => (0, RedactionKind.Url, start, length),
+                SensitiveKind.IpAddress => (3, RedactionKind.IpAddress, start, length),
+                _ => (4, RedactionKind.Number, start, length),
+            });
+        foreach (Match m in UuidPattern.Matches(text)) candidates.Add((1, RedactionKind.UuidToken, m.Index, m.Length));
+        foreach (Match m in TokenPattern.Matches(text)) candidates.Add((2, RedactionKind.UuidToken, m.Index, m.Length));
+        foreach (Match m in HexPattern.Matches(text)) candidates.Add((1, RedactionKind.HexHash, m.Index, m.Length));
+        foreach (Match m in PathPattern.Matches(text))
+        {
+            var value = m.Value.TrimEnd('.', ',', ';', ':', ')');
+            if (value.Length > 3) candidates.Add((1, RedactionKind.FilePath, m.Index, value.Length));
+        }
+
+        var taken = new List<(RedactionKind Kind, int Start, int Length)>();
+        foreach (var c in candidates.OrderBy(c => c.Rank).ThenBy(c => c.Start))
+            if (!taken.Any(t => c.Start < t.Start + t.Length && t.Start < c.Start + c.Length))
+                taken.Add((c.Kind, c.Start, c.Length));
+
+        var hits = taken.OrderBy(t => t.Start)
+            .Select(t => new SensitiveHit(t.Kind, CharacterIndex(text, t.Start), CharacterIndex(text, t.Start + t.Length), text.Substring(t.Start, t.Length)))
+            .ToList();
+        hits.AddRange(FindText(findText, text));
+        return hits;
+    }
+
+    /// <summary>The literal occurrences of <paramref name="query"/> in the text; none for a blank query.</summary>
+    public static IEnumerable<SensitiveHit> FindText(string? query, string text)
+    {
+        var wanted = query?.Trim();
+        if (wanted is not { Length: > 0 })
+            return [];
+        return Occurrences(text, wanted)
+            .Select(o => new SensitiveHit(RedactionKind.Custom, CharacterIndex(text, o.Start), CharacterIndex(text, o.Start + o.Length), text.Substring(o.Start, o.Length)))
+            .ToList();
+    }
+
+    /// <summary>How many characters (text elements: a letter with its accents, an emoji) the text has.</summary>
+    public static int CharacterCount(string text) => StringInfo.ParseCombiningCharacters(text).Length;
+
+    /// <summary>
+    /// The character position of a UTF-16 offset: how many characters start before it. An offset
+    /// inside a character counts that character.
+    /// </summary>
+    public static int CharacterIndex(string text, int index)
+    {
+        var starts = StringInfo.ParseCombiningCharacters(text);
+        var found = Array.BinarySearch(starts, index);
+        return found >= 0 ? found : ~found;
+    }
 
     /// <summary>All sensitive items, plus literal find-text matches, with per-word bounding boxes.</summary>
     public static IReadOnlyList<SensitiveMatch> Find(IReadOnlyList<OcrLine> lines, string? findText = null)

@@ -65,7 +65,7 @@ if( keptInStore is { } kept
     // later save fetches it from the store.
     return new EditorContent( new Capture( WithScale( original, kept.Scale ), kept.Scale, kept.Captured ) { FilePath = path }, saved, new EditorFile( path, key, saved, null ) )
     {
-        Pictures = kept.Pictures
+        Pictures = kept.Images
     };
 }
 
@@ -88,7 +88,7 @@ if( (store ?? Store).EditFor( key ) is not { } kept
 
 return new EditorContent( new Capture( WithScale( atScreen, kept.Scale ), kept.Scale, kept.Captured ) { UnsavedKey = key }, restored, null )
 {
-    Pictures = kept.Pictures
+    Pictures = kept.Images
 };
 }
 
@@ -111,7 +111,8 @@ if( keepEditable )
     var carried = previous?.OriginalData ?? ( previous is null ? null : store.OriginalData( previous.Key ) );
 
     store.Keep( () => ImageExporter.Encode( capture.Image, Foundation.ImageFormat.Png ), carried, capture.Scale, capture.Date, state.IsUnedited,
-                EditorStateJson.Serialize( state ), data, path, replacingPrevious ? previous?.Key ?? id : id, pictures: pictures );
+                EditorStateJson.Serialize( state ), data, path, replacingPrevious ? previous?.Key ?? id : id,
+                images: pictures?.ToDictionary( p => p.Key + ".png", p => p.Value ) );
 
     if( id is not null )
         store.ForgetPreview( Key( data ) );

@@ -514,24 +514,24 @@ internal sealed class EditorDocument
             Tool.Ellipse => new BoxShape(BoxKind.Ellipse, rect),
             Tool.Line => new LineShape(point, point),
             Tool.Arrow => new ArrowShape(point, point),
-            Tool.Text => new TextShape(point),
+            Tool.Text => new TextShape(point, ""),
             Tool.Pixelate => new BoxShape(BoxKind.Pixelate, rect),
             Tool.Blur => new BoxShape(BoxKind.Blur, rect),
             Tool.Counter => new CounterShape(point, NextCounterNumber()),
             Tool.Highlighter => new StrokeShape(true, ImmutableArray.Create(point)),
             Tool.Pencil => new StrokeShape(false, ImmutableArray.Create(point)),
             Tool.Spotlight => new BoxShape(BoxKind.Spotlight, rect),
-            Tool.Callout => new CalloutShape(rect, point),
+            Tool.Callout => new CalloutShape(rect, point, ""),
             Tool.Magnify => new MagnifyShape(rect, point),
             Tool.Stamp => new StampShape(rect, Stamp.Symbol, Stamp.Text),
             _ => null
         };
         if (shape == null) return null;
-        // Options that don't apply to the tool get neutral values (Plain, no dash, no fill, 0.3,
-        // 2, Rectangle), not the current settings.
+        // Options that don't apply to the tool get neutral values (the first arrow style, no dash,
+        // no fill, 0.3, 2, Rectangle), not the current settings.
         return new Annotation(shape, Color, Size, Shadow, TextStyle, Scale)
         {
-            ArrowStyle = _tool == Tool.Arrow ? ArrowStyle : ArrowStyle.Plain,
+            ArrowStyle = _tool == Tool.Arrow ? ArrowStyle : default,
             Dashed = ToolInfo.UsesDash(_tool) && Dashed,
             FillColor = ToolInfo.UsesFill(_tool) ? FillColor : null,
             FillOpacity = ToolInfo.UsesFill(_tool) ? FillOpacity : 0.3,

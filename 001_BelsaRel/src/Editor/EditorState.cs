@@ -15,7 +15,7 @@ internal sealed record EditorState
 
     public ImmutableList<ImageEdit> ImageEdits { get; init; } = [];
 
-    public EdgeEffects Edges { get; init; } = new(TornSides: null, RoundedCorners: false);
+    public EdgeEffects Edges { get; init; } = new(Torn: null, Fade: false);
 
     public bool IsUnedited => Equals(new EditorState());
 

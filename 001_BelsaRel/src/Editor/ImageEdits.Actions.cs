@@ -280,9 +280,9 @@ internal static class PictureFiles
 
     public static string ProblemText(BelsaRel.Core.PictureProblem problem, string fileName) => problem switch
     {
-        BelsaRel.Core.PictureProblem.NeedsHeifCodec => BelsaRel.Resources.Strings.Capture_ImageNeedsHeif,
-        BelsaRel.Core.PictureProblem.NeedsHevcCodec => BelsaRel.Resources.Strings.Capture_ImageNeedsHevc,
-        BelsaRel.Core.PictureProblem.NeedsWebpCodec => BelsaRel.Resources.Strings.Capture_ImageNeedsWebp,
+        BelsaRel.Core.PictureProblem.NeedsHeifExtensions => BelsaRel.Resources.Strings.Capture_ImageNeedsHeif,
+        BelsaRel.Core.PictureProblem.NeedsHevcExtensions => BelsaRel.Resources.Strings.Capture_ImageNeedsHevc,
+        BelsaRel.Core.PictureProblem.NeedsWebpExtensions => BelsaRel.Resources.Strings.Capture_ImageNeedsWebp,
         _ => fileName,
     };
 

@@ -13,7 +13,7 @@ public enum ImageFormat { Png, Jpeg }
 public enum ScreenCorner { BottomRight, BottomLeft }
 
 /// <summary>What the editor leaves where a selection of pixels was moved or erased.</summary>
-public enum SelectionFill { Smart, Solid, Border }
+public enum SelectionFill { Smart, Solid, Border = Solid }
 
 /// <summary>A recording's file: MP4 video, GIF, or MP4 that falls back to GIF when video cannot start.</summary>
 public enum RecordingFormat { Video, Gif, Auto }
