@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using BelsaRel.Core;
+using BelsaRel.Resources;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 
@@ -27,7 +28,7 @@ public static partial class TextRecognizer
     public static async Task<IReadOnlyList<RecognizedLine>> RecognizeLinesAsync(BitmapSource image)
     {
         OcrEngine engine = OcrEngine.TryCreateFromUserProfileLanguages()
-            ?? throw new InvalidOperationException("No OCR language is installed.");
+            ?? throw new TextReaderMissingException(Strings.Capturing_NoOcrLanguage);
         OcrTiling.Layout layout = OcrTiling.For(image.PixelWidth, image.PixelHeight, OcrEngine.MaxImageDimension);
         BitmapSource scaled = layout.Factor == 1 ? image
             : new TransformedBitmap(image, new ScaleTransform(layout.Factor, layout.Factor));
