@@ -11,6 +11,9 @@ public static class Website
 	{
 		WhatsNew,
 		Support,
+		Home,
+		Whats = WhatsNew,
+		Privacy,
 	}
 
 	// The site has no English folder; the base address is English and language folders sit under
@@ -46,7 +49,7 @@ public static class Website
 	private static string Join(string folder, Page page)
 	{
 		// The slugs are permalinks with no file extension.
-		string slug = page == Page.WhatsNew ? "whats-new" : "support";
+		string slug = page switch { Page.WhatsNew => "whats-new", Page.Home => "", Page.Privacy => "privacy", _ => "support" };
 		return folder == null ? $"{Home}/{slug}" : $"{Home}/{folder}/{slug}";
 	}
 }

@@ -205,7 +205,7 @@ internal sealed class SyncedSettings : ISyncedSettings
 
     // Writes every synced setting: the shared section, and this
     // platform's own section with the shortcuts.
-    public (IDictionary<string, JsonNode?> Shared, IDictionary<string, JsonNode?> System) Export()
+    public (IDictionary<string, JsonNode?> Shared, IDictionary<string, JsonNode?> OwnSystem) Export()
     {
         // The document is about to hold what the install holds now —
         // even an install with nothing to export.

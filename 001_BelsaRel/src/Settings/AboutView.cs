@@ -81,7 +81,7 @@ public sealed class AboutView : StackPanel
         if (!compact)
         {
             var settings = new Button { Content = Strings.About_Settings, Margin = new Thickness(8, 0, 0, 0) };
-            settings.Click += (_, _) => SettingsWindow.ShowSingle(null);
+            settings.Click += (_, _) => SettingsWindow.ShowSingle();
             actions.Children.Add(settings);
         }
         // Recorded just before the actions are added. TakeFooter moves every child from this index

@@ -145,14 +145,14 @@ internal static class SettingsSyncSection
     {
         switch (status)
         {
-            case SettingsSyncStatus.WaitingForMaster:
+            case SettingsSyncStatus.WaitingForFolder:
                 return Strings.SettingsSync_Waiting;
 
             case SettingsSyncStatus.CannotRead:
                 return Strings.SettingsSync_CannotRead;
 
-            // Succeeded with no recorded time falls through to the empty line.
-            case SettingsSyncStatus.Succeeded when lastSynced is { } instant:
+            // Synced with no recorded time falls through to the empty line.
+            case SettingsSyncStatus.Synced when lastSynced is { } instant:
                 // The instant is turned into local time before its date is compared with the local
                 // `now`. 23:30 UTC on the 1st at UTC+2 is 01:30 on the 2nd, and so reads as today
                 // on the 2nd.

@@ -305,7 +305,7 @@ namespace BelsaRel.Settings
                                         SettingsKit.Spacer(),
                                         SettingsKit.Card(SettingsKit.Row(Strings.Settings_KeepRecentEditable, null, KeepRecentSwitch(this))),
                                         SettingsKit.Footer(Strings.Settings_KeepRecentEditableNote),
-                                        .. SearchSettings.Section(this, CaptureSearch.Shared),
+                                        .. SearchSettings.Section(this, Search.CaptureSearch.Shared),
                                         .. DirectApp.Updates.SettingsSection(),
                                         SettingsKit.Spacer(),
                                         SettingsKit.Card(SettingsKit.SwitchRow(Strings.Settings_CountInstallation, nameof(Preferences.CountInstallation))),
@@ -499,7 +499,7 @@ namespace BelsaRel.Settings
         {
             var preferences = Preferences.Shared;
             var keys = SettingsKit.Choice<KeystrokeMode>(nameof(Preferences.KeystrokeMode),
-                                                         [(Strings.Overlays_ShortcutsOnly, KeystrokeMode.Shortcuts), (Strings.Overlays_AllKeys, KeystrokeMode.AllKeys)], 180);
+                                                         [(Strings.Overlays_ShortcutsOnly, KeystrokeMode.Shortcut), (Strings.Overlays_AllKeys, KeystrokeMode.AllKeys)], 180);
             var position = SettingsKit.Choice<KeystrokePosition>(nameof(Preferences.KeystrokePosition),
                                                                  [(Strings.Overlays_Top, KeystrokePosition.Top), (Strings.Overlays_Bottom, KeystrokePosition.Bottom),
                                                                   (Strings.Overlays_Left, KeystrokePosition.Left), (Strings.Overlays_Right, KeystrokePosition.Right)], 180);
@@ -524,7 +524,7 @@ namespace BelsaRel.Settings
             Closed += (_, _) => preferences.PropertyChanged -= keystrokesChanged;
             var camera = new ComboBox { MinWidth = 220 };
             FillCameras(camera);
-            var shape = SettingsKit.Choice<CameraShape>(nameof(Preferences.CameraShape), [(Strings.Camera_Circle, CameraShape.Circle), (Strings.Camera_RoundedRectangle, CameraShape.Rounded)], 180);
+            var shape = SettingsKit.Choice<CameraShape>(nameof(Preferences.CameraShape), [(Strings.Camera_Circle, CameraShape.Circle), (Strings.Camera_RoundedRectangle, CameraShape.RoundedRectangle)], 180);
             var size = SettingsKit.Choice<CameraSize>(nameof(Preferences.CameraSize), [(Strings.Camera_Small, CameraSize.Small), (Strings.Camera_Medium, CameraSize.Medium), (Strings.Camera_Large, CameraSize.Large)], 180);
             var mirror = SettingsKit.Switch(nameof(Preferences.CameraMirrored));
             // Settings rows carry no per-row IsEnabled, so tie each control to the switch.
