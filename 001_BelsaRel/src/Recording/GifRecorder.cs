@@ -88,7 +88,8 @@ internal sealed class GifRecorder : IAreaRecorder
                     var now = Elapsed;
                     // The picture before this one is shown until now, so it is written only now.
                     if (pending != null) await Add(pending, now);
-                    pending = ScreenPixels.Resize(ScreenPixels.Grab(_region, _cursor), _region.Width, _region.Height, _output.Width, _output.Height);
+                    var screen = Capturing.ScreenCapture.Grab(_region, _cursor);
+                    pending = ScreenPixels.Resize(screen.Pixels, screen.Width, screen.Height, _output.Width, _output.Height);
                     if (_frames == 0 && next == TimeSpan.Zero) Post(() => Started?.Invoke());
                     next = now + interval;
                 }

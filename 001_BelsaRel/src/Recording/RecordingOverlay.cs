@@ -30,7 +30,8 @@ internal sealed class RecordingOverlay
     private readonly Border _caption;
     private readonly TextBlock _text;
     private readonly DispatcherTimer _hide;
-    private readonly Native.HookProc _mouseProc, _keyProc;
+    private readonly Native.HookProc _mouseProc;
+    private readonly Native.LowLevelKeyboardProc _keyProc;
     private readonly nint _mouseHook, _keyHook;
     private Rectangle _region;
 
@@ -162,15 +163,14 @@ internal sealed class RecordingOverlay
         ring.BeginAnimation(UIElement.OpacityProperty, fade);
     }
 
-    private nint OnKey(int code, nint message, nint data)
+    private nint OnKey(int code, nint message, ref Native.KBDLLHOOKSTRUCT key)
     {
         if (code >= 0 && (int)message is Native.WM_KEYDOWN or Native.WM_SYSKEYDOWN)
         {
-            var key = Marshal.PtrToStructure<Native.KBDLLHOOKSTRUCT>(data);
-            var press = Press(key.vkCode, key.scanCode);
+            var press = Press(key.VirtualKey, key.ScanCode);
             _surface.Dispatcher.BeginInvoke(() => ShowKey(press));
         }
-        return Native.CallNextHookEx(_keyHook, code, message, data);
+        return Native.CallNextHookEx(_keyHook, code, message, ref key);
     }
 
     /// <summary>The press as the formatter reads it: the modifiers held, the shortcut text ("Ctrl+Shift+S")

@@ -1,50 +1,24 @@
 using System.Runtime.InteropServices;
 using BelsaRel.Foundation;
-using Rectangle = System.Drawing.Rectangle;
 
 namespace BelsaRel.Recording;
 
 /// <summary>
-/// Pictures as top-down BGRA bytes (4 per pixel, no row padding): the screen through GDI, the
-/// pointer drawn into a picture, and pictures resized or laid over one another.
+/// Pictures as top-down BGRA bytes (4 per pixel, no row padding): the pointer drawn into a picture,
+/// and pictures resized or laid over one another.
 /// </summary>
 internal static class ScreenPixels
 {
-    /// <summary>The screen inside <paramref name="region"/> (physical pixels), with the pointer when asked.</summary>
-    public static byte[] Grab(Rectangle region, bool cursor)
-    {
-        var screen = Native.GetDC(0);
-        var dc = Native.CreateCompatibleDC(screen);
-        var dib = Dib(dc, region.Width, region.Height, out var bits);
-        var old = Native.SelectObject(dc, dib);
-        try
-        {
-            // CAPTUREBLT takes layered windows too, so the overlay and the camera are in the picture.
-            Native.BitBlt(dc, 0, 0, region.Width, region.Height, screen, region.X, region.Y, Native.SRCCOPY | Native.CAPTUREBLT);
-            if (cursor) DrawCursor(dc, region.X, region.Y);
-            var pixels = new byte[region.Width * region.Height * 4];
-            Marshal.Copy(bits, pixels, 0, pixels.Length);
-            return pixels;
-        }
-        finally
-        {
-            Native.SelectObject(dc, old);
-            Native.DeleteObject(dib);
-            Native.DeleteDC(dc);
-            Native.ReleaseDC(0, screen);
-        }
-    }
-
     /// <summary>Draws the pointer into a picture whose top-left is at (originX, originY) on the desktop.
     /// Only a patch around the pointer goes through GDI.</summary>
     public static void PaintCursor(byte[] bgra, int width, int height, int originX, int originY)
     {
         const int Patch = 96;
-        var info = new Native.CURSORINFO { cbSize = Marshal.SizeOf<Native.CURSORINFO>() };
-        if (!Native.GetCursorInfo(ref info) || (info.flags & Native.CURSOR_SHOWING) == 0 || info.hCursor == 0) return;
-        var (hotX, hotY) = Hotspot(info.hCursor);
-        var left = Math.Clamp(info.ptScreenPos.X - hotX - originX, 0, Math.Max(0, width - 1));
-        var top = Math.Clamp(info.ptScreenPos.Y - hotY - originY, 0, Math.Max(0, height - 1));
+        var info = new Native.CURSORINFO { Size = Marshal.SizeOf<Native.CURSORINFO>() };
+        if (!Native.GetCursorInfo(ref info) || (info.Flags & Native.CURSOR_SHOWING) == 0 || info.Cursor == 0) return;
+        var (hotX, hotY) = Hotspot(info.Cursor);
+        var left = Math.Clamp(info.Position.X - hotX - originX, 0, Math.Max(0, width - 1));
+        var top = Math.Clamp(info.Position.Y - hotY - originY, 0, Math.Max(0, height - 1));
         var w = Math.Min(Patch, width - left);
         var h = Math.Min(Patch, height - top);
         if (w <= 0 || h <= 0) return;
@@ -55,8 +29,8 @@ internal static class ScreenPixels
         {
             for (var y = 0; y < h; y++)
                 Marshal.Copy(bgra, ((top + y) * width + left) * 4, bits + y * w * 4, w * 4);
-            Native.DrawIconEx(dc, info.ptScreenPos.X - hotX - originX - left, info.ptScreenPos.Y - hotY - originY - top,
-                info.hCursor, 0, 0, 0, 0, Native.DI_NORMAL);
+            Native.DrawIconEx(dc, info.Position.X - hotX - originX - left, info.Position.Y - hotY - originY - top,
+                info.Cursor, 0, 0, 0, 0, Native.DI_NORMAL);
             for (var y = 0; y < h; y++)
                 Marshal.Copy(bits + y * w * 4, bgra, ((top + y) * width + left) * 4, w * 4);
         }
@@ -68,21 +42,13 @@ internal static class ScreenPixels
         }
     }
 
-    private static void DrawCursor(nint dc, int originX, int originY)
-    {
-        var info = new Native.CURSORINFO { cbSize = Marshal.SizeOf<Native.CURSORINFO>() };
-        if (!Native.GetCursorInfo(ref info) || (info.flags & Native.CURSOR_SHOWING) == 0 || info.hCursor == 0) return;
-        var (hotX, hotY) = Hotspot(info.hCursor);
-        Native.DrawIconEx(dc, info.ptScreenPos.X - hotX - originX, info.ptScreenPos.Y - hotY - originY, info.hCursor, 0, 0, 0, 0, Native.DI_NORMAL);
-    }
-
     private static (int, int) Hotspot(nint cursor)
     {
         if (!Native.GetIconInfo(cursor, out var icon)) return (0, 0);
         // GetIconInfo hands over copies of the masks, which are the caller's to free.
-        if (icon.hbmMask != 0) Native.DeleteObject(icon.hbmMask);
-        if (icon.hbmColor != 0) Native.DeleteObject(icon.hbmColor);
-        return (icon.xHotspot, icon.yHotspot);
+        if (icon.Mask != 0) Native.DeleteObject(icon.Mask);
+        if (icon.Color != 0) Native.DeleteObject(icon.Color);
+        return (icon.HotspotX, icon.HotspotY);
     }
 
     private static nint Dib(nint dc, int width, int height, out nint bits)
@@ -90,7 +56,7 @@ internal static class ScreenPixels
         // A negative height makes the rows run top-down, as the byte arrays do.
         var header = new Native.BITMAPINFOHEADER
         {
-            biSize = Marshal.SizeOf<Native.BITMAPINFOHEADER>(), biWidth = width, biHeight = -height, biPlanes = 1, biBitCount = 32,
+            Size = Marshal.SizeOf<Native.BITMAPINFOHEADER>(), Width = width, Height = -height, Planes = 1, BitCount = 32,
         };
         return Native.CreateDIBSection(dc, ref header, 0, out bits, 0, 0);
     }
