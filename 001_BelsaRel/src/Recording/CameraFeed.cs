@@ -29,7 +29,7 @@ internal sealed class CameraFeed
     }
 
     /// <summary>
-    /// Starts the camera (null: the first one), with the stream whose width is nearest
+    /// Starts the camera (null or empty: the first one), with the stream whose width is nearest
     /// <paramref name="width"/>. False when there is no camera or it cannot be opened (in use, or
     /// access denied).
     /// </summary>
@@ -39,7 +39,8 @@ internal sealed class CameraFeed
         var context = SynchronizationContext.Current ?? new SynchronizationContext();
         try
         {
-            deviceId ??= (await CamerasAsync()).Select(c => c.Id).FirstOrDefault();
+            // No id, or the settings' empty "automatic" one, takes the first camera.
+            if (string.IsNullOrEmpty(deviceId)) deviceId = (await CamerasAsync()).Select(c => c.Id).FirstOrDefault();
             if (deviceId == null) return false;
             var capture = new MediaCapture();
             _capture = capture;
