@@ -66,11 +66,6 @@ internal sealed class RecordingControlBar : Window
             WindowHelpers.ExcludeFromCapture(this);
         };
         SizeChanged += (_, _) => Place();
-        // Escape on the bar leaves setup as Cancel does.
-        PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Escape) _actions.Discard();
-        };
     }
 
     public void ShowSetup()
