@@ -17,6 +17,13 @@ public static class CodeReader
     public static List<string> Read(PixelFrame frame)
         => [.. Find(frame).Select(c => c.Text)];
 
+    /// <summary>Find's codes with their boxes in the frame's pixels; throws once the token is cancelled.</summary>
+    public static List<LocatedCode> Locate(PixelFrame frame, CancellationToken token = default)
+    {
+        token.ThrowIfCancellationRequested();
+        return [.. Find(frame).Select(c => new LocatedCode(c, new System.Drawing.RectangleF(c.Box.X, c.Box.Y, c.Box.Width, c.Box.Height)))];
+    }
+
     /// <summary>
     /// The result skips blank texts and keeps one code per text, the first in reading order.
     /// </summary>

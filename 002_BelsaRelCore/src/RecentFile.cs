@@ -16,6 +16,8 @@ public sealed record RecentFile(
         Image,
         Video,
         Gif,
+        // The Windows search's name for a still picture on disk, the kind it reads text from.
+        File = Image,
     }
 
     /// <summary>The key of a capture kept unsaved in the edit store; null for a file on disk.</summary>
@@ -48,6 +50,14 @@ public static class RecentFiles
         entries
             .Select(e => RecentFile.From(e.Path, e.Date))
             .OfType<RecentFile>()
+            .OrderByDescending(f => f.Date)
+            .ThenByDescending(f => System.IO.Path.GetFileNameWithoutExtension(f.Path), NaturalComparer.Instance)
+            .Take(Math.Max(0, limit))
+            .ToList();
+
+    /// <summary>The files on disk and the unsaved captures as one gallery, in Select's order, at most limit of them.</summary>
+    public static List<RecentFile> Merge(IEnumerable<RecentFile> files, IEnumerable<RecentFile> unsaved, int limit = Limit) =>
+        files.Concat(unsaved)
             .OrderByDescending(f => f.Date)
             .ThenByDescending(f => System.IO.Path.GetFileNameWithoutExtension(f.Path), NaturalComparer.Instance)
             .Take(Math.Max(0, limit))

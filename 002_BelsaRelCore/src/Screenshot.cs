@@ -14,6 +14,13 @@ public enum IndexStatus
     NoText,
     NoLanguage,
     Unreadable,
+    // The names the Windows search uses for the same states: words found, none found, no OCR
+    // language, the picture could not be read; Searched is read with nothing found.
+    Present = Text,
+    Absent = NoText,
+    Searched = NoText,
+    Unavailable = NoLanguage,
+    Minor = Unreadable,
 }
 
 public enum BeforeAfterShow

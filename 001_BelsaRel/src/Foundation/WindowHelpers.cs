@@ -11,7 +11,7 @@ public static class WindowHelpers
     public static nint Handle(Window window) => new WindowInteropHelper(window).EnsureHandle();
 
     /// <summary>Physical pixels per DIP where the element is shown.</summary>
-    public static double Scale(Visual visual) => VisualTreeHelper.GetDpi(visual).DpiScaleX;
+    public static double Scale(this Visual visual) => VisualTreeHelper.GetDpi(visual).DpiScaleX;
 
     /// <summary>The app's accent, as the theme resources hold it.</summary>
     public static Color AccentColor =>

@@ -70,7 +70,7 @@ internal sealed class CaptureSearch : IDisposable
     private static Func<bool>? s_isBusy;
 
     private readonly Options _options;
-    private readonly CaptureSearchIndex _index;
+    private readonly CaptureIndex _index;
     private readonly object _gate = new();
     private readonly AutoResetEvent _wake = new(false);
     private readonly ManualResetEventSlim _idle = new(true);
@@ -123,7 +123,7 @@ internal sealed class CaptureSearch : IDisposable
     internal CaptureSearch(Options options)
     {
         _options = options;
-        _index = new CaptureSearchIndex(options.IndexFolder);
+        _index = new CaptureIndex(options.IndexFolder);
         // The dispatcher of the constructing thread is the one Changed is sent to, so this must be
         // built on the app's thread.
         _dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
@@ -288,7 +288,7 @@ internal sealed class CaptureSearch : IDisposable
                 return;
             }
 
-            plan = CaptureSearchIndex.Plan(
+            plan = CaptureIndex.Plan(
                 _index.Entries(), catalog.Values.Select(i => i.Source), _options.OcrAvailable());
             // A moved capture keeps its text under its new id, stamped with the new size and time,
             // so it isn't read again.

@@ -1,35 +1,29 @@
-using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.IO;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media.Imaging;
 using BelsaRel.Core;
 using BelsaRel.Foundation;
 using BelsaRel.Resources;
-using Avalonia;
-using Avalonia.Automation;
-using Avalonia.Collections;
-using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
 
-namespace BelsaRel.Editor;
+namespace BelsaRel.Search;
 
 /// <summary>A window that shows nothing but the captures that look like what the user typed.</summary>
-internal sealed class CaptureSearchWindow : Window
+internal sealed class SearchCapturesWindow : Window
 {
-	/// <summary>How large each preview is asked for.</summary>
-	public static readonly Size ThumbnailSize = new(212, 132);
+	/// <summary>How large each preview is asked for: the tile's picture, in device-independent pixels.</summary>
+	public static readonly Size ThumbnailSize = new(216, 136);
 
 	/// <summary>The most results that are built at all. A window of every capture anyone has ever
 	/// taken would bury the three they were looking for.</summary>
 	public const int MaxShown = 120;
 
-	static CaptureSearchWindow? s_open;
+	static SearchCapturesWindow? s_open;
 
-	readonly ICaptureSearchSource _source;
+	readonly CaptureSearch _source;
+	readonly SearchActions _actions;
 	readonly bool _inline;
 
 	readonly TextBox _field;
@@ -42,18 +36,19 @@ internal sealed class CaptureSearchWindow : Window
 	readonly DispatcherTimer _typing = new() { Interval = TimeSpan.FromMilliseconds(150) };
 	readonly DispatcherTimer _changes = new() { Interval = TimeSpan.FromMilliseconds(600) };
 
-	readonly Dictionary<RecentFile, Task<Bitmap?>> _thumbnails = [];
+	readonly Dictionary<RecentFile, Task<BitmapSource?>> _thumbnails = [];
 	int _search;
 	/// <summary>What is on screen, compared the next time it is asked.</summary>
 	string? _shown = "\0";
 	/// <summary>The query that was last fetched, to tell new words from a new one.</summary>
 	string? _lastQuery;
 
-	public CaptureSearchWindow(ICaptureSearchSource source, bool inline = false)
+	public SearchCapturesWindow(CaptureSearch source, SearchActions actions, bool inline = false)
 	{
 		_source = source;
+		_actions = actions;
 		_inline = inline;
-		Title = Strings.Search_WindowTitle;
+		Title = Strings.Search_Title;
 		Width = 760;
 		Height = 580;
 		MinWidth = 480;
@@ -62,14 +57,18 @@ internal sealed class CaptureSearchWindow : Window
 		Background = Palette.Panel;
 		Foreground = Palette.Text;
 
-		_field = new TextBox { PlaceholderText = Strings.Search_Placeholder, InnerLeftContent = new TextBlock { Text = Icons.Search, FontFamily = Icons.Regular, FontSize = 16, Opacity = 0.6, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) }, FontSize = 14, MinHeight = 34, VerticalContentAlignment = VerticalAlignment.Center };
-		_field.Classes.Add("clearButton");
+		// WPF's TextBox has no placeholder or inner content: the glyph and the placeholder are laid over it.
+		_field = new TextBox { FontSize = 14, MinHeight = 34, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(30, 0, 0, 0) };
+		var glyph = new TextBlock { Text = "\uE721", FontSize = 16, Opacity = 0.6, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0), IsHitTestVisible = false };
+		glyph.SetResourceReference(TextBlock.FontFamilyProperty, "IconFont");
+		var placeholder = new TextBlock { Text = Strings.Search_Placeholder, FontSize = 14, Foreground = Palette.SecondaryText, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(34, 0, 0, 0), IsHitTestVisible = false };
 		AutomationProperties.SetName(_field, Strings.Search_Placeholder);
 		_field.TextChanged += (_, _) =>
 		{
+			placeholder.Visibility = _field.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
 			if (_inline)
 			{
-				SearchAsync();
+				_ = SearchAsync();
 				return;
 			}
 
@@ -78,8 +77,8 @@ internal sealed class CaptureSearchWindow : Window
 			_typing.Stop();
 			_typing.Start();
 		};
-		// Tunnel, so these keys are seen before the TextBox handles them itself.
-		_field.AddHandler(KeyDownEvent, (_, e) =>
+		// Preview, so these keys are seen before the TextBox handles them itself.
+		_field.PreviewKeyDown += (_, e) =>
 		{
 			// Down walks down into the first result; Up from the first row is the reverse.
 			if (e.Key == Key.Down)
@@ -87,7 +86,7 @@ internal sealed class CaptureSearchWindow : Window
 				var first = Tiles.FirstOrDefault();
 				if (first is not null)
 				{
-					first.Focus(NavigationMethod.Directional);
+					first.Focus();
 					e.Handled = true;
 				}
 
@@ -102,24 +101,25 @@ internal sealed class CaptureSearchWindow : Window
 				var first = Tiles.FirstOrDefault();
 				if (first is not null)
 				{
-					_source.Open(first.Hit.File);
+					Open(first.Result.Item.File);
 					e.Handled = true;
 				}
 			}
-		}, RoutingStrategies.Tunnel);
+		};
 
 		// Both timers stop themselves, so each pause gives exactly one search.
-		_typing.Tick += (_, _) => { _typing.Stop(); SearchAsync(); };
-		_changes.Tick += (_, _) => { _changes.Stop(); SearchAsync(); };
+		_typing.Tick += (_, _) => { _typing.Stop(); _ = SearchAsync(); };
+		_changes.Tick += (_, _) => { _changes.Stop(); _ = SearchAsync(); };
 
 		_count = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
-		_count.Classes.Add("secondary");
 		_count.Foreground = Palette.SecondaryText;
 		_reading = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right, Foreground = Palette.SecondaryText };
 		AutomationProperties.SetLiveSetting(_reading, AutomationLiveSetting.Polite);
 		_message = new TextBlock { FontSize = 14, Foreground = Palette.SecondaryText, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, MaxWidth = 420, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(24) };
 
-		var status = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(2, 10, 2, 6) };
+		var status = new Grid { Margin = new Thickness(2, 10, 2, 6) };
+		status.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+		status.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 		Grid.SetColumn(_reading, 1);
 		status.Children.Add(_count);
 		status.Children.Add(_reading);
@@ -127,10 +127,14 @@ internal sealed class CaptureSearchWindow : Window
 		_results = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 18, 0) };
 		_scroller = new ScrollViewer { Content = _results, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
-		_notice = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 8, 2, 0), IsVisible = false, Text = Strings.Search_NeedsTesseract, Foreground = Brushes.DarkOrange };
+		_notice = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 8, 2, 0), Visibility = Visibility.Collapsed, Text = Strings.Capturing_NoOcrLanguage, Foreground = Brushes.DarkOrange };
 
+		var box = new Grid();
+		box.Children.Add(_field);
+		box.Children.Add(glyph);
+		box.Children.Add(placeholder);
 		var toolbar = new StackPanel();
-		toolbar.Children.Add(_field);
+		toolbar.Children.Add(box);
 		toolbar.Children.Add(_notice);
 		toolbar.Children.Add(status);
 		DockPanel.SetDock(toolbar, Dock.Top);
@@ -142,9 +146,9 @@ internal sealed class CaptureSearchWindow : Window
 
 		// Escape empties the field first; with the words gone there is nothing left to take back, so
 		// it closes.
-		AddHandler(KeyDownEvent, (_, e) =>
+		PreviewKeyDown += (_, e) =>
 		{
-			if (e.Key != Key.Escape || e.KeyModifiers != KeyModifiers.None)
+			if (e.Key != Key.Escape || Keyboard.Modifiers != ModifierKeys.None)
 			{
 				return;
 			}
@@ -159,12 +163,12 @@ internal sealed class CaptureSearchWindow : Window
 			{
 				Close();
 			}
-		}, RoutingStrategies.Tunnel);
+		};
 
 		// Posted so ScheduleRefresh, which touches timers and controls, runs on the UI thread
 		// whichever thread raises these events.
-		Action changed = () => Dispatcher.UIThread.Post(ScheduleRefresh);
-		var setting = new PropertyChangedEventHandler((_, e) => { if (e.PropertyName is nameof(Preferences.SearchCaptures) or nameof(Preferences.SaveFolder)) Dispatcher.UIThread.Post(ScheduleRefresh); });
+		Action changed = () => Dispatcher.BeginInvoke(ScheduleRefresh);
+		var setting = new PropertyChangedEventHandler((_, e) => { if (e.PropertyName is nameof(Preferences.SearchableText) or nameof(Preferences.SaveFolder)) Dispatcher.BeginInvoke(ScheduleRefresh); });
 		_source.Changed += changed;
 		Preferences.Shared.PropertyChanged += setting;
 		// Preferences.Shared outlives the window; unsubscribing keeps it from holding the window
@@ -176,9 +180,9 @@ internal sealed class CaptureSearchWindow : Window
 			_typing.Stop();
 			_changes.Stop();
 		};
-		Opened += (_, _) => _field.Focus();
+		Loaded += (_, _) => _field.Focus();
 
-		SearchAsync();
+		_ = SearchAsync();
 	}
 
 	/// <summary>Shows the single search window, or brings an open one forward.</summary>
@@ -190,22 +194,16 @@ internal sealed class CaptureSearchWindow : Window
 			open._field.Focus();
 			return;
 		}
-		s_open = new CaptureSearchWindow(AppCaptureSearchSource.Shared);
+		s_open = new SearchCapturesWindow(CaptureSearch.Shared, SearchActions.App);
 		if (owner is not null)
 		{
+			s_open.Owner = owner;
 			s_open.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 		}
 		// Cleared on close so the next call builds a new window rather than presenting a closed
 		// one.
 		s_open.Closed += (_, _) => s_open = null;
-		if (owner is not null)
-		{
-			s_open.Show(owner);
-		}
-		else
-		{
-			s_open.Show();
-		}
+		s_open.Show();
 		s_open.Activate();
 	}
 
@@ -214,27 +212,34 @@ internal sealed class CaptureSearchWindow : Window
 	internal TextBlock CountText => _count;
 	internal TextBlock ReadingText => _reading;
 	internal TextBlock Notice => _notice;
-	internal IEnumerable<ResultTile> Tiles => _results.Children.OfType<ResultTile>();
+	internal IEnumerable<SearchTile> Tiles => _results.Children.OfType<SearchTile>();
+
+	/// <summary>Opens the capture in the editor.</summary>
+	public void Open(RecentFile file) => _actions.Open(file);
+
+	/// <summary>Shows the capture's file in Explorer.</summary>
+	public void Reveal(RecentFile file) => _actions.Reveal(file);
+
+	/// <summary>Copies the capture to the clipboard.</summary>
+	public void Copy(RecentFile file) => _actions.Copy(file);
+
+	/// <summary>Moves the capture's file to the recycle bin; its record leaves the index, which refreshes the results.</summary>
+	public void Recycle(RecentFile file)
+	{
+		_actions.Recycle(file);
+		_source.Forget(file);
+	}
 
 	void ScheduleRefresh()
 	{
 		if (_inline)
 		{
-			SearchAsync();
+			_ = SearchAsync();
 			return;
 		}
 
 		_changes.Stop();
 		_changes.Start();
-	}
-
-	static IReadOnlyList<System.Globalization.CultureInfo> Cultures()
-	{
-		var cultures = new List<System.Globalization.CultureInfo>();
-		// Distinct drops repeats when the app language and current culture match; the order stays
-		// app language, current culture, invariant.
-		cultures.AddRange(new[] { AppLanguage.Current, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.CultureInfo.InvariantCulture }.Distinct());
-		return cultures;
 	}
 
 	internal async Task SearchAsync()
@@ -248,51 +253,50 @@ internal sealed class CaptureSearchWindow : Window
 		if (!_source.IsOn)
 		{
 			_field.IsEnabled = false;
-			_notice.IsVisible = false;
+			_notice.Visibility = Visibility.Collapsed;
 			Show([], 0, query, Strings.Search_Off);
 			return;
 		}
 
 		_field.IsEnabled = true;
-		_notice.IsVisible = !await _source.CanReadAsync();
+		_notice.Visibility = await Task.Run(CaptureTextReader.HasLanguage) ? Visibility.Collapsed : Visibility.Visible;
 
-		var files = await _source.ListAsync();
-		var cultures = Cultures();
+		// A folder that can't be read lists as no captures.
+		var items = await Task.Run(_source.List) ?? [];
 		var hits = _inline
-			? CaptureSearch.Search(files, _source.EntryOf, query, cultures)
-			: await Task.Run(() => CaptureSearch.Search(files, _source.EntryOf, query, cultures));
+			? _source.Search(items, query)
+			: await Task.Run(() => _source.Search(items, query));
 		if (search != _search)
 		{
 			return; // Typed again under this one; show their answer instead.
 		}
 
 		// No captures at all wins over no matches.
-		string? message = files.Count == 0 ? Strings.Search_NoCaptures : hits.Count == 0 ? string.Format(Strings.Search_NoResults, query.Trim()) : null;
+		string? message = items.Count == 0 ? Strings.Search_NoCaptures : hits.Count == 0 ? Strings.Search_NothingFound : null;
 		Show(hits, hits.Count, query, message);
 	}
 
 	void UpdateReading()
 	{
-		int pending = _source.IsOn ? _source.Pending : 0;
+		int pending = _source.IsOn ? _source.Remaining : 0;
 		_reading.Text = pending > 0 ? string.Format(pending == 1 ? Strings.Search_ReadingOne : Strings.Search_ReadingOther, pending) : "";
-		_reading.IsVisible = pending > 0;
+		_reading.Visibility = pending > 0 ? Visibility.Visible : Visibility.Collapsed;
 	}
 
-	void Show(IReadOnlyList<SearchHit> hits, int count, string? query, string? message)
+	void Show(IReadOnlyList<SearchResult> hits, int count, string? query, string? message)
 	{
 		_message.Text = message ?? "";
-		_message.IsVisible = message is not null;
+		_message.Visibility = message is not null ? Visibility.Visible : Visibility.Collapsed;
 		// Message and count are set before the comparison below, so they update even when the
 		// tiles are kept.
 		_count.Text = count > 0 ? string.Format(count == 1 ? Strings.Search_CountOne : Strings.Search_CountOther, count) : "";
 
 		// The same words usually give the same captures, so rebuilding them is pointless; but a read
 		// that finishes can change what a result shows, and that has to be shown.
-		bool waiting = _source.Pending > 0;
-		// The key holds everything a tile shows, including the date-only note that depends on
-		// pending reads, so tiles rebuild when a read finishes even if the words didn't change.
-		// Only the first MaxShown hits count, matching what is built.
-		string rendered = string.Join('\n', hits.Take(MaxShown).Select(h => $"{h.File.Path}|{h.File.Date.Ticks}|{h.Boxes.Count}|{h.Excerpt?.Text}|{DateOnlyNote(h, waiting)}"));
+		// The key holds everything a tile shows, including the date-only note, so tiles rebuild when
+		// a read finishes even if the words didn't change. Only the first MaxShown hits count,
+		// matching what is built.
+		string rendered = string.Join('\n', hits.Take(MaxShown).Select(h => $"{h.Item.Id}|{h.Item.File.Date.Ticks}|{h.Highlights.Count}|{h.DateOnly}"));
 		if (rendered == _shown)
 		{
 			return;
@@ -305,7 +309,7 @@ internal sealed class CaptureSearchWindow : Window
 		_results.Children.Clear();
 		foreach (var hit in hits.Take(MaxShown))
 		{
-			var tile = new ResultTile(hit, DateOnlyNote(hit, waiting), Thumbnail, _source) { Margin = new Thickness(0, 0, 6, 6) };
+			var tile = new SearchTile(hit, this) { Margin = new Thickness(0, 0, 6, 6) };
 			tile.KeyDown += (_, e) => MoveFocus(tile, e);
 			_results.Children.Add(tile);
 		}
@@ -318,42 +322,68 @@ internal sealed class CaptureSearchWindow : Window
 		// place. _lastQuery moves only when tiles were rebuilt.
 		if (!string.Equals(query, _lastQuery, StringComparison.Ordinal))
 		{
-			_scroller.Offset = default; // New words, new answer; its old scroll position would mislead.
+			_scroller.ScrollToTop(); // New words, new answer; its old scroll position would mislead.
 		}
 		_lastQuery = query;
 	}
 
-	/// <summary>Whether an image found only by its date gets a note that nothing was read from it:
-	/// it was read and has no text, or it has not been read and nothing is waiting to be.</summary>
-	static bool DateOnlyNote(SearchHit hit, bool waiting)
+	/// <summary>A capture's preview at the screen's scale, made off the app's thread once per capture.</summary>
+	internal Task<BitmapSource?> ThumbnailAsync(CaptureItem item, double scale)
 	{
-		if (hit.FoundByDateOnly && hit.File.Kind == RecentFile.Kinds.Image)
+		if (!_thumbnails.TryGetValue(item.File, out var pending))
 		{
-			// With no entry yet, the note waits while reads are pending, since this image may
-			// still be read.
-			return hit.Entry is { HasText: false } || (hit.Entry is null && !waiting);
-		}
-		return false;
-	}
-
-	Task<Bitmap?> Thumbnail(RecentFile file, PixelSize size)
-	{
-		if (!_thumbnails.TryGetValue(file, out var pending))
-		{
-			pending = _source.ThumbnailAsync(file, size);
-			_thumbnails[file] = pending;
+			int width = (int)Math.Ceiling(ThumbnailSize.Width * scale), height = (int)Math.Ceiling(ThumbnailSize.Height * scale);
+			pending = Task.Run(() =>
+			{
+				try
+				{
+					var picture = _actions.Thumbnail(item, width, height);
+					// Made on a pool thread, so it is frozen to be shown on the app's.
+					if (picture is { IsFrozen: false, CanFreeze: true })
+					{
+						picture.Freeze();
+					}
+					return picture;
+				}
+				catch (Exception)
+				{
+					return null;
+				}
+			});
+			_thumbnails[item.File] = pending;
 		}
 		return pending;
 	}
 
-	void MoveFocus(ResultTile tile, KeyEventArgs e)
+	/// <summary>A picture's bytes decoded to fit within the size, frozen; null when there are none or they can't be decoded.</summary>
+	public static BitmapSource? Decode(byte[]? bytes, int width, int height)
+	{
+		if (bytes is null)
+		{
+			return null;
+		}
+		try
+		{
+			var frame = BitmapDecoder.Create(new MemoryStream(bytes), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
+			var scale = Math.Min(1, Math.Min(width / (double)frame.PixelWidth, height / (double)frame.PixelHeight));
+			BitmapSource shown = scale < 1 ? new TransformedBitmap(frame, new ScaleTransform(scale, scale)) : frame;
+			shown.Freeze();
+			return shown;
+		}
+		catch (Exception)
+		{
+			return null;
+		}
+	}
+
+	void MoveFocus(SearchTile tile, KeyEventArgs e)
 	{
 		var tiles = Tiles.ToList();
 		int index = tiles.IndexOf(tile);
-		// Bounds leave out the margin, so the right margin is added back. A 700-wide panel with
-		// 212-wide tiles gives (700 + 1) / 218 = 3 columns. The Max calls keep it at least 1 and
-		// avoid dividing by zero before layout.
-		int columns = Math.Max(1, (int)((_results.Bounds.Width + 1) / Math.Max(1, tile.Bounds.Width + tile.Margin.Right)));
+		// ActualWidth leaves out the margin, so the right margin is added back. A 700-wide panel
+		// with 226-wide tiles gives (700 + 1) / 232 = 3 columns. The Max calls keep it at least 1
+		// and avoid dividing by zero before layout.
+		int columns = Math.Max(1, (int)((_results.ActualWidth + 1) / Math.Max(1, tile.ActualWidth + tile.Margin.Right)));
 		int target = e.Key switch
 		{
 			Key.Right => index + 1,
@@ -376,7 +406,7 @@ internal sealed class CaptureSearchWindow : Window
 		}
 		else if (target < tiles.Count)
 		{
-			tiles[target].Focus(NavigationMethod.Directional);
+			tiles[target].Focus();
 		}
 	}
 }
