@@ -4,14 +4,20 @@ namespace BelsaRel.Core;
 
 /// <summary>
 /// The Windows search's index: one <see cref="IndexEntry"/> per capture, keyed on its id (the path, or the unsaved id),
-/// kept in memory and written through to one JSON file in its folder. Ids differing only in case are one capture.
+/// kept in memory and written to one JSON file in its folder. Ids differing only in case are one capture.
 /// The caller serialises access. A damaged or newer file reads as an empty index, which the next pass fills again.
 /// </summary>
+/// <remarks>The whole file is written at most every <see cref="WriteEvery"/> and when unloaded, not at every change, so a
+/// first pass over many captures doesn't rewrite a growing file after each one. What a quit loses is read again.</remarks>
 public sealed class CaptureIndex(string folder)
 {
     public const int FormatVersion = 1;
 
+    public static readonly TimeSpan WriteEvery = TimeSpan.FromSeconds(30);
+
     private Dictionary<string, IndexEntry>? _entries;
+    private bool _dirty;
+    private DateTime _written = DateTime.MinValue;
 
     public string FilePath { get; } = Path.Combine(folder, "index.json");
 
@@ -36,11 +42,16 @@ public sealed class CaptureIndex(string folder)
     public void Clear()
     {
         _entries = new(StringComparer.OrdinalIgnoreCase);
+        _dirty = false;
         try { File.Delete(FilePath); } catch { }
     }
 
-    /// <summary>Drops the copy in memory; the file stays and is read again when next asked.</summary>
-    public void Unload() => _entries = null;
+    /// <summary>Writes what is pending and drops the copy in memory; the file is read again when next asked.</summary>
+    public void Unload()
+    {
+        if (_dirty) Write(now: true);
+        _entries = null;
+    }
 
     /// <summary>
     /// What a pass does: a capture with no entry, or whose size or time changed, is read; one read without an OCR language
@@ -74,8 +85,11 @@ public sealed class CaptureIndex(string folder)
 
     private sealed record Stored(int Version, List<IndexEntry> Captures);
 
-    private void Write()
+    private void Write(bool now = false)
     {
+        _dirty = true;
+        if (!now && DateTime.UtcNow - _written < WriteEvery) return;
+        _written = DateTime.UtcNow;
         // Best effort through a temporary file, so a torn write never replaces the index; the next change writes it all again.
         try
         {
@@ -83,6 +97,7 @@ public sealed class CaptureIndex(string folder)
             var temp = FilePath + ".tmp";
             File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(new Stored(FormatVersion, [.. Loaded.Values])));
             File.Move(temp, FilePath, overwrite: true);
+            _dirty = false;
         }
         catch (Exception)
         {

@@ -53,7 +53,7 @@ public sealed class CaptureIndexTests : IDisposable
     }
 
     [Fact]
-    public void EntriesAreWrittenThroughAndReadBackByTheNextIndex()
+    public void EntriesAreWrittenAndReadBackByTheNextIndex()
     {
         var index = new CaptureIndex(_folder);
         var shot = Source(@"C:\shots\a.png");
@@ -62,6 +62,9 @@ public sealed class CaptureIndexTests : IDisposable
         index.Put(Entry(Source(@"C:\shots\c.png"), IndexStatus.Absent));
         index.Remove(@"C:\shots\c.png");
         Assert.Equal(Path.Combine(_folder, "index.json"), index.FilePath);
+        // The first change is written at once, the ones soon after it when the index is unloaded.
+        Assert.Single(new CaptureIndex(_folder).Entries());
+        index.Unload();
 
         var next = new CaptureIndex(_folder);
         Assert.Equal(2, next.Entries().Count);
@@ -74,8 +77,7 @@ public sealed class CaptureIndexTests : IDisposable
         Assert.Equal(IndexStatus.Unreadable, next.Get(@"C:\shots\b.png").Status);
         Assert.Null(next.Get(@"C:\shots\c.png"));
 
-        // Unloading drops the copy in memory, so what another index wrote meanwhile is seen.
-        index.Unload();
+        // Unloading dropped the copy in memory, so what another index writes is seen.
         next.Remove(@"C:\shots\b.png");
         Assert.Null(index.Get(@"C:\shots\b.png"));
 
