@@ -16,7 +16,9 @@ public sealed record RecentFile(
         Image,
         Video,
         Gif,
-        // The Windows search's name for a still picture on disk, the kind it reads text from.
+        /// <summary>The names the editor and search use: a picture captured (or kept unsaved), a recording, a file of pictures.</summary>
+        Captured = Image,
+        Recording = Video,
         File = Image,
     }
 
@@ -24,6 +26,9 @@ public sealed record RecentFile(
     public string? UnsavedKey { get; init; }
 
     public bool IsUnsaved => UnsavedKey is not null;
+
+    /// <summary>A capture kept unsaved in the edit store, standing in its record's folder.</summary>
+    public static RecentFile Unsaved(string key, string folder, DateTime date) => new(folder, date, Kinds.Image) { UnsavedKey = key };
 
     /// <summary>The playable media the player accepts, by extension. Null for anything else.</summary>
     public static RecentFile From(string path, DateTime date) => System.IO.Path.GetExtension(path).ToLowerInvariant() switch
