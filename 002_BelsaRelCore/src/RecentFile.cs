@@ -60,6 +60,14 @@ public static class RecentFiles
             .Take(Math.Max(0, limit))
             .ToList();
 
+    /// <summary>The files on disk and the unsaved captures as one gallery, in Select's order, at most limit of them.</summary>
+    public static List<RecentFile> Merge(IEnumerable<RecentFile> files, IEnumerable<RecentFile> unsaved, int limit = Limit) =>
+        files.Concat(unsaved)
+            .OrderByDescending(f => f.Date)
+            .ThenByDescending(f => System.IO.Path.GetFileNameWithoutExtension(f.Path), NaturalComparer.Instance)
+            .Take(Math.Max(0, limit))
+            .ToList();
+
     /// <summary>Lists the visible files of a folder through the pure core.</summary>
     public static List<RecentFile> List(string folder, int limit = Limit) =>
         Select(
