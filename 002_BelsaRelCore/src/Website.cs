@@ -7,10 +7,21 @@ public static class Website
 {
 	public const string Home = "https://belsarel.example";
 
+	// Where the update feed, the installation count and the reviews are served: one base for all
+	// three. BELSAREL_SERVICE replaces it, so a test run points them at this machine.
+	public static string Service { get; set; } =
+		Environment.GetEnvironmentVariable("BELSAREL_SERVICE") is { Length: > 0 } service ? service : $"{Home}/api";
+
+	// An address under Service, for a path such as "reviews" or "update?platform=windows".
+	public static Uri ServiceUrl(string path) => new($"{Service.TrimEnd('/')}/{path}");
+
 	public enum Page
 	{
 		WhatsNew,
 		Support,
+		Home,
+		Whats = WhatsNew,
+		Privacy,
 	}
 
 	// The site has no English folder; the base address is English and language folders sit under
@@ -46,7 +57,7 @@ public static class Website
 	private static string Join(string folder, Page page)
 	{
 		// The slugs are permalinks with no file extension.
-		string slug = page == Page.WhatsNew ? "whats-new" : "support";
+		string slug = page switch { Page.WhatsNew => "whats-new", Page.Home => "", Page.Privacy => "privacy", _ => "support" };
 		return folder == null ? $"{Home}/{slug}" : $"{Home}/{folder}/{slug}";
 	}
 }
