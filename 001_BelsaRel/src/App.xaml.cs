@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using BelsaRel.Capturing;
 using BelsaRel.Direct;
 using BelsaRel.Foundation;
 using BelsaRel.QuickAccess;
@@ -77,6 +78,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         DirectApp.Stop();
+        CodePanel.CloseCurrent();
         CaptureFlight.Release();
         if (_tray != null) _tray.Visible = false;
         _tray?.Dispose();

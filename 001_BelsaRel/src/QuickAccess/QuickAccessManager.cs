@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -79,6 +78,7 @@ internal sealed class QuickAccessCard : Window
 
     private readonly Rectangle _window;
     private readonly Image _picture = new() { Width = PictureWidth, Height = PictureHeight, Stretch = Stretch.UniformToFill };
+    private readonly Grid _pictureArea = new();
     private readonly TextBlock _status = new() { Foreground = Brushes.White, FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
     private readonly StackPanel _buttons = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
     private readonly DispatcherTimer _closer;
@@ -116,7 +116,8 @@ internal sealed class QuickAccessCard : Window
 
     public QuickAccessCard(Foundation.Recording recording, MonitorInfo monitor, ScreenCorner corner) : this(monitor, corner)
     {
-        ShowFirstFrame(recording.Path);
+        _picture.Source = recording.Thumbnail;
+        _pictureArea.Children.Add(RecordingBadge.Make(recording.Format == RecordingFormat.Video, Naming.Duration(recording.Duration)));
         AddButton("\uE8C8", Strings.Common_Copy, () =>
         {
             try { Recording.RecordingStore.Copy(recording); _status.Text = Strings.QuickAccess_Copied; }
@@ -172,8 +173,9 @@ internal sealed class QuickAccessCard : Window
         {
             Background = Brushes.White,
             CornerRadius = new CornerRadius(CaptureMotion.PictureRadius),
-            Child = _picture,
+            Child = _pictureArea,
         };
+        _pictureArea.Children.Add(_picture);
         var row = new DockPanel { Margin = new Thickness(0, Inset - 2, 0, 0), LastChildFill = true };
         DockPanel.SetDock(_buttons, Dock.Right);
         row.Children.Add(_buttons);
@@ -239,25 +241,5 @@ internal sealed class QuickAccessCard : Window
     {
         _status.Text = "";
         MessageDialog.Show(error.Message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
-    }
-
-    // A GIF's first frame is read from the file; a video's from the shell's thumbnail of it.
-    private async void ShowFirstFrame(string path)
-    {
-        try
-        {
-            if (string.Equals(Path.GetExtension(path), ".gif", StringComparison.OrdinalIgnoreCase))
-            {
-                var decoder = BitmapDecoder.Create(new Uri(path), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                _picture.Source = decoder.Frames[0];
-                return;
-            }
-            var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
-            using var thumbnail = await file.GetThumbnailAsync(Windows.Storage.FileProperties.ThumbnailMode.VideosView, (uint)(PictureWidth * 2));
-            using var stream = thumbnail.AsStreamForRead();
-            _picture.Source = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-        }
-        // Without a picture the card still offers its actions.
-        catch (Exception error) { AppLog.Write(error.ToString()); }
     }
 }
