@@ -109,7 +109,7 @@ internal sealed class QuickAccessCard : Window
         AddButton("\uE718", Strings.QuickAccess_PinToScreen, () =>
         {
             WindowClosing.CloseSafely(this);
-            AppServices.Pin?.Invoke(capture);
+            PinWindow.Pin(capture);
         });
         AddButton("\uE711", Strings.Common_Close, () => WindowClosing.CloseSafely(this));
     }
