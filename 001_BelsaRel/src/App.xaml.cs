@@ -5,6 +5,7 @@ using BelsaRel.Direct;
 using BelsaRel.Foundation;
 using BelsaRel.QuickAccess;
 using BelsaRel.Resources;
+using BelsaRel.Shell;
 using Forms = System.Windows.Forms;
 
 namespace BelsaRel;
@@ -36,6 +37,8 @@ public partial class App : Application
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = AppLanguage.Current;
         AppAccent.Install(this);
         CaptureFlight.KeepReady(Preferences.Shared);
+        AppServices.Pin = PinWindow.Pin;
+        AppServices.ShowInQuickAccess = recording => QuickAccessManager.Shared.Show(recording);
         _tray = new Forms.NotifyIcon
         {
             Icon = AppIcons.TrayIcon(),
