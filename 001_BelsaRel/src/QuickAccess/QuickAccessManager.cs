@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media.Effects;
-using System.Windows.Media.Imaging;
 using BelsaRel.Core;
 using BelsaRel.Foundation;
 using BelsaRel.Resources;
