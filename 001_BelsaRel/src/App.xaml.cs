@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
+using BelsaRel.Capturing;
+using BelsaRel.Core;
 using BelsaRel.Direct;
 using BelsaRel.Foundation;
 using BelsaRel.Resources;
@@ -48,9 +50,23 @@ public partial class App : Application
     private Forms.ContextMenuStrip BuildMenu()
     {
         var menu = new Forms.ContextMenuStrip();
+        var timer = new Forms.ToolStripMenuItem(Strings.Tray_SelfTimer);
+        foreach (var seconds in CaptureTimer.Choices)
+            timer.DropDownItems.Add(new Forms.ToolStripMenuItem(seconds == 0 ? Strings.Settings_CountdownOff : string.Format(Strings.Settings_Seconds, seconds),
+                null, (_, _) => Preferences.Shared.CaptureTimer = seconds) { Tag = seconds });
+        menu.Items.Add(timer);
+        menu.Items.Add(new Forms.ToolStripSeparator());
+        menu.Items.Add(Strings.Tray_ShowScreenshotsFolder, null, (_, _) => SaveLocation.Reveal());
+        menu.Items.Add(new Forms.ToolStripSeparator());
         var update = menu.Items.Add(Strings.Tray_UpdateAvailable, null, (_, _) => DirectApp.Updates?.Offer());
         menu.Items.Add(Strings.Tray_CheckForUpdates, null, (_, _) => DirectApp.Updates?.CheckNow());
         menu.Opening += (_, _) => update.Visible = DirectApp.Updates?.Available != null;
+        // The self-timer can change in the settings while the menu is closed: it is read as the menu opens.
+        menu.Opening += (_, _) =>
+        {
+            foreach (Forms.ToolStripMenuItem item in timer.DropDownItems)
+                item.Checked = (int)item.Tag == Preferences.Shared.CaptureTimer;
+        };
         menu.Items.Add(Strings.Tray_Quit, null, (_, _) => Quit());
         return menu;
     }
@@ -75,6 +91,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         DirectApp.Stop();
+        CodePanel.CloseCurrent();
         if (_tray != null) _tray.Visible = false;
         _tray?.Dispose();
         base.OnExit(e);
