@@ -4,6 +4,7 @@ using BelsaRel.Capturing;
 using BelsaRel.Core;
 using BelsaRel.Direct;
 using BelsaRel.Foundation;
+using BelsaRel.QuickAccess;
 using BelsaRel.Resources;
 using Forms = System.Windows.Forms;
 
@@ -35,6 +36,7 @@ public partial class App : Application
         _ = Preferences.Shared;
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = AppLanguage.Current;
         AppAccent.Install(this);
+        CaptureFlight.KeepReady(Preferences.Shared);
         _tray = new Forms.NotifyIcon
         {
             Icon = AppIcons.TrayIcon(),
@@ -92,6 +94,7 @@ public partial class App : Application
     {
         DirectApp.Stop();
         CodePanel.CloseCurrent();
+        CaptureFlight.Release();
         if (_tray != null) _tray.Visible = false;
         _tray?.Dispose();
         base.OnExit(e);
