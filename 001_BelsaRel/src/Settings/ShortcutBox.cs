@@ -11,7 +11,7 @@ namespace BelsaRel.Settings;
 /// The box on the Shortcuts page that shows one action's shortcut and takes a new one: click it,
 /// then press the keys. Backspace or Delete alone clears the shortcut, Esc alone leaves it as it
 /// was. The chord goes to Preferences, which saves it; the shortcut manager registers it from
-/// there. A chord another action had moves to this one.
+/// there. A chord another action had moves to this one. A chord another program holds is marked.
 /// </summary>
 public sealed class ShortcutBox : TextBox
 {
@@ -26,7 +26,6 @@ public sealed class ShortcutBox : TextBox
         Cursor = Cursors.Hand;
         TextAlignment = TextAlignment.Center;
         Padding = new Thickness(8, 5, 8, 5);
-        ToolTip = Strings.Settings_ShortcutTip;
         ContextMenu = null;
         InputMethod.SetIsInputMethodEnabled(this, false);
         Show();
@@ -50,6 +49,11 @@ public sealed class ShortcutBox : TextBox
         var shortcut = Preferences.Shared.ShortcutFor(_action);
         Text = IsKeyboardFocused ? Strings.Settings_TypeShortcut : shortcut?.ToString() ?? "";
         AutomationProperties.SetItemStatus(this, shortcut?.ToString() ?? "");
+        // A chord another program holds is marked; the page builds its rows again when that changes.
+        var conflict = HotKeyManager.Shared.Conflicts.Contains(_action);
+        ToolTip = conflict ? Strings.Settings_ShortcutConflictTip : Strings.Settings_ShortcutTip;
+        if (conflict) SetResourceReference(BorderBrushProperty, "SystemFillColorCautionBrush");
+        else ClearValue(BorderBrushProperty);
     }
 
     protected override void OnPreviewKeyDown(KeyEventArgs e)
