@@ -182,6 +182,62 @@ internal sealed class BackgroundPanel : Border
         Child = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false };
     }
 
+    /// <summary>Brings the panel's controls in line with the document's background and edges.</summary>
+    public void Refresh()
+    {
+        // The controls are set from the document here, so their own change handlers must not
+        // write the same values back.
+        _syncing = true;
+        try
+        {
+            var background = _document.State.Background;
+            var edges = _document.State.Edges;
+            _enabled.IsChecked = background.IsEnabled;
+            // The background's own options only apply while it is on.
+            _options.IsEnabled = background.IsEnabled;
+            _options.Opacity = background.IsEnabled ? 1 : 0.5;
+            _padding.Value = background.Padding;
+            _paddingValue.Text = Geo.Round(background.Padding).ToString();
+            _cornerRadius.Value = background.CornerRadius;
+            _cornerRadiusValue.Text = Geo.Round(background.CornerRadius).ToString();
+            _shadow.IsChecked = background.Shadow;
+            for (var index = 0; index < _aspects.Length; index++)
+            {
+                _aspects[index].IsChecked = BackgroundAspects.All[index] == background.Aspect;
+            }
+
+            // The chosen fill's chip gets an accent ring.
+            foreach (var (fill, swatch) in _swatches)
+            {
+                swatch.BorderBrush = fill.Equals(background.Fill) ? Palette.Accent : Brushes.Transparent;
+            }
+
+            _torn.IsChecked = edges.Torn != null;
+            _tornSides.Visibility = edges.Torn != null ? Visibility.Visible : Visibility.Collapsed;
+            for (var index = 0; index < _tornChoices.Length; index++)
+            {
+                _tornChoices[index].IsChecked = edges.Torn == (TornSides)index;
+            }
+
+            _fade.IsChecked = edges.Fade;
+            _perspective.SelectedIndex = edges.Perspective switch
+            {
+                Tilt.Left => 1,
+                Tilt.Right => 2,
+                _ => 0,
+            };
+            _amounts.Visibility = edges.Perspective != null ? Visibility.Visible : Visibility.Collapsed;
+            for (var index = 0; index < _amountChoices.Length; index++)
+            {
+                _amountChoices[index].IsChecked = edges.PerspectiveAmount == (TiltAmount)index;
+            }
+        }
+        finally
+        {
+            _syncing = false;
+        }
+    }
+
     private Border Swatch(BackgroundFill fill, Brush brush)
     {
         var chip = new Border

@@ -83,7 +83,7 @@ internal static class BeforeAfterGif
             (GifPalette.Quantize(first.Pixels, first.Width, first.Height), delay),
             (GifPalette.Quantize(second.Pixels, second.Width, second.Height), delay),
         };
-        GifWriter.WritePaletted(path, frames, options.Loop);
+        Recording.GifWriter.WritePaletted(path, frames, options.Loop);
     }
 
     /// <summary>

@@ -17,6 +17,9 @@ public sealed record Capture(BitmapSource Image, double Scale, DateTime Date)
 
     public string? UnsavedKey { get; init; }
 
+    /// <summary>Its size in points: the pixels at the scale they were taken at.</summary>
+    public Size Size => new(Image.PixelWidth / Scale, Image.PixelHeight / Scale);
+
     /// <summary>Where on the desktop it was taken, in physical pixels; null for a picture from elsewhere.</summary>
     public System.Drawing.Rectangle? Region { get; set; }
 }
