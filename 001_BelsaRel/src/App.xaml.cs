@@ -40,6 +40,7 @@ public partial class App : Application
         CaptureFlight.KeepReady(Preferences.Shared);
         AppServices.Pin = PinWindow.Pin;
         AppServices.ShowInQuickAccess = recording => QuickAccessManager.Shared.Show(recording);
+        Editor.UnsavedCaptures.StartPruning();
         _tray = new Forms.NotifyIcon
         {
             Icon = AppIcons.TrayIcon(),
@@ -98,6 +99,8 @@ public partial class App : Application
         DirectApp.Stop();
         CodePanel.CloseCurrent();
         CaptureFlight.Release();
+        // The last edits of kept captures are written before the process goes.
+        Editor.UnsavedCaptures.Flush(TimeSpan.FromSeconds(5));
         if (_tray != null) _tray.Visible = false;
         _tray?.Dispose();
         base.OnExit(e);
