@@ -20,8 +20,9 @@ public static class Website
 		WhatsNew,
 		Support,
 		Home,
-		Whats = WhatsNew,
 		Privacy,
+		// The same page as WhatsNew; last, so the members after it are not numbered from it.
+		Whats = WhatsNew,
 	}
 
 	// The site has no English folder; the base address is English and language folders sit under
