@@ -6,6 +6,7 @@ using BelsaRel.Direct;
 using BelsaRel.Foundation;
 using BelsaRel.QuickAccess;
 using BelsaRel.Resources;
+using BelsaRel.Settings;
 using BelsaRel.Shell;
 using Forms = System.Windows.Forms;
 
@@ -37,6 +38,7 @@ public partial class App : Application
         _ = Preferences.Shared;
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = AppLanguage.Current;
         AppAccent.Install(this);
+        SettingsSyncService.Start();
         CaptureFlight.KeepReady(Preferences.Shared);
         AppServices.Pin = PinWindow.Pin;
         AppServices.ShowInQuickAccess = recording => QuickAccessManager.Shared.Show(recording);
@@ -96,6 +98,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         DirectApp.Stop();
+        SettingsSyncService.Stop();
         CodePanel.CloseCurrent();
         CaptureFlight.Release();
         if (_tray != null) _tray.Visible = false;

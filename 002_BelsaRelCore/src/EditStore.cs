@@ -377,6 +377,22 @@ public sealed class EditStore
 	public IReadOnlyList<UnsavedCapture> UnsavedCaptures() =>
 		new RecentEdits(Folder).List().Select(info => new UnsavedCapture(info.Id, info.Captured)).ToList();
 
+	/// <summary>Removes the records of saved files, leaving the unsaved captures.</summary>
+	public void RemoveSaved()
+	{
+		try
+		{
+			if (!Directory.Exists(Folder))
+				return;
+			foreach (var directory in Directory.EnumerateDirectories(Folder))
+				if (!IsUnsavedKey(Path.GetFileName(directory)))
+					TryDelete(directory);
+		}
+		catch
+		{
+		}
+	}
+
 	/// <summary>Removes every unsaved capture, leaving the records of saved files.</summary>
 	public void RemoveUnsaved()
 	{

@@ -37,7 +37,7 @@ internal static class AnimationSettings
         preview.Unloaded += (_, _) => preferences.PropertyChanged -= changed;
 
         var choice = SettingsKit.Choice<CaptureAnimation>(nameof(Preferences.CaptureAnimation), Choices(), 180);
-        return SettingsKit.Page(SettingsWindow.SectionTitle(SettingsSection.Animation),
+        return SettingsKit.Page(Strings.Settings_TabAnimation,
                                 SettingsKit.Card(preview),
                                 SettingsKit.Header(Strings.Animation_AfterCapture),
                                 SettingsKit.Card(SettingsKit.Row(Strings.Settings_TabAnimation, null, choice, "\uE786"),
