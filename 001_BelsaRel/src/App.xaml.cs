@@ -19,6 +19,7 @@ namespace BelsaRel;
 public partial class App : Application
 {
     private Forms.NotifyIcon _tray;
+    private CaptureCoordinator _coordinator;
 
     /// <summary>True once quitting has begun; windows that would ask about unsaved work let go.</summary>
     public static bool IsQuitting { get; private set; }
@@ -38,6 +39,9 @@ public partial class App : Application
         _ = Preferences.Shared;
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = AppLanguage.Current;
         AppAccent.Install(this);
+        _coordinator = new CaptureCoordinator();
+        IsCapturing = () => _coordinator.IsBusy;
+        AppServices.CaptureArea = _coordinator.CaptureArea;
         SettingsSyncService.Start();
         CaptureFlight.KeepReady(Preferences.Shared);
         AppServices.Pin = PinWindow.Pin;
@@ -50,6 +54,8 @@ public partial class App : Application
             ContextMenuStrip = BuildMenu(),
             Visible = true,
         };
+        _coordinator.RecordingIndicator = elapsed => _tray.Text = elapsed == null ? "BelsaRel" : string.Format(Strings.Tray_RecordingTooltip, elapsed);
+        HotKeyManager.Shared.Start(Preferences.Shared, action => _coordinator.Perform(action));
         DirectApp.Start(() => IsCapturing());
         DirectApp.Updates.Announce += _ => _tray.ShowBalloonTip(10000, Strings.Update_Title, Strings.Update_Available, Forms.ToolTipIcon.Info);
         _tray.BalloonTipClicked += (_, _) => DirectApp.Updates?.Offer();
@@ -58,12 +64,32 @@ public partial class App : Application
     private Forms.ContextMenuStrip BuildMenu()
     {
         var menu = new Forms.ContextMenuStrip();
+        var captures = new List<(Forms.ToolStripMenuItem Item, CaptureAction Action)>();
+        Forms.ToolStripMenuItem CaptureItem(CaptureAction action)
+        {
+            var item = new Forms.ToolStripMenuItem(CaptureActions.Title(action), null, (_, _) => _coordinator.Perform(action, fromMenu: true));
+            captures.Add((item, action));
+            return item;
+        }
+        foreach (var action in CaptureActions.Primary)
+            menu.Items.Add(CaptureItem(action));
+        var copy = new Forms.ToolStripMenuItem(Strings.Tray_CaptureAndCopy);
+        foreach (var action in CaptureActions.CopyVariants)
+            copy.DropDownItems.Add(CaptureItem(action));
+        menu.Items.Add(copy);
+        // Shortcuts can change in the settings while the menu is closed: they are read as it opens.
+        menu.Opening += (_, _) =>
+        {
+            foreach (var (item, action) in captures)
+                item.ShortcutKeyDisplayString = Preferences.Shared.ShortcutFor(action)?.ToString();
+        };
         var timer = new Forms.ToolStripMenuItem(Strings.Tray_SelfTimer);
         foreach (var seconds in CaptureTimer.Choices)
             timer.DropDownItems.Add(new Forms.ToolStripMenuItem(seconds == 0 ? Strings.Settings_CountdownOff : string.Format(Strings.Settings_Seconds, seconds),
                 null, (_, _) => Preferences.Shared.CaptureTimer = seconds) { Tag = seconds });
         menu.Items.Add(timer);
         menu.Items.Add(new Forms.ToolStripSeparator());
+        menu.Items.Add(Strings.Tray_Open, null, (_, _) => AppActions.OpenImage());
         menu.Items.Add(Strings.Tray_ShowScreenshotsFolder, null, (_, _) => SaveLocation.Reveal());
         menu.Items.Add(new Forms.ToolStripSeparator());
         var update = menu.Items.Add(Strings.Tray_UpdateAvailable, null, (_, _) => DirectApp.Updates?.Offer());
@@ -98,6 +124,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        HotKeyManager.Shared.Stop();
         DirectApp.Stop();
         SettingsSyncService.Stop();
         CodePanel.CloseCurrent();
