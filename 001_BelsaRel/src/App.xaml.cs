@@ -46,7 +46,16 @@ public partial class App : Application
         CaptureFlight.KeepReady(Preferences.Shared);
         AppServices.Pin = PinWindow.Pin;
         AppServices.ShowInQuickAccess = recording => QuickAccessManager.Shared.Show(recording);
+        AppServices.OpenEditor = Editor.EditorLauncher.Open;
+        AppServices.OpenImageFile = Editor.EditorLauncher.OpenFile;
+        AppServices.OpenVideoEditor = Editor.EditorLauncher.OpenVideo;
         Editor.UnsavedCaptures.StartPruning();
+        // Logging off or shutting down asks about unsaved edits as quitting does; a cancel keeps the session.
+        SessionEnding += (_, args) =>
+        {
+            if (Editor.EditorWindow.ConfirmQuit()) IsQuitting = true;
+            else args.Cancel = true;
+        };
         _tray = new Forms.NotifyIcon
         {
             Icon = AppIcons.TrayIcon(),
@@ -89,6 +98,7 @@ public partial class App : Application
                 null, (_, _) => Preferences.Shared.CaptureTimer = seconds) { Tag = seconds });
         menu.Items.Add(timer);
         menu.Items.Add(new Forms.ToolStripSeparator());
+        menu.Items.Add(Strings.Tray_OpenEditor, null, (_, _) => Editor.EditorLauncher.OpenEditor());
         menu.Items.Add(Strings.Tray_Open, null, (_, _) => AppActions.OpenImage());
         menu.Items.Add(Strings.Tray_ShowScreenshotsFolder, null, (_, _) => SaveLocation.Reveal());
         menu.Items.Add(new Forms.ToolStripSeparator());
@@ -106,7 +116,11 @@ public partial class App : Application
     }
 
     /// <summary>The tray's Quit: stops unless a window keeps unsaved work the user wants to keep.</summary>
-    public static void Quit() => QuitWithoutAsking();
+    public static void Quit()
+    {
+        if (!Editor.EditorWindow.ConfirmQuit()) return;
+        QuitWithoutAsking();
+    }
 
     /// <summary>Quits at once, for the installer and the self-update.</summary>
     public static void QuitWithoutAsking()
