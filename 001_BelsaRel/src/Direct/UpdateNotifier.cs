@@ -199,9 +199,6 @@ public sealed partial class UpdateNotifier
         if (await ask.Present() == 0) Install(update);
     }
 
-    /// <summary>
-    /// Stand-in until SelfUpdate is in the build (it waits for EditorWindow.ConfirmQuit):
-    /// <c>SelfUpdate.Shared.Install(update)</c>. Meanwhile the update's download page opens.
-    /// </summary>
-    private static void Install(UpdateInfo update) => ThisPC.Open(update.Download);
+    /// <summary>Downloads the update and installs it once the program may quit.</summary>
+    private static void Install(UpdateInfo update) => SelfUpdate.Shared.Install(update);
 }
