@@ -66,6 +66,7 @@ public partial class App : Application
         _coordinator.RecordingIndicator = elapsed => _tray.Text = elapsed == null ? "BelsaRel" : string.Format(Strings.Tray_RecordingTooltip, elapsed);
         HotKeyManager.Shared.Start(Preferences.Shared, action => _coordinator.Perform(action));
         DirectApp.Start(() => IsCapturing());
+        Search.CaptureSearch.Start(() => IsCapturing());
         DirectApp.Updates.Announce += _ => _tray.ShowBalloonTip(10000, Strings.Update_Title, Strings.Update_Available, Forms.ToolTipIcon.Info);
         _tray.BalloonTipClicked += (_, _) => DirectApp.Updates?.Offer();
     }
@@ -111,6 +112,7 @@ public partial class App : Application
             foreach (Forms.ToolStripMenuItem item in timer.DropDownItems)
                 item.Checked = (int)item.Tag == Preferences.Shared.CaptureTimer;
         };
+        menu.Items.Add(Strings.Search_Menu, null, (_, _) => Search.SearchCapturesWindow.ShowSingle());
         menu.Items.Add(Strings.Tray_Quit, null, (_, _) => Quit());
         return menu;
     }
@@ -140,6 +142,7 @@ public partial class App : Application
     {
         HotKeyManager.Shared.Stop();
         DirectApp.Stop();
+        Search.CaptureSearch.Stop();
         SettingsSyncService.Stop();
         CodePanel.CloseCurrent();
         CaptureFlight.Release();
