@@ -69,6 +69,8 @@ public partial class App : Application
         Search.CaptureSearch.Start(() => IsCapturing());
         DirectApp.Updates.Announce += _ => _tray.ShowBalloonTip(10000, Strings.Update_Title, Strings.Update_Available, Forms.ToolTipIcon.Info);
         _tray.BalloonTipClicked += (_, _) => DirectApp.Updates?.Offer();
+        // The guide shows once, on the first start; it marks itself seen when it closes.
+        if (!Preferences.Shared.HasCompletedOnboarding) Settings.WelcomeWindow.ShowSingle();
     }
 
     private Forms.ContextMenuStrip BuildMenu()
@@ -102,7 +104,11 @@ public partial class App : Application
         menu.Items.Add(Strings.Tray_OpenEditor, null, (_, _) => Editor.EditorLauncher.OpenEditor());
         menu.Items.Add(Strings.Tray_Open, null, (_, _) => AppActions.OpenImage());
         menu.Items.Add(Strings.Tray_ShowScreenshotsFolder, null, (_, _) => SaveLocation.Reveal());
+        menu.Items.Add(Strings.Search_Menu, null, (_, _) => Search.SearchCapturesWindow.ShowSingle());
         menu.Items.Add(new Forms.ToolStripSeparator());
+        menu.Items.Add(Strings.Tray_Settings, null, (_, _) => Settings.SettingsWindow.ShowSingle());
+        menu.Items.Add(Strings.Tray_WelcomeGuide, null, (_, _) => Settings.WelcomeWindow.ShowSingle());
+        menu.Items.Add(Strings.Tray_About, null, (_, _) => Settings.AboutWindow.ShowSingle());
         var update = menu.Items.Add(Strings.Tray_UpdateAvailable, null, (_, _) => DirectApp.Updates?.Offer());
         menu.Items.Add(Strings.Tray_CheckForUpdates, null, (_, _) => DirectApp.Updates?.CheckNow());
         menu.Opening += (_, _) => update.Visible = DirectApp.Updates?.Available != null;
@@ -112,7 +118,7 @@ public partial class App : Application
             foreach (Forms.ToolStripMenuItem item in timer.DropDownItems)
                 item.Checked = (int)item.Tag == Preferences.Shared.CaptureTimer;
         };
-        menu.Items.Add(Strings.Search_Menu, null, (_, _) => Search.SearchCapturesWindow.ShowSingle());
+        menu.Items.Add(new Forms.ToolStripSeparator());
         menu.Items.Add(Strings.Tray_Quit, null, (_, _) => Quit());
         return menu;
     }
