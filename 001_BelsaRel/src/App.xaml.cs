@@ -140,6 +140,7 @@ public partial class App : Application
     /// <summary>Starts a new copy of the program, then quits this one (the language row asks for it).</summary>
     public static void Restart()
     {
+        if (!Editor.EditorWindow.ConfirmQuit()) return;
         Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false });
         QuitWithoutAsking();
     }
