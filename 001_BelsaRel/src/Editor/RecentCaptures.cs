@@ -62,11 +62,14 @@ internal sealed class RecentCaptures
     /// <summary>A kept unsaved capture was written or removed: its thumbnail is made again.</summary>
     public void UnsavedChanged(string key)
     {
+        bool dropped = false;
         if (key != null)
         {
             foreach (var stale in _thumbnails.Keys.Where(k => k.Path == UnsavedCaptures.Store.RecordFolder(key)).ToList())
-                _thumbnails.Remove(stale);
+                dropped |= _thumbnails.Remove(stale);
         }
+        // The list may stay the same (a new preview of the same capture): its tile is made again all the same.
+        if (dropped) Changed?.Invoke();
         Refresh();
     }
 
