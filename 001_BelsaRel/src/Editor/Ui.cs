@@ -17,40 +17,22 @@ internal static class Ui
     private const double ButtonHeight = 32;
 
     /// <summary>A toggle showing a glyph (a string, drawn in IconFont) or an icon element.</summary>
-    public static ToggleButton Toggle(object content, string tip)
-    {
-        ToggleButton toggle = new()
-        {
-            Content = Glyph(content),
-            MinWidth = ButtonHeight,
-            Height = ButtonHeight,
-            Padding = new Thickness(6, 0, 6, 0),
-            Margin = new Thickness(1, 0, 1, 0),
-            Focusable = false,
-            VerticalAlignment = VerticalAlignment.Center,
-            HorizontalContentAlignment = HorizontalAlignment.Center,
-            VerticalContentAlignment = VerticalAlignment.Center,
-        };
-        Flat(toggle);
-        Tip(toggle, tip);
-        return toggle;
-    }
+    public static ToggleButton Toggle(object content, string tip) => BarButton(new ToggleButton(), content, tip);
 
     /// <summary>A flat button showing a glyph (a string, drawn in IconFont) or an icon element.</summary>
-    public static Button IconButton(object content, string tip)
+    public static Button IconButton(object content, string tip) => BarButton(new Button(), content, tip);
+
+    private static T BarButton<T>(T button, object content, string tip) where T : ButtonBase
     {
-        Button button = new()
-        {
-            Content = Glyph(content),
-            MinWidth = ButtonHeight,
-            Height = ButtonHeight,
-            Padding = new Thickness(6, 0, 6, 0),
-            Margin = new Thickness(1, 0, 1, 0),
-            Focusable = false,
-            VerticalAlignment = VerticalAlignment.Center,
-            HorizontalContentAlignment = HorizontalAlignment.Center,
-            VerticalContentAlignment = VerticalAlignment.Center,
-        };
+        button.Content = Glyph(content);
+        button.MinWidth = ButtonHeight;
+        button.Height = ButtonHeight;
+        button.Padding = new Thickness(6, 0, 6, 0);
+        button.Margin = new Thickness(1, 0, 1, 0);
+        button.Focusable = false;
+        button.VerticalAlignment = VerticalAlignment.Center;
+        button.HorizontalContentAlignment = HorizontalAlignment.Center;
+        button.VerticalContentAlignment = VerticalAlignment.Center;
         Flat(button);
         Tip(button, tip);
         return button;
