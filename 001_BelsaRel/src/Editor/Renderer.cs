@@ -16,7 +16,8 @@ internal static class Renderer
 {
     /// <summary>
     /// The finished picture: the crop of the image with its marks, its edges, and the background
-    /// round it. <paramref name="final"/> also warps the perspective, which the canvas shows flat.
+    /// round it. <paramref name="final"/> also warps the perspective, which the canvas shows flat,
+    /// and gives the picture the capture's density, as saved and copied pictures carry it.
     /// </summary>
     public static BitmapSource RenderImage(EditorState state, ImageSources sources, bool final)
     {
@@ -26,17 +27,26 @@ internal static class Renderer
         Composition composition = Composition.Make(new Size(width, height), state, sources.Scale);
         BitmapSource content = RenderContent(state, sources, composition.CropRect);
         if (composition.Edges is { } edges) content = WithEdges(content, edges, sources.Scale, final);
-        if (composition.Background is not { } background) return content;
-        return Compose(content, composition, background, edges: composition.Edges, sources.Scale);
+        if (composition.Background is { } background)
+            content = Compose(content, composition, background, edges: composition.Edges, sources.Scale);
+        return final ? AtDensity(content, sources.Scale) : content;
     }
 
-    /// <summary>The image with its marks inside <paramref name="rect"/>, without background or edges.</summary>
+    /// <summary>The image with its marks inside <paramref name="rect"/>, without background or edges, at the capture's density.</summary>
     public static BitmapSource RenderImageLayer(EditorState state, ImageSources sources, Rect rect)
     {
         sources.Use(state.ImageEdits);
         sources.UsePictures(state.Annotations);
-        return RenderContent(state, sources, rect);
+        return AtDensity(RenderContent(state, sources, rect), sources.Scale);
     }
+
+    /// <summary>
+    /// The pixels marked with 96 DPI times the scale, as captures are: a rendering is made at 96 DPI, and
+    /// a saved file's DPI is what gives a reopened picture its scale (EditorContent.ScaleOf).
+    /// </summary>
+    private static BitmapSource AtDensity(BitmapSource image, double scale) =>
+        Math.Abs(image.DpiX - 96 * scale) < 0.01 && Math.Abs(image.DpiY - 96 * scale) < 0.01 ? image
+            : ImageEdits.Image(ImageEdits.Pixels(image), image.PixelWidth, image.PixelHeight, 96 * scale, 96 * scale);
 
     /// <summary>Draws one mark as the canvas does, for previews; covers that need the picture under them are shown as a tint.</summary>
     public static void Draw(DrawingContext dc, Annotation annotation) => Draw(dc, annotation, null, Rect.Empty);
@@ -111,7 +121,8 @@ internal static class Renderer
         {
             var mark = new DrawingVisual();
             using (DrawingContext dc = mark.RenderOpen()) Draw(dc, annotation, sources, image);
-            if (annotation.Shadow && annotation.Tool is not Tool.Highlighter)
+            // Only the styled marks take a shadow (the bottom bar offers it for them alone); a highlighter never does.
+            if (annotation.Shadow && annotation.UsesStyle && annotation.Tool is not Tool.Highlighter)
                 mark.Effect = new DropShadowEffect
                 {
                     Color = Colors.Black, Direction = 270, ShadowDepth = 1.5 * annotation.Scale,
