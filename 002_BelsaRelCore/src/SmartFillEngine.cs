@@ -47,6 +47,20 @@ public static class SmartFill
         int w = x1 - x0, h = y1 - y0;
         if (w <= 0 || h <= 0) return new SmartFillResult([], 0, 0, SmartFillMethod.White, 0, 0);
 
+        // Only the selection and the reach of the block search count, so a larger image is cut down to
+        // that window first: the working copy below takes eight bytes a channel of all it is given.
+        int reach = SearchRadius + BlockSize + 2;
+        int left = Math.Max(0, x0 - reach), top = Math.Max(0, y0 - reach);
+        int right = Math.Min(imageWidth, x1 + reach), bottom = Math.Min(imageHeight, y1 + reach);
+        if (left > 0 || top > 0 || right < imageWidth || bottom < imageHeight)
+        {
+            int across = right - left;
+            var window = new byte[across * (bottom - top) * 4];
+            for (int row = top; row < bottom; row++)
+                Buffer.BlockCopy(rgba, (row * imageWidth + left) * 4, window, (row - top) * across * 4, across * 4);
+            return Fill(window, across, bottom - top, x0 - left, y0 - top, w, h);
+        }
+
         // The ring of pixels just outside the selection, inside the image.
         var ring = new List<int>();
         for (int yy = y0 - 1; yy <= y1; yy++)

@@ -42,6 +42,11 @@ public sealed class SmartFillTests
 
 		Assert.Equal((SmartFillMethod.Patch, 4, 4), (fill.Method, fill.BlocksWritten, fill.Blocks));
 		Assert.Equal(Image(64, 64, Stripes).Chunk(64 * 4).Skip(24).Take(16).SelectMany(row => row.Skip(24 * 4).Take(16 * 4)), fill.Pixels);
+		// Far inside a larger picture, the fill is worked out on the window the search reaches and comes out the same.
+		var large = Image(200, 200, (x, y) => x is >= 96 and < 112 && y is >= 96 and < 112 ? ((byte)255, (byte)0, (byte)0) : Stripes(x, y));
+		var far = SmartFill.Fill(large, 200, 200, 96, 96, 16, 16);
+		Assert.Equal((SmartFillMethod.Patch, 4, 4), (far.Method, far.BlocksWritten, far.Blocks));
+		Assert.Equal(fill.Pixels, far.Pixels);
 	}
 
 	[Fact]
