@@ -29,6 +29,10 @@ public sealed class UnsavedStoreTests : IDisposable
 		Assert.Equal([new EditStore.UnsavedCapture(key, Captured)], store.UnsavedCaptures());
 		var file = RecentFile.Unsaved(key, store.RecordFolder(key), Captured);
 		Assert.Equal((key, Path.Combine(_folder, key), RecentFile.Kinds.Captured), (file.UnsavedKey, file.Path, file.Kind));
+		// The gallery shows it among the files, newest first, up to its limit.
+		var later = new RecentFile("later.png", Captured.AddHours(1), RecentFile.Kinds.Image);
+		Assert.Equal([later, file], RecentFiles.Merge([later], [file]));
+		Assert.Equal([later], RecentFiles.Merge([later], [file], 1));
 	}
 
 	[Fact]
