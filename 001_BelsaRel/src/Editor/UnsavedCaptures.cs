@@ -191,7 +191,8 @@ internal static class UnsavedCaptures
     {
         // This records when the sweep was asked for, not when it ran.
         s_lastPrune = DateTime.Now;
-        Enqueue(null, visible: true, () => Store.PruneUnsaved());
+        // Saved files' records whose file is gone or changed go in the same sweep.
+        Enqueue(null, visible: true, () => { Store.PruneUnsaved(); Store.TidyUp(); });
     }
 
     /// <summary>What is kept, for Quick Access.</summary>
