@@ -341,12 +341,18 @@ internal sealed class VideoRecorder : IAreaRecorder
 
         public bool Grab(byte[] canvas, int width, int height)
         {
+            // A mode change or a secure desktop ends the duplication; a new one picks up after it
+            // (while the secure desktop is up it cannot be made, and the last picture is kept).
+            if (_duplication == null)
+            {
+                try { _duplication = _output.DuplicateOutput(_device); }
+                catch (SharpGen.Runtime.SharpGenException) { return _hasPicture && Read(canvas, width, height); }
+            }
             var result = _duplication.AcquireNextFrame(0, out var info, out var resource);
             if (result.Code == Vortice.DXGI.ResultCode.AccessLost.Code)
             {
-                // A mode change or a secure desktop ends the duplication; a new one picks up after it.
                 _duplication.Dispose();
-                _duplication = _output.DuplicateOutput(_device);
+                _duplication = null;
             }
             else if (result.Success)
             {
@@ -376,8 +382,12 @@ internal sealed class VideoRecorder : IAreaRecorder
             }
             else if (result.Code != Vortice.DXGI.ResultCode.WaitTimeout.Code)
                 result.CheckError();
-            if (!_hasPicture) return false;
+            return _hasPicture && Read(canvas, width, height);
+        }
 
+        /// <summary>Reads the area out of the last picture, with the pointer drawn in when asked.</summary>
+        private bool Read(byte[] canvas, int width, int height)
+        {
             var map = _context.Map(_staging, 0, Vortice.Direct3D11.MapMode.Read, Vortice.Direct3D11.MapFlags.None);
             try
             {
