@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using BelsaRel.Resources;
 using Rectangle = System.Drawing.Rectangle;
 
@@ -16,8 +15,7 @@ internal sealed class GifRecorder : IAreaRecorder
     private readonly bool _cursor;
     private readonly string _path;
     private readonly (int Width, int Height) _output;
-    private readonly Stopwatch _clock = new();
-    private readonly object _gate = new();
+    private readonly TakeClock _clock = new();
     private readonly CancellationTokenSource _stop = new();
     private SynchronizationContext _context;
     private Task _loop;
@@ -52,40 +50,24 @@ internal sealed class GifRecorder : IAreaRecorder
         _loop = Task.Run(RunAsync);
     }
 
-    public void Pause()
-    {
-        lock (_gate) _clock.Stop();
-    }
+    public void Pause() => _clock.Stop();
 
-    public void Resume()
-    {
-        lock (_gate) _clock.Start();
-    }
-
-    private TimeSpan Elapsed
-    {
-        get { lock (_gate) return _clock.Elapsed; }
-    }
-
-    private bool Paused
-    {
-        get { lock (_gate) return !_clock.IsRunning; }
-    }
+    public void Resume() => _clock.Start();
 
     private async Task RunAsync()
     {
         try
         {
             _writer = await GifWriter.CreateAsync(_path);
-            lock (_gate) _clock.Start();
+            _clock.Start();
             var interval = TimeSpan.FromSeconds(1.0 / _fps);
             var next = TimeSpan.Zero;
             byte[] pending = null;
             while (!_stop.IsCancellationRequested)
             {
-                if (!Paused && Elapsed >= next)
+                if (!_clock.Paused && _clock.Elapsed >= next)
                 {
-                    var now = Elapsed;
+                    var now = _clock.Elapsed;
                     // The picture before this one is shown until now, so it is written only now.
                     if (pending != null) await Add(pending, now);
                     var screen = Capturing.ScreenCapture.Grab(_region, _cursor);
@@ -96,7 +78,7 @@ internal sealed class GifRecorder : IAreaRecorder
                 try { await Task.Delay(5, _stop.Token); }
                 catch (OperationCanceledException) { }
             }
-            if (pending != null) await Add(pending, Elapsed);
+            if (pending != null) await Add(pending, _clock.Elapsed);
         }
         catch (Exception ex) when (!_stop.IsCancellationRequested)
         {

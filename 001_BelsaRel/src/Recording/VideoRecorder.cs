@@ -43,7 +43,7 @@ internal sealed class VideoRecorder : IAreaRecorder
     private readonly int _fps;
     private readonly bool _hevc;
     private readonly Dictionary<nint, Box> _overlayPlaces = new();
-    private readonly Stopwatch _clock = new();
+    private readonly TakeClock _clock = new();
     private readonly object _gate = new();
     private readonly CancellationTokenSource _stop = new();
     private readonly Channel<MediaStreamSample> _video;
@@ -105,25 +105,9 @@ internal sealed class VideoRecorder : IAreaRecorder
         _run = Task.Run(RunAsync);
     }
 
-    public void Pause()
-    {
-        lock (_gate) _clock.Stop();
-    }
+    public void Pause() => _clock.Stop();
 
-    public void Resume()
-    {
-        lock (_gate) _clock.Start();
-    }
-
-    private TimeSpan Elapsed
-    {
-        get { lock (_gate) return _clock.Elapsed; }
-    }
-
-    private bool Paused
-    {
-        get { lock (_gate) return !_clock.IsRunning; }
-    }
+    public void Resume() => _clock.Start();
 
     private async Task RunAsync()
     {
@@ -174,7 +158,7 @@ internal sealed class VideoRecorder : IAreaRecorder
 
             source = _window != null || _settings.GraphicsCapture ? CaptureSource.Open(this) : new DuplicationSource(_monitor, _region, _settings.Cursor);
             audio?.Start();
-            lock (_gate) _clock.Start();
+            _clock.Start();
 
             var frame = TimeSpan.FromSeconds(1.0 / fps);
             var next = TimeSpan.Zero;
@@ -183,9 +167,9 @@ internal sealed class VideoRecorder : IAreaRecorder
             var canvas = new byte[width * height * 4];
             while (!_stop.IsCancellationRequested && !transcode.IsCompleted)
             {
-                if (!Paused && Elapsed >= next)
+                if (!_clock.Paused && _clock.Elapsed >= next)
                 {
-                    var at = Elapsed;
+                    var at = _clock.Elapsed;
                     if (await Compose(source, canvas))
                     {
                         var sample = MediaStreamSample.CreateFromBuffer(((byte[])canvas.Clone()).AsBuffer(), at);
@@ -203,7 +187,7 @@ internal sealed class VideoRecorder : IAreaRecorder
                     {
                         var pcm = audio.Read((int)wanted);
                         soundWanted += wanted;
-                        if (!Paused && _frames > 0)
+                        if (!_clock.Paused && _frames > 0)
                         {
                             var sample = MediaStreamSample.CreateFromBuffer(pcm.AsBuffer(), TimeSpan.FromSeconds(soundWritten / (double)AudioRate));
                             sample.Duration = TimeSpan.FromSeconds(wanted / (double)AudioRate);
