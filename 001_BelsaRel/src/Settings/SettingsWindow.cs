@@ -238,6 +238,10 @@ namespace BelsaRel.Settings
             var languages = new List<(string, string)> { (Strings.Language_System, "") };
             languages.AddRange(AppLanguage.Languages.Select((l) => (l.Name, l.Code)));
             var language = SettingsKit.Choice(nameof(Preferences.Language), languages, 180);
+            // The handler below stores the choice, so the binding is not needed. It goes before
+            // the handler is attached: clearing it empties the selection, which the handler
+            // would store as the System entry.
+            BindingOperations.ClearBinding(language, Selector.SelectedValueProperty);
             // This is set before the handler is attached, so the initial value does not store
             // anything or show the restart row.
             language.SelectedValue = startedWith;
@@ -252,8 +256,6 @@ namespace BelsaRel.Settings
                 // started with; choosing it again hides the row.
                 restart.Visibility = code == startedWith ? Visibility.Collapsed : Visibility.Visible;
             };
-            // The handler above stores the choice, so the binding is not needed
-            BindingOperations.ClearBinding(language, Selector.SelectedValueProperty);
 
             var folder = SettingsKit.Secondary(SaveLocation.CurrentFolder, 0, 2);
             folder.TextTrimming = TextTrimming.CharacterEllipsis;
