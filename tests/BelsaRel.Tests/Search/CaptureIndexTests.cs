@@ -4,7 +4,7 @@ using BelsaRel.Core;
 namespace BelsaRel.Tests.Search;
 
 // The Windows search service (BelsaRel.Search.CaptureSearch) needs WPF's Dispatcher and the app's Preferences, which
-// don't load here, so its passes are tested through the core index and query it rests on.
+// don't load here, so its passes are tested through the core index and query it rests on, and its listing on its own.
 public sealed class CaptureIndexTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "BelsaRel.Tests.Search." + Guid.NewGuid().ToString("N"));
@@ -85,6 +85,29 @@ public sealed class CaptureIndexTests : IDisposable
         Assert.False(File.Exists(index.FilePath));
         Assert.Empty(index.Entries());
         Assert.Empty(new CaptureIndex(_folder).Entries());
+    }
+
+    [Fact]
+    public void TheServiceListsTheFoldersPicturesAndTheUnsavedCapturesNewestFirst()
+    {
+        var shots = Directory.CreateDirectory(Path.Combine(_folder, "shots")).FullName;
+        foreach (var (name, month) in new[] { ("old.png", 1), ("new.jpg", 3), ("notes.txt", 4), (".hidden.png", 4) })
+        {
+            File.WriteAllBytes(Path.Combine(shots, name), [1, 2, 3]);
+            File.SetLastWriteTime(Path.Combine(shots, name), new DateTime(2025, month, 1));
+        }
+        var store = new EditStore(Path.Combine(_folder, "edits"));
+        var key = EditStore.NewUnsavedKey();
+        store.KeepUnsaved(key, () => [1], 1, new DateTime(2025, 2, 1), "{}", null);
+
+        var items = BelsaRel.Search.CaptureSearch.ListCaptures(shots, custom: true, store);
+        Assert.Equal([Path.Combine(shots, "new.jpg"), IndexSource.UnsavedId(key), Path.Combine(shots, "old.png")], items.Select(i => i.Id));
+        Assert.Equal((3L, "new.jpg", null), (items[0].Source.Length, items[0].Name, items[1].Name));
+
+        // A chosen folder that is gone can't be read, which leaves the index alone; the default one not made yet holds no files.
+        var gone = Path.Combine(_folder, "gone");
+        Assert.Null(BelsaRel.Search.CaptureSearch.ListCaptures(gone, custom: true, store));
+        Assert.Equal([IndexSource.UnsavedId(key)], BelsaRel.Search.CaptureSearch.ListCaptures(gone, custom: false, store).Select(i => i.Id));
     }
 
     [Fact]
