@@ -59,9 +59,16 @@ public static class WindowHelpers
     public static void MakeClickThrough(Window window) =>
         AddStyle(window, Native.WS_EX_TRANSPARENT | Native.WS_EX_LAYERED | Native.WS_EX_TOOLWINDOW);
 
-    /// <summary>Left out of Alt+Tab, the taskbar and Peek's look through the windows.</summary>
+    /// <summary>
+    /// The window's transparent background shows what lies under it (the DWM frame drawn over the
+    /// whole client area), without WPF's slower layered windows; left out of Alt+Tab, the taskbar
+    /// and Peek's look through the windows.
+    /// </summary>
     public static void MakeSeeThrough(Window window)
     {
+        if (HwndSource.FromHwnd(Handle(window))?.CompositionTarget is { } target) target.BackgroundColor = Colors.Transparent;
+        var whole = new MARGINS { Left = -1, Right = -1, Top = -1, Bottom = -1 };
+        DwmExtendFrameIntoClientArea(Handle(window), ref whole);
         AddStyle(window, Native.WS_EX_TOOLWINDOW);
         int on = 1;
         Native.DwmSetWindowAttribute(Handle(window), DWMWA_EXCLUDED_FROM_PEEK, ref on, sizeof(int));
@@ -117,6 +124,15 @@ public static class WindowHelpers
     private const int DWMWA_EXCLUDED_FROM_PEEK = 12;
     private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
     private const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MARGINS
+    {
+        public int Left, Right, Top, Bottom;
+    }
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmExtendFrameIntoClientArea(nint window, ref MARGINS inset);
 
     [DllImport("user32.dll")]
     private static extern bool SetWindowDisplayAffinity(nint window, uint affinity);
