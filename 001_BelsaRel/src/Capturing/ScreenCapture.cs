@@ -19,6 +19,24 @@ public static class ScreenCapture
     public static PixelFrame Grab(Rectangle area, bool cursor = false)
     {
         int width = Math.Max(1, area.Width), height = Math.Max(1, area.Height);
+        var frame = Paint(width, height, (screen, memory) =>
+        {
+            // CAPTUREBLT takes layered windows in too: menus and tooltips are often layered.
+            Native.BitBlt(memory, 0, 0, width, height, screen, area.X, area.Y, Native.SRCCOPY | Native.CAPTUREBLT);
+            if (cursor) DrawCursor(memory, area);
+            return true;
+        }) ?? throw new InvalidOperationException("The screen could not be read.");
+        // GDI leaves the fourth byte undefined (mostly zero); a screen has no transparency.
+        for (int index = 3; index < frame.Pixels.Length; index += 4) frame.Pixels[index] = 255;
+        return frame;
+    }
+
+    /// <summary>
+    /// What <paramref name="draw"/> paints (given the screen's DC and a memory DC) into a 32-bit
+    /// bitmap of the size, as BGRA rows; null when the bitmap cannot be made or draw gives false.
+    /// </summary>
+    internal static PixelFrame? Paint(int width, int height, Func<nint, nint, bool> draw)
+    {
         var screen = Native.GetDC(0);
         var memory = Native.CreateCompatibleDC(screen);
         // A negative height makes the section top-down, so its rows are in PixelFrame's order.
@@ -33,16 +51,13 @@ public static class ScreenCapture
         var section = Native.CreateDIBSection(screen, ref header, 0, out var bits, 0, 0);
         try
         {
-            if (section == 0) throw new InvalidOperationException("The screen could not be read.");
+            if (section == 0) return null;
             var old = Native.SelectObject(memory, section);
-            // CAPTUREBLT takes layered windows in too: menus and tooltips are often layered.
-            Native.BitBlt(memory, 0, 0, width, height, screen, area.X, area.Y, Native.SRCCOPY | Native.CAPTUREBLT);
-            if (cursor) DrawCursor(memory, area);
+            bool drawn = draw(screen, memory);
             Native.SelectObject(memory, old);
+            if (!drawn) return null;
             var frame = new PixelFrame(width, height);
             Marshal.Copy(bits, frame.Pixels, 0, frame.Pixels.Length);
-            // GDI leaves the fourth byte undefined (mostly zero); a screen has no transparency.
-            for (int index = 3; index < frame.Pixels.Length; index += 4) frame.Pixels[index] = 255;
             return frame;
         }
         finally

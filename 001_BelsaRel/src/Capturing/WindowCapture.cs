@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using BelsaRel.Core;
@@ -44,39 +43,14 @@ public static class WindowCapture
     /// <summary>The window as PrintWindow draws it into a bitmap of its whole rectangle; null when it draws nothing.</summary>
     private static PixelFrame? Print(nint handle, Rectangle whole)
     {
-        var screen = Native.GetDC(0);
-        var memory = Native.CreateCompatibleDC(screen);
-        var header = new Native.BITMAPINFOHEADER
-        {
-            Size = Marshal.SizeOf<Native.BITMAPINFOHEADER>(),
-            Width = whole.Width,
-            Height = -whole.Height,
-            Planes = 1,
-            BitCount = 32,
-        };
-        var section = Native.CreateDIBSection(screen, ref header, 0, out var bits, 0, 0);
-        try
-        {
-            if (section == 0) return null;
-            var old = Native.SelectObject(memory, section);
-            // PW_RENDERFULLCONTENT asks DWM for the composed window, which is what makes
-            // accelerated and modern windows come out at all.
-            bool printed = Native.PrintWindow(handle, memory, Native.PW_RENDERFULLCONTENT);
-            Native.SelectObject(memory, old);
-            if (!printed) return null;
-            var frame = new PixelFrame(whole.Width, whole.Height);
-            Marshal.Copy(bits, frame.Pixels, 0, frame.Pixels.Length);
-            // All black, alpha aside: the window gave nothing to draw with.
-            for (int index = 0; index < frame.Pixels.Length; index++)
-                if (index % 4 != 3 && frame.Pixels[index] != 0) return frame;
-            return null;
-        }
-        finally
-        {
-            if (section != 0) Native.DeleteObject(section);
-            Native.DeleteDC(memory);
-            Native.ReleaseDC(0, screen);
-        }
+        // PW_RENDERFULLCONTENT asks DWM for the composed window, which is what makes
+        // accelerated and modern windows come out at all.
+        var frame = ScreenCapture.Paint(whole.Width, whole.Height, (_, memory) => Native.PrintWindow(handle, memory, Native.PW_RENDERFULLCONTENT));
+        if (frame == null) return null;
+        // All black, alpha aside: the window gave nothing to draw with.
+        for (int index = 0; index < frame.Pixels.Length; index++)
+            if (index % 4 != 3 && frame.Pixels[index] != 0) return frame;
+        return null;
     }
 
     /// <summary>The picture on a transparent margin with a soft shadow below it, at the same scale.</summary>
