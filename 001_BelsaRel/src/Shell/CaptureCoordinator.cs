@@ -297,6 +297,7 @@ public sealed class CaptureCoordinator {
 	///Reads text and codes from the picked area. Found codes are shown at the area, and one that copies by itself is
 	///copied with a toast; otherwise recognized text is copied with a toast, or a toast tells that none was found.
 	private async void RecognizeText(SelectionSession.Outcome outcome) {
+		CancellationTokenSource progress = new();///Only a recognition that takes longer than this shows it at all.
 		try {
 			BitmapSource? image = outcome switch {
 				SelectionSession.Outcome.Area area => area.Image,
@@ -305,7 +306,6 @@ public sealed class CaptureCoordinator {
 				_ => null,
 			};
 			if (image == null) { return; }
-			CancellationTokenSource progress = new();///Only a recognition that takes longer than this shows it at all.
 			// OnlyOnRanToCompletion skips the toast once the delay is cancelled. The captured
 			// context makes the toast show on the calling thread.
 			Task.Delay(500, progress.Token).ContinueWith(_ => Toast.Show(Strings.Capture_RecognizingText, null, "\uE8D2", ((SolidColorBrush)Palette.Accent).Color), progress.Token, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext());
@@ -337,6 +337,7 @@ public sealed class CaptureCoordinator {
 				Toast.Show(Strings.Capture_NoTextFound, null, "\uE721", Colors.DarkOrange);
 			}
 		} catch (Exception error) {
+			progress.Cancel();///A failed scan shows its error alone, not the progress toast after it.
 			Report(error);
 		} finally {
 			// This runs on every path, including an outcome with no image and a failed scan.
