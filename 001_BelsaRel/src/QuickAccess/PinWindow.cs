@@ -95,13 +95,13 @@ internal sealed class PinWindow : Window
     {
         if (region is { } taken)
         {
-            WindowHelpers.PlaceAt(this, new Rectangle(taken.X, taken.Y, _picture.PixelWidth, _picture.PixelHeight), true);
+            WindowHelpers.PlaceAt(this, new Rectangle(taken.X, taken.Y, _picture.PixelWidth, _picture.PixelHeight), true, exact: true);
             return;
         }
         var work = MonitorInfo.UnderCursor.WorkArea;
         _zoom = Math.Min(1, 0.9 * Math.Min((double)work.Width / _picture.PixelWidth, (double)work.Height / _picture.PixelHeight));
         int width = (int)Math.Round(_picture.PixelWidth * _zoom), height = (int)Math.Round(_picture.PixelHeight * _zoom);
-        WindowHelpers.PlaceAt(this, new Rectangle(work.X + (work.Width - width) / 2, work.Y + (work.Height - height) / 2, width, height), true);
+        WindowHelpers.PlaceAt(this, new Rectangle(work.X + (work.Width - width) / 2, work.Y + (work.Height - height) / 2, width, height), true, exact: true);
     }
 
     // Grows or shrinks about the window's centre; 1 shows the picture's pixels one to one.
