@@ -51,7 +51,6 @@ internal static partial class Native
     public const int WM_KEYUP = 0x0101;
     public const int WM_SYSKEYDOWN = 0x0104;
     public const int WM_SYSKEYUP = 0x0105;
-    public const uint LLKHF_INJECTED = 0x10;
 
     [StructLayout(LayoutKind.Sequential)]
     public struct KBDLLHOOKSTRUCT
@@ -153,9 +152,6 @@ internal static partial class Native
 
     [DllImport("user32.dll")]
     public static extern nint GetDC(nint window);
-
-    [DllImport("user32.dll")]
-    public static extern nint GetWindowDC(nint window);
 
     [DllImport("user32.dll")]
     public static extern int ReleaseDC(nint window, nint dc);

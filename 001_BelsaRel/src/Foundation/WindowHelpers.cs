@@ -78,7 +78,7 @@ public static class WindowHelpers
     public static void MakeNoActivate(Window window) => AddStyle(window, Native.WS_EX_NOACTIVATE);
 
     /// <summary>Screenshots and recordings, ours included, do not see the window.</summary>
-    public static void ExcludeFromCapture(Window window) => SetWindowDisplayAffinity(Handle(window), WDA_EXCLUDEFROMCAPTURE);
+    public static void ExcludeFromCapture(Window window) => Native.SetWindowDisplayAffinity(Handle(window), Native.WDA_EXCLUDEFROMCAPTURE);
 
     /// <summary>Brings the window to the front with the keyboard, even from a background process.</summary>
     public static bool TakeForeground(nint window)
@@ -123,7 +123,6 @@ public static class WindowHelpers
 
     private const int DWMWA_EXCLUDED_FROM_PEEK = 12;
     private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
-    private const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct MARGINS
@@ -133,9 +132,6 @@ public static class WindowHelpers
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmExtendFrameIntoClientArea(nint window, ref MARGINS inset);
-
-    [DllImport("user32.dll")]
-    private static extern bool SetWindowDisplayAffinity(nint window, uint affinity);
 
     [DllImport("user32.dll")]
     private static extern bool AttachThreadInput(uint attach, uint attachTo, bool on);
