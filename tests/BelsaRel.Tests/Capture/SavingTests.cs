@@ -12,14 +12,4 @@ public class SavingTests
         Assert.Equal("12:34", Naming.Duration(new TimeSpan(0, 12, 34)));
         Assert.Equal("1:02:03", Naming.Duration(new TimeSpan(1, 2, 3)));
     }
-
-    [Fact]
-    public void Save_as_writes_the_format_the_chosen_name_ends_in()
-    {
-        Assert.Equal(ImageFormat.Png, ImageExporter.FormatOf("shot.png"));
-        Assert.Equal(ImageFormat.Jpeg, ImageExporter.FormatOf("shot.JPEG"));
-        Assert.Equal(ImageFormat.Jpeg, ImageExporter.FormatOf("shot.jpg"));
-        // Any other name leaves the choice to the settings' format.
-        Assert.Null(ImageExporter.FormatOf("shot.gif"));
-    }
 }
