@@ -96,7 +96,8 @@ internal sealed class QuickAccessCard : Window
         });
         AddButton("\uE74E", Strings.Common_Save, () =>
         {
-            try { capture = capture with { FilePath = ImageExporter.Save(capture.Image, capture.Date) }; _status.Text = Strings.QuickAccess_Saved; }
+            // A capture already saved by the after-capture setting keeps its one file.
+            try { capture = capture.FilePath != null ? capture : capture with { FilePath = ImageExporter.Save(capture.Image, capture.Date) }; _status.Text = Strings.QuickAccess_Saved; }
             catch (Exception error) { Fail(error, Strings.QuickAccess_SaveFailedTitle); }
         });
         AddButton("\uE70F", Strings.Common_Annotate, () =>
