@@ -29,18 +29,29 @@ internal static partial class Native
     public static readonly nint HWND_NOTOPMOST = -2;
     public const uint SWP_NOSIZE = 0x0001;
     public const uint SWP_NOMOVE = 0x0002;
-    public const uint SWP_NOZORDER = 0x0004;
     public const uint SWP_NOACTIVATE = 0x0010;
-    public const uint SWP_SHOWWINDOW = 0x0040;
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern bool GetWindowRect(nint window, out RECT rect);
 
+    // 32-bit user32 has no GetWindowLongPtrW or SetWindowLongPtrW: there they are the Long calls.
+    public static nint GetWindowLongPtr(nint window, int index) =>
+        IntPtr.Size == 8 ? GetWindowLongPtr64(window, index) : GetWindowLong32(window, index);
+
+    public static nint SetWindowLongPtr(nint window, int index, nint value) =>
+        IntPtr.Size == 8 ? SetWindowLongPtr64(window, index, value) : SetWindowLong32(window, index, (int)value);
+
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    public static extern nint GetWindowLongPtr(nint window, int index);
+    private static extern nint GetWindowLongPtr64(nint window, int index);
+
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
+    private static extern int GetWindowLong32(nint window, int index);
 
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
-    public static extern nint SetWindowLongPtr(nint window, int index, nint value);
+    private static extern nint SetWindowLongPtr64(nint window, int index, nint value);
+
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
+    private static extern int SetWindowLong32(nint window, int index, int value);
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern bool SetWindowPos(nint window, nint insertAfter, int x, int y, int width, int height, uint flags);
