@@ -69,9 +69,8 @@ public static partial class TextRecognizer
         var source = image.Format == PixelFormats.Bgra32 ? image : new FormatConvertedBitmap(image, PixelFormats.Bgra32, null, 0);
         var pixels = new byte[source.PixelWidth * source.PixelHeight * 4];
         source.CopyPixels(pixels, source.PixelWidth * 4, 0);
+        var codes = CodeReader.Locate(new PixelFrame(source.PixelWidth, source.PixelHeight, pixels), cancel);
         cancel.ThrowIfCancellationRequested();
-        List<FoundCode> codes = CodeReader.Find(new PixelFrame(source.PixelWidth, source.PixelHeight, pixels));
-        cancel.ThrowIfCancellationRequested();
-        return codes.Select(code => new LocatedCode(code, new System.Drawing.RectangleF(code.Box.X, code.Box.Y, code.Box.Width, code.Box.Height))).ToList();
+        return codes;
     }
 }
