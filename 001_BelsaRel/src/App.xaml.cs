@@ -137,11 +137,14 @@ public partial class App : Application
         Current.Dispatcher.Invoke(Current.Shutdown);
     }
 
-    /// <summary>Starts a new copy of the program, then quits this one (the language row asks for it).</summary>
+    /// <summary>Set by Restart: OnExit starts the new copy once this one has let go of its shortcuts.</summary>
+    private static bool s_restart;
+
+    /// <summary>Quits this copy, then starts a new one (the language row asks for it).</summary>
     public static void Restart()
     {
         if (!Editor.EditorWindow.ConfirmQuit()) return;
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false });
+        s_restart = true;
         QuitWithoutAsking();
     }
 
@@ -157,6 +160,8 @@ public partial class App : Application
         Editor.UnsavedCaptures.Flush(TimeSpan.FromSeconds(5));
         if (_tray != null) _tray.Visible = false;
         _tray?.Dispose();
+        // Only now: a copy started earlier would find every shortcut still registered here and hold none.
+        if (s_restart) Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false });
         base.OnExit(e);
     }
 }
