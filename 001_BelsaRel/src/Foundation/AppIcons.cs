@@ -32,7 +32,7 @@ public static class AppIcons
     /// <summary>The small icon for title bars, in the colour that stands out on the taskbar's theme.</summary>
     public static ImageSource WindowIcon => Placeholder(16, s_lightTaskbar ? AppAccent.Light : AppAccent.Dark);
 
-    /// <summary>The tray's icon, drawn the same way.</summary>
+    /// <summary>The tray's icon, a placeholder too: a disc in the colour that stands out on the taskbar.</summary>
     public static Drawing.Icon TrayIcon()
     {
         var accent = s_lightTaskbar ? AppAccent.Light : AppAccent.Dark;
