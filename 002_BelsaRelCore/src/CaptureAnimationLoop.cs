@@ -18,13 +18,13 @@ public static class CaptureAnimationLoop
     /// <summary>
     /// The window on the desk: the shot at the loop's middle spot.
     /// </summary>
-    public static AnimBox Window => Shots[1];
+    public static MotionRect Window => Shots[1];
 
     /// <summary>
     /// A 112-pixel-wide card at the bottom left or right of the frame, as tall as the
     /// shot's proportions give at that width, between 56 and 100 pixels.
     /// </summary>
-    public static AnimBox CardFor(AnimBox shot, bool right)
+    public static MotionRect CardFor(MotionRect shot, bool right)
     {
         // Examples: a 452×160 shot gives 39.6, raised to 56; 478×373 gives about 87; 800×500 gives
         // 70.
@@ -32,7 +32,7 @@ public static class CaptureAnimationLoop
         var cardX = right ? 664.0 : 24.0;
         // The bottom edge sits at 476, 24 pixels above the frame's bottom, matching the 24-pixel
         // side margins: 664 + 112 = 776.
-        return new AnimBox(cardX, 476 - cardHeight, 112, cardHeight);
+        return new MotionRect(cardX, 476 - cardHeight, 112, cardHeight);
     }
 
     /// <summary>The seconds the loop's flights take: a quarter second under reduced motion.</summary>
@@ -40,7 +40,7 @@ public static class CaptureAnimationLoop
     {
         // Reduced motion overrides every animation; Standard uses its own flight time instead of
         // the animation table's.
-        return reducedMotion ? 0.25 : animation == CaptureAnimation.Standard ? StandardSeconds : CaptureAnimations.Seconds(animation);
+        return reducedMotion ? 0.25 : animation == CaptureAnimation.Standard ? StandardSeconds : CaptureMotion.Duration(animation, false);
     }
 
     public enum Phase
@@ -115,7 +115,7 @@ public static class CaptureAnimationLoop
     /// The shot at each of the loop's three spots: a wide one, the window, and the
     /// full frame.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<AnimBox> Shots { get; } =
+    public static System.Collections.Generic.IReadOnlyList<MotionRect> Shots { get; } =
     [
         new(174, 132, 452, 160),
         new(161, 61, 478, 373),

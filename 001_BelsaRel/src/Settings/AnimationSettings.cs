@@ -65,7 +65,7 @@ internal static class AnimationSettings
 /// </summary>
 internal static class CaptureAnimationPreview
 {
-    public const double Width = 800, Height = 500;
+    public const double Width = CaptureAnimationLoop.Width, Height = CaptureAnimationLoop.Height;
 
     public enum Pointer { None, Crosshair, Camera }
 
@@ -77,78 +77,40 @@ internal static class CaptureAnimationPreview
     public readonly record struct Moment(int Scene, double? Motion, int Resting, MotionRect? Selection,
                                          double Highlight, (double, double)? PointerAt, Pointer PointerKind);
 
-    /// <summary>The three captures: an area of the window, the window, the full screen.</summary>
-    private static readonly MotionRect[] Shots =
-    [
-        new(174, 132, 452, 160),
-        new(161, 61, 478, 373),
-        new(0, 0, Width, Height),
-    ];
-
     /// <summary>The window on the sample desktop, the second capture.</summary>
-    public static MotionRect Window => Shots[1];
+    public static MotionRect Window => CaptureAnimationLoop.Window;
 
-    /// <summary>Where capture <paramref name="scene"/> is taken from, in the desktop's pixels.</summary>
-    public static MotionRect Source(int scene) => Shots[scene];
+    /// <summary>Where capture <paramref name="scene"/> is taken from (an area of the window, the window, the full screen), in the desktop's pixels.</summary>
+    public static MotionRect Source(int scene) => CaptureAnimationLoop.Shots[scene];
 
-    /// <summary>
-    /// The animation's input for one capture: from where it was taken into a 112-wide card 24 from
-    /// the bottom corner, as tall as the capture's shape gives, between 56 and 100.
-    /// </summary>
+    /// <summary>The animation's input for one capture: from where it was taken into the loop's card for it.</summary>
     public static MotionInput Input(int scene, bool cardOnRight)
     {
-        var shot = Shots[scene];
-        var height = Math.Max(56, Math.Min(100, 112 * shot.Height / shot.Width));
-        var frame = new MotionRect(cardOnRight ? Width - 24 - 112 : 24, Height - 24 - height, 112, height);
+        var shot = Source(scene);
+        var frame = CaptureAnimationLoop.CardFor(shot, cardOnRight);
         return new MotionInput(new MotionRect(0, 0, Width, Height), shot, frame.Inflate(-4), frame, cardOnRight,
                                (int)shot.Width, (int)shot.Height);
     }
 
-    private enum Phase { Rest, Drag, Pause, Fly, Hold, Hover }
-
-    /// <summary>The loop's steps; a flight takes as long as the animation does.</summary>
-    private static (Phase Phase, int Spot, double Seconds)[] Steps(double flight) =>
-    [
-        (Phase.Rest, 0, 0.35),
-        (Phase.Drag, 0, 0.7),
-        (Phase.Pause, 0, 0.15),
-        (Phase.Fly, 0, flight),
-        (Phase.Hold, 0, 0.9),
-        (Phase.Hover, 1, 0.6),
-        (Phase.Fly, 1, flight),
-        (Phase.Hold, 1, 0.9),
-        (Phase.Fly, 2, flight),
-        (Phase.Hold, 2, 1.2),
-    ];
-
     /// <summary>The moment <paramref name="seconds"/> into the loop; the loop repeats.</summary>
     public static Moment At(double seconds, double flight)
     {
-        var steps = Steps(flight);
-        var left = seconds % steps.Sum((s) => s.Seconds);
-        if (left < 0 || double.IsNaN(left)) left = 0;
-        var (phase, spot, fraction) = (Phase.Hold, 2, 1.0);
-        foreach (var step in steps)
-        {
-            if (left < step.Seconds) { (phase, spot, fraction) = (step.Phase, step.Spot, left / step.Seconds); break; }
-            left -= step.Seconds;
-        }
-
-        var area = Shots[0];
+        var (phase, spot, fraction) = CaptureAnimationLoop.At(seconds, flight);
+        var area = Source(0);
         switch (phase)
         {
-            case Phase.Rest:
+            case CaptureAnimationLoop.Phase.Rest:
                 return new(0, null, -1, null, 0, (area.X, area.Y), Pointer.Crosshair);
-            case Phase.Drag:
+            case CaptureAnimationLoop.Phase.Drag:
                 // Eased in and out, as a hand drags.
                 var eased = fraction * fraction * (3 - 2 * fraction);
                 var dragged = new MotionRect(area.X, area.Y, area.Width * eased, area.Height * eased);
                 return new(0, null, -1, dragged, 0, (dragged.Right, dragged.Bottom), Pointer.Crosshair);
-            case Phase.Pause:
+            case CaptureAnimationLoop.Phase.Pause:
                 return new(0, null, -1, area, 0, (area.Right, area.Bottom), Pointer.Crosshair);
-            case Phase.Hover:
+            case CaptureAnimationLoop.Phase.Hover:
                 return new(1, null, 0, null, fraction, (Window.CenterX, Window.CenterY), Pointer.Camera);
-            case Phase.Fly:
+            case CaptureAnimationLoop.Phase.Fly:
                 return new(spot, fraction, spot - 1, null, 0, null, Pointer.None);
             default:
                 return new(spot, null, spot, null, 0, null, Pointer.None);
