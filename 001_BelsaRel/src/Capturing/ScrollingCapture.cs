@@ -194,19 +194,7 @@ public sealed class ScrollingCapture
         DockPanel.SetDock(_preview, Dock.Left);
         row.Children.Add(_preview);
         row.Children.Add(column);
-        _panel = new Window
-        {
-            WindowStyle = WindowStyle.None,
-            AllowsTransparency = true,
-            Background = Brushes.Transparent,
-            ShowInTaskbar = false,
-            ShowActivated = false,
-            Topmost = true,
-            ResizeMode = ResizeMode.NoResize,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            Left = -10000,
-            Top = -10000,
-            Content = new Border
+        _panel = WindowHelpers.Floating(new Border
             {
                 Child = row,
                 Background = Palette.Panel,
@@ -214,8 +202,8 @@ public sealed class ScrollingCapture
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(14, 12, 14, 12),
-            },
-        };
+            });
+        _panel.SizeToContent = SizeToContent.WidthAndHeight;
         _panel.SourceInitialized += (_, _) =>
         {
             WindowHelpers.MakeSeeThrough(_panel);

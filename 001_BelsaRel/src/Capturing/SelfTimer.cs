@@ -92,21 +92,8 @@ public sealed class SelfTimer
             Child = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { _count, hint } },
         };
         badge.MouseLeftButtonUp += (_, _) => Cancel();
-        _window = new Window
-        {
-            WindowStyle = WindowStyle.None,
-            AllowsTransparency = true,
-            Background = Brushes.Transparent,
-            ShowInTaskbar = false,
-            ShowActivated = false,
-            Topmost = true,
-            ResizeMode = ResizeMode.NoResize,
-            Content = badge,
-            Left = -10000,
-            Top = -10000,
-            Width = 160,
-            Height = 160,
-        };
+        _window = WindowHelpers.Floating(badge);
+        _window.Width = _window.Height = 160;
         var monitor = MonitorInfo.UnderCursor;
         int side = (int)Math.Round(160 * monitor.Scale);
         _window.SourceInitialized += (_, _) =>

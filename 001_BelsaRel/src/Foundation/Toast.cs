@@ -44,21 +44,7 @@ public static class Toast
         DockPanel.SetDock(icon, Dock.Left);
         row.Children.Add(icon);
         row.Children.Add(text);
-        var window = new Window
-        {
-            WindowStyle = WindowStyle.None,
-            AllowsTransparency = true,
-            Background = Brushes.Transparent,
-            ShowInTaskbar = false,
-            ShowActivated = false,
-            Topmost = true,
-            ResizeMode = ResizeMode.NoResize,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            Left = -10000,
-            Top = -10000,
-            Focusable = false,
-            IsHitTestVisible = false,
-            Content = new Border
+        var window = WindowHelpers.Floating(new Border
             {
                 Child = row,
                 Background = Palette.Panel,
@@ -68,8 +54,10 @@ public static class Toast
                 Padding = new Thickness(16, 12, 20, 12),
                 Margin = new Thickness(12),
                 Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 3, Direction = 270, Opacity = 0.25 },
-            },
-        };
+            });
+        window.SizeToContent = SizeToContent.WidthAndHeight;
+        window.Focusable = false;
+        window.IsHitTestVisible = false;
         window.SourceInitialized += (_, _) =>
         {
             WindowHelpers.MakeClickThrough(window);

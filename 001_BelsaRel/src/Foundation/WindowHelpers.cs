@@ -21,6 +21,24 @@ public static class WindowHelpers
     public static bool PresentsOffScreen => AppInfo.TestFolder != null;
 
     /// <summary>
+    /// A borderless, see-through, topmost window off screen that never comes into the taskbar or
+    /// takes the focus when shown: the toasts, badges and panels that float over the desktop.
+    /// </summary>
+    public static Window Floating(object content) => new()
+    {
+        WindowStyle = WindowStyle.None,
+        AllowsTransparency = true,
+        Background = Brushes.Transparent,
+        ShowInTaskbar = false,
+        ShowActivated = false,
+        Topmost = true,
+        ResizeMode = ResizeMode.NoResize,
+        Left = -10000,
+        Top = -10000,
+        Content = content,
+    };
+
+    /// <summary>
     /// Places the window at <paramref name="bounds"/>: physical pixels, or DIPs when
     /// <paramref name="physical"/> is false. <paramref name="exact"/> places it a second time, since
     /// moving onto a display of another DPI makes Windows resize it on the way.

@@ -70,19 +70,7 @@ internal sealed class RecordingOverlay
         layers.Children.Add(_rings);
         layers.Children.Add(_caption);
 
-        _surface = new Window
-        {
-            WindowStyle = WindowStyle.None,
-            AllowsTransparency = true,
-            Background = Brushes.Transparent,
-            ShowInTaskbar = false,
-            ShowActivated = false,
-            Topmost = true,
-            ResizeMode = ResizeMode.NoResize,
-            Left = -10000,
-            Top = -10000,
-            Content = layers,
-        };
+        _surface = WindowHelpers.Floating(layers);
         _surface.SourceInitialized += (_, _) =>
         {
             WindowHelpers.MakeClickThrough(_surface);
