@@ -195,14 +195,14 @@ public sealed class ScrollingCapture
         row.Children.Add(_preview);
         row.Children.Add(column);
         _panel = WindowHelpers.Floating(new Border
-            {
-                Child = row,
-                Background = Palette.Panel,
-                BorderBrush = Palette.PanelBorder,
-                BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(10),
-                Padding = new Thickness(14, 12, 14, 12),
-            });
+        {
+            Child = row,
+            Background = Palette.Panel,
+            BorderBrush = Palette.PanelBorder,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(10),
+            Padding = new Thickness(14, 12, 14, 12),
+        });
         _panel.SizeToContent = SizeToContent.WidthAndHeight;
         _panel.SourceInitialized += (_, _) =>
         {

@@ -45,16 +45,16 @@ public static class Toast
         row.Children.Add(icon);
         row.Children.Add(text);
         var window = WindowHelpers.Floating(new Border
-            {
-                Child = row,
-                Background = Palette.Panel,
-                BorderBrush = Palette.PanelBorder,
-                BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(10),
-                Padding = new Thickness(16, 12, 20, 12),
-                Margin = new Thickness(12),
-                Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 3, Direction = 270, Opacity = 0.25 },
-            });
+        {
+            Child = row,
+            Background = Palette.Panel,
+            BorderBrush = Palette.PanelBorder,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(10),
+            Padding = new Thickness(16, 12, 20, 12),
+            Margin = new Thickness(12),
+            Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 3, Direction = 270, Opacity = 0.25 },
+        });
         window.SizeToContent = SizeToContent.WidthAndHeight;
         window.Focusable = false;
         window.IsHitTestVisible = false;
