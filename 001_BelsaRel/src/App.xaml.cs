@@ -30,6 +30,11 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // A copy already running lets go of its shortcuts and settings before this one takes them.
+        DirectApp.QuitRunningCopy();
+        MenuPlacement.UseStandardAlignment();
+        WindowFit.Start();
+        ScrollRoom.Start();
         DispatcherUnhandledException += (_, args) =>
         {
             AppLog.Write(args.Exception.ToString());

@@ -134,7 +134,6 @@ internal sealed class SearchCapturesWindow : Window
 		box.Children.Add(glyph);
 		box.Children.Add(placeholder);
 		var toolbar = new StackPanel();
-		toolbar.Children.Add(box);
 		toolbar.Children.Add(_notice);
 		toolbar.Children.Add(status);
 		DockPanel.SetDock(toolbar, Dock.Top);
@@ -142,7 +141,8 @@ internal sealed class SearchCapturesWindow : Window
 		var body = new DockPanel { Margin = new Thickness(16, 16, 10, 8) };
 		body.Children.Add(toolbar);
 		body.Children.Add(new Grid { Children = { _scroller, _message } });
-		Content = body;
+		// The body sits in a plain grid: the title bar moves the window background to it, margin included.
+		CompactTitleBar.Apply(this, new Grid { Children = { body } }, box);
 
 		// Escape empties the field first; with the words gone there is nothing left to take back, so
 		// it closes.
