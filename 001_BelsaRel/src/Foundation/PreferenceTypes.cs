@@ -15,8 +15,9 @@ public enum ScreenCorner { BottomRight, BottomLeft }
 /// <summary>What the editor leaves where a selection of pixels was moved or erased.</summary>
 public enum SelectionFill { Smart, Solid, Border = Solid }
 
-/// <summary>A recording's file: MP4 video, GIF, or MP4 that falls back to GIF when video cannot start.</summary>
-public enum RecordingFormat { Video, Gif, Auto }
+/// <summary>A recording's file: MP4 that, failing at its start, is tried again with H.264, then with graphics
+/// capture; MP4 video; or GIF.</summary>
+public enum RecordingFormat { Auto, Video, Gif }
 
 public enum RecordingQuality { High, Standard }
 

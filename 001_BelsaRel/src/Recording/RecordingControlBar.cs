@@ -78,8 +78,8 @@ internal sealed class RecordingControlBar : Window
             gif.IsChecked = _preferences.RecordingFormat == RecordingFormat.Gif;
             video.IsChecked = !gif.IsChecked;
         }
-        // Video keeps an automatic format as it is; only a GIF is switched back.
-        video.Click += (_, _) => { if (_preferences.RecordingFormat == RecordingFormat.Gif) _preferences.RecordingFormat = RecordingFormat.Video; Mark(); };
+        // Video keeps a video format as it is; a GIF is switched back to the automatic one.
+        video.Click += (_, _) => { if (_preferences.RecordingFormat == RecordingFormat.Gif) _preferences.RecordingFormat = RecordingFormat.Auto; Mark(); };
         gif.Click += (_, _) => { _preferences.RecordingFormat = RecordingFormat.Gif; Mark(); };
         Mark();
         var well = new StackPanel { Orientation = Orientation.Horizontal };
