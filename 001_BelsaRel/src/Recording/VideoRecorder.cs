@@ -177,7 +177,7 @@ internal sealed class VideoRecorder : IAreaRecorder
                         _video.Writer.TryWrite(sample);
                         if (Interlocked.Increment(ref _frames) == 1) Post(() => Started?.Invoke());
                     }
-                    next = at + frame;
+                    next = TakeClock.NextFrame(next, at, frame);
                 }
                 if (audio != null)
                 {
@@ -255,6 +255,8 @@ internal sealed class VideoRecorder : IAreaRecorder
         ScreenPixels.Draw(canvas, width, height, pixels, w, h, x, y0, w * scale, h * scale, false);
         foreach (var (handle, overlay) in capture.Overlays)
         {
+            // A closed or hidden overlay (the camera put away) is left out, not frozen at its last picture.
+            if (!Native.IsWindowVisible(handle)) continue;
             Box place;
             lock (_gate) place = _overlayPlaces.TryGetValue(handle, out var p) ? p : default;
             if (await overlay.LatestAsync() is var (o, ow, oh))
