@@ -73,7 +73,7 @@ internal sealed class GifRecorder : IAreaRecorder
                     var screen = Capturing.ScreenCapture.Grab(_region, _cursor);
                     pending = ScreenPixels.Resize(screen.Pixels, screen.Width, screen.Height, _output.Width, _output.Height);
                     if (_frames == 0 && next == TimeSpan.Zero) Post(() => Started?.Invoke());
-                    next = now + interval;
+                    next = TakeClock.NextFrame(next, now, interval);
                 }
                 try { await Task.Delay(5, _stop.Token); }
                 catch (OperationCanceledException) { }

@@ -29,4 +29,9 @@ internal sealed class TakeClock
     {
         get { lock (_watch) return !_watch.IsRunning; }
     }
+
+    /// <summary>When the frame after one due at <paramref name="next"/>, taken at <paramref name="now"/>, is due: one
+    /// frame on, so the rate holds though the loop wakes late; after a stall, one frame from now, without a burst.</summary>
+    public static TimeSpan NextFrame(TimeSpan next, TimeSpan now, TimeSpan frame) =>
+        next + frame > now ? next + frame : now + frame;
 }

@@ -23,6 +23,24 @@ public sealed class RecordingRulesTests
         Assert.Equal(new ushort[] { 2, 2, 6 }, Delays(10, 20, 100));
     }
 
+    static int FramesTaken(TimeSpan frame, params double[] checksMs)
+    {
+        var (next, taken) = (TimeSpan.Zero, 0);
+        foreach (var now in checksMs.Select(TimeSpan.FromMilliseconds))
+            if (now >= next) (next, taken) = (TakeClock.NextFrame(next, now, frame), taken + 1);
+        return taken;
+    }
+
+    [Fact]
+    public void FramesKeepTheirRateThoughTheLoopWakesLateAndAStallGivesNoBurst()
+    {
+        var frame = TimeSpan.FromSeconds(1.0 / 30);
+        // A second of wake-ups on Windows' 15.625 ms timer takes the 30 frames, not one every third wake-up.
+        Assert.Equal(30, FramesTaken(frame, Enumerable.Range(0, 64).Select(i => i * 15.625).ToArray()));
+        // Half a second lost: a frame at 500 ms and the next a frame later, not the missed ones at once.
+        Assert.Equal(3, FramesTaken(frame, 0, 500, 515.625, 531.25, 546.875));
+    }
+
     [Fact]
     public void AGifIsMadeAtItsSizeInDipsAndNarrowedToTheWidthLimit()
     {
