@@ -11,6 +11,9 @@ public sealed record Recording(string Path, RecordingFormat Format, double Scale
 {
     public TimeSpan Duration { get; init; }
 
+    /// <summary>Its copy in the screenshots folder, once saved there.</summary>
+    public string? SavedPath { get; init; }
+
     public int Width { get; init; }
 
     public int Height { get; init; }

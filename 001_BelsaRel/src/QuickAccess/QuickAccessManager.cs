@@ -124,7 +124,8 @@ internal sealed class QuickAccessCard : Window
         });
         AddButton("\uE74E", Strings.Common_Save, () =>
         {
-            try { Recording.RecordingStore.Save(recording); _status.Text = Strings.QuickAccess_Saved; }
+            // A recording already saved by the after-recording setting keeps its one copy.
+            try { recording = recording.SavedPath != null ? recording : recording with { SavedPath = Recording.RecordingStore.Save(recording) }; _status.Text = Strings.QuickAccess_Saved; }
             catch (Exception error) { Fail(error, Strings.QuickAccess_SaveFailedTitle); }
         });
         // Only a video opens in the video editor.

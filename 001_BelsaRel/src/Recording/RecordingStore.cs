@@ -87,10 +87,12 @@ internal static class RecordingStore
     public static void Copy(Foundation.Recording recording) =>
         Clipboard.SetFileDropList(new StringCollection { Path.GetFullPath(recording.Path) });
 
-    /// <summary>Copies the recording into the screenshots folder under its own name.</summary>
-    public static void Save(Foundation.Recording recording)
+    /// <summary>Copies the recording into the screenshots folder under its own name; returns the copy's path.</summary>
+    public static string Save(Foundation.Recording recording)
     {
         var folder = SaveLocation.EnsureFolder();
-        File.Copy(recording.Path, Free(folder, Path.GetFileName(recording.Path)));
+        var path = Free(folder, Path.GetFileName(recording.Path));
+        File.Copy(recording.Path, path);
+        return path;
     }
 }

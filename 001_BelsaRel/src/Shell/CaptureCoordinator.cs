@@ -403,7 +403,7 @@ public sealed class CaptureCoordinator {
 		Preferences preferences = Preferences.Shared;
 		if (preferences.CopyToClipboard) { Copy(() => RecordingStore.Copy(recording)); }
 		if (preferences.SaveToDisk) {
-			try { RecordingStore.Save(recording); }
+			try { recording = recording with { SavedPath = RecordingStore.Save(recording) }; }
 			catch (Exception error) { Report(error); }
 		}
 		// Only video recordings open the video editor. Other formats go to Quick Access when it is
