@@ -96,8 +96,18 @@ internal sealed class QuickAccessCard : Window
         });
         AddButton("\uE74E", Strings.Common_Save, () =>
         {
-            // A capture already saved by the after-capture setting keeps its one file.
-            try { capture = capture.FilePath != null ? capture : capture with { FilePath = ImageExporter.Save(capture.Image, capture.Date) }; _status.Text = Strings.QuickAccess_Saved; }
+            // A capture already saved by the after-capture setting keeps its one file. One saved here lets go
+            // of its kept unsaved copy, as the editor does of one it saves.
+            try
+            {
+                if (capture.FilePath == null)
+                {
+                    var kept = capture.UnsavedKey;
+                    capture = capture with { FilePath = ImageExporter.Save(capture.Image, capture.Date), UnsavedKey = null };
+                    if (kept != null) Editor.UnsavedCaptures.Forget(kept);
+                }
+                _status.Text = Strings.QuickAccess_Saved;
+            }
             catch (Exception error) { Fail(error, Strings.QuickAccess_SaveFailedTitle); }
         });
         AddButton("\uE70F", Strings.Common_Annotate, () =>
