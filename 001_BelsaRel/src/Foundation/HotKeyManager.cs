@@ -60,7 +60,8 @@ public sealed class HotKeyManager
         if (e.PropertyName == nameof(Preferences.Shortcuts)) Register();
     }
 
-    private void Register()
+    /// <summary>Registers the shortcuts again from the preferences, after <see cref="Unregister"/>.</summary>
+    public void Register()
     {
         if (_window == null || _preferences == null) return;
         Unregister();
@@ -83,7 +84,8 @@ public sealed class HotKeyManager
         if (!before.SetEquals(_conflicts)) ConflictsChanged?.Invoke();
     }
 
-    private void Unregister()
+    /// <summary>Lets go of every shortcut, while a shortcut box takes a chord.</summary>
+    public void Unregister()
     {
         if (_window == null) return;
         foreach (var id in _registered.Keys) Native.UnregisterHotKey(_window.Handle, id);

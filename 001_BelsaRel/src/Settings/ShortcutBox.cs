@@ -39,8 +39,10 @@ public sealed class ShortcutBox : TextBox
         // Followed only while shown, so Preferences does not keep a closed page alive.
         Loaded += (_, _) => { Preferences.Shared.PropertyChanged -= changed; Preferences.Shared.PropertyChanged += changed; Show(); };
         Unloaded += (_, _) => Preferences.Shared.PropertyChanged -= changed;
-        GotKeyboardFocus += (_, _) => Text = Strings.Settings_TypeShortcut;
-        LostKeyboardFocus += (_, _) => Show();
+        // While the box takes a chord the program's shortcuts are let go, or Windows would hand
+        // them to the program rather than the box.
+        GotKeyboardFocus += (_, _) => { HotKeyManager.Shared.Unregister(); Text = Strings.Settings_TypeShortcut; };
+        LostKeyboardFocus += (_, _) => { HotKeyManager.Shared.Register(); Show(); };
     }
 
     /// <summary>The action's chord, or nothing when it has none.</summary>
