@@ -140,8 +140,6 @@ internal enum CutAxis { Horizontal, Vertical }
 
 internal enum CutSeam { Straight, Zigzag }
 
-internal enum TornSides { Bottom, Right, All }
-
 internal enum Tilt { Left, Right }
 
 internal enum TiltAmount { Small, Medium }
