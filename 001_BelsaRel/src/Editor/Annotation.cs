@@ -120,8 +120,9 @@ internal static class ToolInfo
     public static bool UsesTextStyle(Tool tool) => tool is Tool.Text or Tool.Callout;
 }
 
-/// <summary>The arrow styles, numbered 0 to 3 in the order the picker lists them.</summary>
-internal enum ArrowStyle { Tapered, Straight, Double, Curved }
+/// <summary>The four drawn arrow styles, numbered 0 to 3 in the order the picker lists them, then
+/// Plain, which marks other than arrows carry.</summary>
+internal enum ArrowStyle { Tapered, Straight, Double, Curved, Plain }
 
 /// <summary>Text drawn plain (with a contrasting outline) or on a filled plate.</summary>
 internal enum TextStyle

@@ -527,11 +527,11 @@ internal sealed class EditorDocument
             _ => null
         };
         if (shape == null) return null;
-        // Options that don't apply to the tool get neutral values (the first arrow style, no dash,
-        // no fill, 0.3, 2, Rectangle), not the current settings.
+        // Options that don't apply to the tool get neutral values (Plain, no dash, no fill, 0.3,
+        // 2, Rectangle), not the current settings.
         return new Annotation(shape, Color, Size, Shadow, TextStyle, Scale)
         {
-            ArrowStyle = _tool == Tool.Arrow ? ArrowStyle : default,
+            ArrowStyle = _tool == Tool.Arrow ? ArrowStyle : ArrowStyle.Plain,
             Dashed = ToolInfo.UsesDash(_tool) && Dashed,
             FillColor = ToolInfo.UsesFill(_tool) ? FillColor : null,
             FillOpacity = ToolInfo.UsesFill(_tool) ? FillOpacity : 0.3,

@@ -795,8 +795,8 @@ sealed class ToolOptionsBar : Border
         var column = new StackPanel();
         var cells = new List<ToggleButton>();
         // Enum.GetValues lists the values in numeric order, and that order sets each cell's index
-        // in the styles array that Refresh matches against (int)ArrowStyle.
-        foreach (var style in Enum.GetValues<ArrowStyle>())
+        // in the styles array that Refresh matches against (int)ArrowStyle. Plain is no arrow to pick.
+        foreach (var style in Enum.GetValues<ArrowStyle>().Where(s => s != ArrowStyle.Plain))
         {
             var name = style switch
             {
