@@ -18,9 +18,9 @@ internal static class BeforeAfterGif
     /// <summary>The two frames, both drawn at the frame size the options pick for the larger picture.</summary>
     public static (PixelFrame First, PixelFrame Second) Frames(EditorDocument document, BeforeAfterShow show)
     {
-        // FirstAndAdd takes the document's own pair of pictures and stretches each to fit. Any
+        // FirstAdded takes the document's own pair of pictures and stretches each to fit. Any
         // other choice pairs the unmarked picture with the rendered shot at their own sizes.
-        var added = show == BeforeAfterShow.FirstAndAdd ? document.FirstAndAddedPictures() : null;
+        var added = show == BeforeAfterShow.FirstAdded ? document.FirstAndAddedPictures() : null;
         var (picture, rendered) = added ?? (document.PictureWithoutMarkup(), document.RenderedImage());
         // Both frames share one canvas, the larger of each side. For example, 800×600 and 1280×900
         // give 1280×900.
