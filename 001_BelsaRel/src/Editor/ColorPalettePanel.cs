@@ -398,6 +398,10 @@ internal sealed class ColorPalettePanel : Border
             _document.EndChange();
         }
         _ownsChange = false;
+        if (_set != null)
+        {
+            Sync();
+        }
     }
 
     private void PlaceMarkers()
