@@ -154,7 +154,7 @@ internal sealed class EditorBottomBar : Border
         {
             _popovers.CloseAll();
         }
-        _style.IsEnabled = sized;
+        _style.IsEnabled = styled || sized;
         _colorButton.IsEnabled = _eyedropper.IsEnabled = _shadow.IsEnabled = styled;
         _sizePresets.IsEnabled = _sizeSlider.IsEnabled = sized;
         _colorDot.Fill = ColorMath.Brush(_document.Color);
