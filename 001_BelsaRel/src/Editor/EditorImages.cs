@@ -55,7 +55,7 @@ internal static class EditorImages
         foreach ((string name, byte[] png) in images)
         {
             // A bad key drops only that entry; the rest still load.
-            if (!IsValidName(name)) continue;
+            if (!IsValidName(name) || NameOf(png) != name) continue;
             lock (s_images) s_images.TryAdd(name, (png, null));
         }
     }
