@@ -15,30 +15,30 @@ internal sealed record QuickStyle(Color Color, double Size, bool Shadow)
     /// <summary>
     /// Set only when ToolInfo.UsesTextStyle is true for the tool the style was made for.
     /// </summary>
-    public TextStyle? TextStyle { get; set; }
+    public TextStyle? TextStyle { get; init; }
 
     /// <summary>
     /// Set only for Tool.Arrow. Every other tool leaves it null.
     /// </summary>
-    public ArrowStyle? ArrowStyle { get; set; }
+    public ArrowStyle? ArrowStyle { get; init; }
 
     /// <summary>
     /// Set only when ToolInfo.UsesDash is true for the tool. False means solid, while null means
     /// untouched.
     /// </summary>
-    public bool? Dashed { get; set; }
+    public bool? Dashed { get; init; }
 
     /// <summary>
     /// Can be null even on a fill tool, because Make passes fillColor through unchanged.
     /// FillOpacity is still set in that case.
     /// </summary>
-    public Color? FillColor { get; set; }
+    public Color? FillColor { get; init; }
 
     /// <summary>
     /// Set only for tools where ToolInfo.UsesFill is true. Make scales it by 100, passes it through
     /// Geo.Round and divides by 100 again.
     /// </summary>
-    public double? FillOpacity { get; set; }
+    public double? FillOpacity { get; init; }
 
     /// <summary>
     /// A style for a tool: color, size and shadow plus the per-tool extras -- what the tool owns,

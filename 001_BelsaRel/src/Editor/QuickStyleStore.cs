@@ -151,17 +151,18 @@ internal sealed class QuickStyleStore {
       var size = sizeNode.GetValue<double>();
       var style = new QuickStyle(EditorStateJson.Color(color),
         Math.Clamp(size, 1d, 30d),
-        json["shadow"]?.GetValue<bool>() ?? true);
-      style.TextStyle = json["textStyle"]?.GetValue<string>() is { } textStyle
-        ? (textStyle.Equals("filled", StringComparison.OrdinalIgnoreCase) ? TextStyle.Filled : TextStyle.Outline)
-        : null;
-      style.ArrowStyle = json["arrowStyle"] is { } arrowNode
-        ? EditorStateJson.ParseArrowStyle(arrowNode) : null;
-      style.Dashed = json["dashed"]?.GetValue<bool>();
-      style.FillColor = json["fillColor"]?.GetValue<string>() is { } fillColor
-        ? EditorStateJson.Color(fillColor) : null;
-      style.FillOpacity = json["fillOpacity"]?.GetValue<double>() is { } fillOpacity
-        ? Math.Clamp(fillOpacity, 0, 1) : null;
+        json["shadow"]?.GetValue<bool>() ?? true) {
+        TextStyle = json["textStyle"]?.GetValue<string>() is { } textStyle
+          ? (Enum.TryParse<TextStyle>(textStyle, true, out var parsed) && Enum.IsDefined(parsed) ? parsed : TextStyle.Outline)
+          : null,
+        ArrowStyle = json["arrowStyle"] is { } arrowNode
+          ? EditorStateJson.ParseArrowStyle(arrowNode) : null,
+        Dashed = json["dashed"]?.GetValue<bool>(),
+        FillColor = json["fillColor"]?.GetValue<string>() is { } fillColor
+          ? EditorStateJson.Color(fillColor) : null,
+        FillOpacity = json["fillOpacity"]?.GetValue<double>() is { } fillOpacity
+          ? Math.Clamp(fillOpacity, 0, 1) : null,
+      };
       return style;
     } catch {
       return null;
