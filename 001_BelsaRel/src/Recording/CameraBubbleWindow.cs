@@ -193,6 +193,6 @@ internal sealed class CameraBubbleWindow : Window
     {
         _unavailable.Visibility = unavailable ? Visibility.Visible : Visibility.Collapsed;
         // Clearing the source stops the last frame from staying behind the placeholder icon.
-        if (unavailable) _brush.ImageSource = null;
+        if (unavailable) { _brush.ImageSource = null; _bitmap = null; }
     }
 }
