@@ -66,10 +66,10 @@ internal static class RecordingStyles
         return toggle;
     }
     /// <summary>
-    /// s.Is&lt;Button&gt;() also matches ToggleButton, so this one shared style sets the icon font
+    /// s.Is&lt;Button&gt;() also matches ToggleButton, so this style sets the icon font
     /// on the presenter inside both kinds of button without touching the button's own font.
     /// </summary>
-    static readonly Style GlyphStyle = new(s => s.Is<Button>().Template().OfType<ContentPresenter>())
+    static Style GlyphStyle => new(s => s.Is<Button>().Template().OfType<ContentPresenter>())
     {
         Setters = { new Setter(ContentPresenter.FontFamilyProperty, Icons.Regular),
                     new Setter(ContentPresenter.FontSizeProperty, 15d) },
