@@ -161,8 +161,8 @@ internal static class SettingsSyncGroup
             // Cancel or closing the dialog any other way maps to Stay.
             choice = asked switch
             {
-                MessageBoxResult.Yes => FolderAnswer.Use,
-                MessageBoxResult.No => FolderAnswer.Theirs,
+                MessageBoxResult.Yes => FolderAnswer.Theirs,
+                MessageBoxResult.No => FolderAnswer.Use,
                 _ => FolderAnswer.Stay,
             };
         }
