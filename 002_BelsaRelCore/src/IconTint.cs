@@ -42,6 +42,8 @@ public static class IconTint
                 // Pure white (max 1) targets 0.16, about 41; max 0.9 targets 0.21. Alpha is never
                 // written.
                 var target = 0.16 + (1 - max) * 0.5;
+                // Pixels already at or below their target are dark and stay as they are.
+                if (target >= max) continue;
                 bgra[i] = ToByte(blue + (target + 0.012 - blue) * strength);
                 bgra[i + 1] = ToByte(green + (target - green) * strength);
                 bgra[i + 2] = ToByte(red + (target - red) * strength);
