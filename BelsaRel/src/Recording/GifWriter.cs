@@ -120,7 +120,7 @@ internal sealed partial class GifWriter : IDisposable
     /// </summary>
     public static void WritePaletted(
         string path,
-        IReadOnlyList<(PalettedImage Image, int DelayMs)> frames,
+        IReadOnlyList<(PalettedImage Image, int DelayHundredths)> frames,
         bool loop)
     {
         if (frames.Count == 0)
@@ -165,7 +165,7 @@ internal sealed partial class GifWriter : IDisposable
                 Wic.SetBytes(containerMeta, "/appext/Data", [3, 1, 0, 0, 0]);
             }
 
-            foreach (var (frame, delayMs) in frames)
+            foreach (var (frame, delayHundredths) in frames)
             {
                 // The check runs before this frame's encoder is made; its throw still reaches the
                 // finally, which deletes the file.
@@ -201,7 +201,7 @@ internal sealed partial class GifWriter : IDisposable
                 frameEncoder.GetMetadataQueryWriter(out var meta);
                 Keep(meta);
                 // Clamped so the cast to ushort cannot wrap: 0 becomes 2, 70000 becomes 65535.
-                Wic.SetUInt16(meta, "/grctlext/Delay", (ushort)Math.Clamp(delayMs, 2, 65535));
+                Wic.SetUInt16(meta, "/grctlext/Delay", (ushort)Math.Clamp(delayHundredths, 2, 65535));
 
                 // One byte per pixel and no row padding, so the stride is the width and the size
                 // is width * height.
