@@ -40,7 +40,6 @@ public enum BeforeAfterShow
     /// <summary>The names the editor's GIF sheet and GIF maker use.</summary>
     WithoutWith = WithoutThenWithMarkup,
     FirstAdded = FirstThenAddedPicture,
-    FirstAndAdd = FirstThenAddedPicture,
 }
 
 public enum MotionPart
