@@ -17,7 +17,7 @@ namespace BelsaRel.Capturing;
 internal sealed class CodeList : StackPanel
 {
     /// <summary>A single row's text wraps here, so a long network name or URL doesn't stretch the list
-    /// sideways. The width comes from the text, never the window (issue #5).</summary>
+    /// sideways. The width comes from the text, never the window.</summary>
     public const double ListWidth = 320;
 
     private readonly CodeActions _actions;

@@ -100,7 +100,7 @@ public sealed class CodePanel : CWindow
         _list = new CodeList(codes, actions, () => this, rightRoom: 26);
 
         // The X floats over the code, not beside it: a window that wide for one mark, with the
-        // code below it, is what issue #5 called looking broken.
+        // code below it, looks broken.
         var close = new System.Windows.Controls.Button
         {
             Content = "\uE711", // close (Segoe MDL2)
@@ -158,7 +158,7 @@ public sealed class CodePanel : CWindow
             e.Handled = true;
             WindowClosing.CloseSafely(this);
         };
-        // The window closes when its focus leaves it for good (issue #3). A code link's ask is
+        // The window closes when its focus leaves it for good. A code link's ask is
         // the one dialog here: the window owns it for its whole life, so stepping away for one
         // keeps the window open instead (the flags).
         Activated += (_, _) => _wasActive = true;
