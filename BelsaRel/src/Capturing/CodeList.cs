@@ -6,7 +6,6 @@ using BelsaRel.Foundation;
 using BelsaRel.Resources;
 using WpfControl = System.Windows.Controls.Control;
 using Brushes = System.Windows.Media.Brushes;
-using CWindow = System.Windows.Window;
 
 namespace BelsaRel.Capturing;
 
@@ -21,7 +20,7 @@ internal sealed class CodeList : StackPanel
     public const double ListWidth = 320;
 
     private readonly CodeActions _actions;
-    private readonly Func<CWindow?> _owner;
+    private readonly Func<Window?> _owner;
 
     /// <summary>True while an ask (like "Open this link?") is up. The small window closes when it loses
     /// focus; the ask owns the focus meanwhile, so the window waits instead of vanishing behind it.</summary>
@@ -29,7 +28,7 @@ internal sealed class CodeList : StackPanel
 
     /// <param name="owner">The window an ask is modal to — Show passes it once the window exists.</param>
     public CodeList(IReadOnlyList<FoundCode> codes, CodeActions actions,
-        Func<CWindow?> owner, double rightRoom = 0)
+        Func<Window?> owner, double rightRoom = 0)
     {
         _actions = actions;
         _owner = owner;

@@ -8,7 +8,6 @@ using Clipboard = System.Windows.Clipboard;
 using Application = System.Windows.Application;
 using Visibility = System.Windows.Visibility;
 using WpfControl = System.Windows.Controls.Control;
-using CWindow = System.Windows.Window;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Drawing.Size;
 
@@ -16,7 +15,7 @@ namespace BelsaRel.Capturing;
 
 /// <summary>The small window the found codes get: the list on a floating card, with a close
 /// mark in its corner, placed beside the region the codes came from.</summary>
-public sealed class CodePanel : CWindow
+public sealed class CodePanel : Window
 {
     /// <summary>Space between a code's region and the panel.</summary>
     internal const double GapDips = 8;
@@ -44,7 +43,7 @@ public sealed class CodePanel : CWindow
 
     /// <param name="owner">The capture's overlay window, for the "Open this link?" ask to be modal to.</param>
     public static void Show(IReadOnlyList<FoundCode> codes, MonitorInfo monitor,
-        Rectangle anchor, CWindow? owner = null)
+        Rectangle anchor, Window? owner = null)
     {
         // The old panel closes before the new one is built, so at most one is ever up.
         CloseCurrent();
