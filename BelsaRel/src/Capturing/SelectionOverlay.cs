@@ -361,15 +361,15 @@ internal sealed class SelectionCanvas : FrameworkElement
         if (_session.CurrentMode != SelectionSession.Mode.Area || Selection is not { } selection) return;
         _dragOrigin = null;
         _dragPoint = null;
-        double side = Scale;
+        double scale = Scale;
         // At least 4 physical pixels each way: 3 DIP at scale 1.5 is 4.5 and passes, 2 DIP is 3
         // and is dropped.
-        if (selection.Width * side >= 4 && selection.Height * side >= 4)
+        if (selection.Width * scale >= 4 && selection.Height * scale >= 4)
         {
             // Rounded to whole physical pixels relative to this monitor, without its bounds
             // offset: X 10.3 DIP at 1.5 becomes 15.
-            var integer = new Int32Rect((int)Math.Round(selection.X * side), (int)Math.Round(selection.Y * side),
-                (int)Math.Round(selection.Width * side), (int)Math.Round(selection.Height * side));
+            var integer = new Int32Rect((int)Math.Round(selection.X * scale), (int)Math.Round(selection.Y * scale),
+                (int)Math.Round(selection.Width * scale), (int)Math.Round(selection.Height * scale));
             _session.FinishArea(_monitor, integer);
         }
         else
