@@ -432,15 +432,15 @@ internal static class HologramBitmap
 
 		for (var i = 0; i < 256; i++)
 		{
-			var green = i * 60 / 255;
+			var red = i * 60 / 255;
 
-			var blue = i * 220 / 255;
+			var green = i * 220 / 255;
 
-			var gray = i;
+			var blue = i;
 
 			// Alpha is 0xD2 and each channel is scaled by 210/255 to premultiply it. At i = 255
 			// the channels are 49, 181 and 210.
-			luma[i] = unchecked((int)0xD2000000u) | (green * 210 / 255) << 16 | (blue * 210 / 255) << 8 | (gray * 210 / 255);
+			luma[i] = unchecked((int)0xD2000000u) | (red * 210 / 255) << 16 | (green * 210 / 255) << 8 | (blue * 210 / 255);
 		}
 
 		var row = new uint[width];
