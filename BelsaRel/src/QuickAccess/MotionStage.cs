@@ -186,16 +186,16 @@ internal sealed class MotionStage : FrameworkElement
 			return;
 		}
 
-		var pixelWidth = source.Width;
+		var sourceWidth = source.Width;
 
-		var pixelHeight = source.Height;
+		var sourceHeight = source.Height;
 
 		var cropRect = sprite.Crop is { Width: > 0, Height: > 0 } crop ? crop : new MotionRect(0, 0, 1, 1);
 
 		// The floor keeps the scale divisions below finite when the crop has zero size.
-		var width = Math.Max(.001, cropRect.Width * pixelWidth);
+		var width = Math.Max(.001, cropRect.Width * sourceWidth);
 
-		var height = Math.Max(.001, cropRect.Height * pixelHeight);
+		var height = Math.Max(.001, cropRect.Height * sourceHeight);
 
 		// Content is re-rendered only when it first appears or when the crop or part changes.
 		// Otherwise only the transform, clip and opacity change.
