@@ -132,9 +132,9 @@ internal sealed class CaptureFlight
             || source.Width < 2 || source.Height < 2
             || cardPicture.Width < 2 || cardPicture.Height < 2) return null;
 
-        var made = Ready();
+        var spare = Ready();
         // A window made here is closed when its run ends, never kept as the spare.
-        var window = made ?? new FlightWindow(closeAfter: true);
+        var window = spare ?? new FlightWindow(closeAfter: true);
         var flight = new CaptureFlight(window, requested);
         try { window.Fly(flight, animation, picture, covers, source, cardPicture, cardFrame, cardOnRight); return flight; }
         catch
@@ -148,7 +148,7 @@ internal sealed class CaptureFlight
         {
             // A spare is requested only when none was handed over. Prepare keeps any spare that is
             // still usable, even one busy with its own run.
-            if (made is null && window.Dispatcher.CheckAccess())
+            if (spare is null && window.Dispatcher.CheckAccess())
                 window.Dispatcher.BeginInvoke((Action)Prepare, DispatcherPriority.ApplicationIdle);
         }
     }
