@@ -74,7 +74,7 @@ internal sealed class QuickAccessCard : Window
     private static readonly Color CardBackground = Color.FromRgb(0x21, 0x21, 0x21);
     private static readonly Color CardBorder = Color.FromArgb(0x48, 0x80, 0x80, 0x80);
 
-    private readonly Rectangle _window;
+    private readonly Rectangle _windowBounds;
     private readonly Image _picture = new() { Width = PictureWidth, Height = PictureHeight, Stretch = Stretch.UniformToFill };
     private readonly Grid _pictureArea = new();
     private readonly TextBlock _status = new() { Foreground = Brushes.White, FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
@@ -162,7 +162,7 @@ internal sealed class QuickAccessCard : Window
         int x = corner == ScreenCorner.BottomRight ? work.Right - Px(EdgeGap) - width : work.X + Px(EdgeGap);
         FrameBounds = new Rectangle(x, work.Bottom - Px(EdgeGap) - height, width, height);
         PictureBounds = new Rectangle(FrameBounds.X + Px(Inset), FrameBounds.Y + Px(Inset), Px(PictureWidth), Px(PictureHeight));
-        _window = Rectangle.Inflate(FrameBounds, Px(ShadowRoom), Px(ShadowRoom));
+        _windowBounds = Rectangle.Inflate(FrameBounds, Px(ShadowRoom), Px(ShadowRoom));
 
         Title = Strings.Settings_TabQuickAccess;
         WindowStyle = WindowStyle.None;
@@ -216,7 +216,7 @@ internal sealed class QuickAccessCard : Window
         {
             WindowHelpers.ExcludeFromCapture(this);
             WindowHelpers.MakeNoActivate(this);
-            WindowHelpers.PlaceAt(this, _window, true, exact: true);
+            WindowHelpers.PlaceAt(this, _windowBounds, true, exact: true);
         };
         Closed += (_, _) => _closer.Stop();
     }
