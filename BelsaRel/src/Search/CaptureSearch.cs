@@ -311,8 +311,8 @@ internal sealed class CaptureSearch : IDisposable
             RaiseChanged();
         }
 
-        var queue = plan.ToRead.Count;
-        SetRemaining(queue);
+        var left = plan.ToRead.Count;
+        SetRemaining(left);
         try
         {
             foreach (var source in plan.ToRead)
@@ -360,7 +360,7 @@ internal sealed class CaptureSearch : IDisposable
                     _index.Put(entry with { Id = source.Id, Length = source.Length, Modified = source.Modified });
                 }
 
-                SetRemaining(--queue);
+                SetRemaining(--left);
                 token.WaitHandle.WaitOne(_options.Gap);
             }
         }
