@@ -88,8 +88,8 @@ internal static class CaptureTextReader
 		// Layout size over image size converts layout pixels back to image pixels. For example, an
 		// image 3000 wide laid out 1500 wide gives 0.5, so a word at x 300 is stored at 300 / 0.5
 		// / 3000 = 0.2.
-		var factor = layout.Width / (double)width;
-		var scale = layout.Height / (double)height;
+		var scaleX = layout.Width / (double)width;
+		var scaleY = layout.Height / (double)height;
 
 		var lines = new List<IReadOnlyList<IndexedWord>>();
 		var codes = new List<IndexedCode>();
@@ -100,7 +100,7 @@ internal static class CaptureTextReader
 			if (layout.Factor > 1)
 			{
 				// These boxes are in the image's own pixels, so they are divided by its size
-				// alone, not by factor or scale.
+				// alone, not by scaleX or scaleY.
 				using var whole = Bitmap(decoder, width, height, top: 0, rows: height);
 				foreach (var code in Codes(whole, token))
 				{
@@ -126,7 +126,7 @@ internal static class CaptureTextReader
 						// strip.
 						if (middle >= strip.KeepFrom && middle < strip.KeepTo)
 						{
-							codes.Add(Code(text, box.X / factor / width, (strip.Top + box.Y) / scale / height, box.Width / factor / width, box.Height / scale / height));
+							codes.Add(Code(text, box.X / scaleX / width, (strip.Top + box.Y) / scaleY / height, box.Width / scaleX / width, box.Height / scaleY / height));
 						}
 					}
 				}
@@ -151,8 +151,8 @@ internal static class CaptureTextReader
 						{
 							continue;
 						}
-						words.Add(new IndexedWord(text, Math.Clamp(rect.X / factor / width, 0, 1), Math.Clamp((strip.Top + rect.Y) / scale / height, 0, 1),
-							Math.Clamp(rect.Width / factor / width, 0, 1), Math.Clamp(rect.Height / scale / height, 0, 1)));
+						words.Add(new IndexedWord(text, Math.Clamp(rect.X / scaleX / width, 0, 1), Math.Clamp((strip.Top + rect.Y) / scaleY / height, 0, 1),
+							Math.Clamp(rect.Width / scaleX / width, 0, 1), Math.Clamp(rect.Height / scaleY / height, 0, 1)));
 					}
 					// A line whose words all fall outside the keep band is dropped. A line whose
 					// words fall to different strips is stored once per strip.
