@@ -104,7 +104,7 @@ internal static class CaptureTextReader
 				using var whole = Bitmap(decoder, width, height, top: 0, rows: height);
 				foreach (var code in Codes(whole, token))
 				{
-					codes.Add(Code(code.Item1, code.Item2.X / width, code.Item2.Y / height, code.Item2.Width / width, code.Item2.Height / height));
+					codes.Add(Code(code.Text, code.Box.X / width, code.Box.Y / height, code.Box.Width / width, code.Box.Height / height));
 				}
 			}
 
@@ -190,7 +190,7 @@ internal static class CaptureTextReader
 	}
 
 	// The codes located in a bitmap, each with its text and its box in the bitmap's pixels; none when locating fails.
-	private static List<(string, System.Drawing.RectangleF)> Codes(SoftwareBitmap bitmap, CancellationToken token)
+	private static List<(string Text, System.Drawing.RectangleF Box)> Codes(SoftwareBitmap bitmap, CancellationToken token)
 	{
 		var buffer = new byte[bitmap.PixelWidth * bitmap.PixelHeight * 4];
 		bitmap.CopyToBuffer(buffer.AsBuffer());
