@@ -30,7 +30,7 @@ internal sealed class SearchTile : Button
     {
         Result = result;
         var file = result.Item.File;
-        var fresh = file.UnsavedKey is not null;   // a capture that exists only in the editor
+        var unsaved = file.UnsavedKey is not null;   // a capture that exists only in the editor
         Focusable = true;   // Enter and double-click open the tile
         // The bare ContentPresenter template strips the Button's own chrome, so Paint alone draws
         // the hover and focus look.
@@ -49,7 +49,7 @@ internal sealed class SearchTile : Button
         var tile = new Grid { Width = 216, Height = 136, ClipToBounds = true };
         tile.Children.Add(new Border { CornerRadius = new System.Windows.CornerRadius(6), Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x10, 0x80, 0x80, 0x80)) });
         tile.Children.Add(canvas);
-        if (fresh)
+        if (unsaved)
         {
             tile.Children.Add(NotSavedBadge());
         }
@@ -91,8 +91,8 @@ internal sealed class SearchTile : Button
         // handling sees it.
         PreviewKeyDown += (_, e) => { if (e.Key != Key.Enter) return; e.Handled = true; window.Open(file); };
         // An unsaved capture has no file name to show, so the label and its date name it instead.
-        var name = fresh ? $"{Strings.Editor_NotSaved}, {file.Date:g}" : Path.GetFileName(file.Path);
-        ToolTip = fresh ? $"{Strings.Editor_NotSaved}\n{file.Date:g}" : $"{name}\n{file.Date:g}";
+        var name = unsaved ? $"{Strings.Editor_NotSaved}, {file.Date:g}" : Path.GetFileName(file.Path);
+        ToolTip = unsaved ? $"{Strings.Editor_NotSaved}\n{file.Date:g}" : $"{name}\n{file.Date:g}";
         AutomationProperties.SetName(this, name);
         // When a tile has both highlights and a date-only match, the highlight help text wins.
         if (result.Highlights.Count > 0) { AutomationProperties.SetHelpText(this, Strings.Search_Highlighted); }
@@ -102,9 +102,9 @@ internal sealed class SearchTile : Button
         ContextMenu.Items.Add(Item(Strings.Search_OpenInEditor, () => window.Open(file)));
         // Showing in Explorer and moving to the recycle bin are offered only for captures that
         // were saved.
-        if (!fresh) { ContextMenu.Items.Add(Item(Strings.Settings_ShowInExplorer, () => window.Reveal(file))); }
+        if (!unsaved) { ContextMenu.Items.Add(Item(Strings.Settings_ShowInExplorer, () => window.Reveal(file))); }
         ContextMenu.Items.Add(Item(Strings.Editor_RecentCopy, () => window.Copy(file)));
-        if (!fresh)
+        if (!unsaved)
         {
             ContextMenu.Items.Add(new Separator());
             ContextMenu.Items.Add(Item(Strings.Editor_MoveToRecycleBin, () => window.Recycle(file)));
