@@ -287,10 +287,9 @@ internal sealed class FlightWindow : Window
         // tick, so the first frame's setup cost is not counted as movement.
         if (_clock is null) { _clock = new(); _stage.Show(0); return; } // The first frame is skipped
 
-        bool engaged = _clock.IsRunning;
         // The clock is not running only on the second tick, so StartDelay is set once, from the
         // request to the first moving frame.
-        if (!engaged) { _clock.Start(); flight.Moving(); }
+        if (!_clock.IsRunning) { _clock.Start(); flight.Moving(); }
 
         double elapsed = _clock.Elapsed.TotalSeconds;
         double duration = _stage.Duration;

@@ -69,7 +69,7 @@ internal sealed class SearchTile : Button
             content.Children.Add(Note);
         }
 
-        var frame = new Border
+        _back = new Border
         {
             Child = content,
             Padding = new Thickness(5),
@@ -78,7 +78,6 @@ internal sealed class SearchTile : Button
             BorderThickness = new Thickness(2),
             BorderBrush = Brushes.Transparent
         };
-        _back = frame;
         Content = _back;
         MouseEnter += (_, _) => Paint();
         MouseLeave += (_, _) => Paint();
