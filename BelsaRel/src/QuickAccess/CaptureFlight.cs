@@ -99,12 +99,12 @@ internal sealed class CaptureFlight
     public static void KeepReady(Preferences preferences)
     {
         if (preferences.CaptureAnimation == CaptureAnimation.None) Release();
-        else Dispatcher.CurrentDispatcher.BeginInvoke((Action)Prepare, DispatcherPriority.ApplicationIdle);
+        else Dispatcher.CurrentDispatcher.BeginInvoke(Prepare, DispatcherPriority.ApplicationIdle);
         preferences.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName != nameof(preferences.CaptureAnimation)) return;
             if (preferences.CaptureAnimation == CaptureAnimation.None) Release();
-            else Dispatcher.CurrentDispatcher.BeginInvoke((Action)Prepare, DispatcherPriority.ApplicationIdle);
+            else Dispatcher.CurrentDispatcher.BeginInvoke(Prepare, DispatcherPriority.ApplicationIdle);
         };
     }
 
@@ -149,7 +149,7 @@ internal sealed class CaptureFlight
             // A spare is requested only when none was handed over. Prepare keeps any spare that is
             // still usable, even one busy with its own run.
             if (spare is null && window.Dispatcher.CheckAccess())
-                window.Dispatcher.BeginInvoke((Action)Prepare, DispatcherPriority.ApplicationIdle);
+                window.Dispatcher.BeginInvoke(Prepare, DispatcherPriority.ApplicationIdle);
         }
     }
 }
