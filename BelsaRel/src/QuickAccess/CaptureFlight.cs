@@ -228,7 +228,7 @@ internal sealed class FlightWindow : Window
         Native.SetWindowLongPtr(handle, Native.GWL_EXSTYLE, new IntPtr(style | Native.WS_EX_TRANSPARENT | Native.WS_EX_LAYERED));
         // A WS_EX_LAYERED window is not drawn until its layered attributes are set. Alpha 255
         // keeps it fully opaque.
-        _ = SetLayeredWindowAttributes(handle, 0, 255, 2); // LWA_ALPHA
+        _ = SetLayeredWindowAttributes(handle, 0, 255, Native.LWA_ALPHA);
     }
 
     private IntPtr Filter(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled)

@@ -41,12 +41,12 @@ internal sealed class SearchTile : Button
         // The picture is capped at the tile's 216 by 136 and keeps its aspect ratio. The highlight
         // layer shares its centered grid, so the layer matches the picture's size, not the
         // letterboxed tile.
-        RenderOptions.SetBitmapScalingMode(Picture = new Image { Stretch = System.Windows.Media.Stretch.Uniform, MaxWidth = 216, MaxHeight = 136 }, BitmapScalingMode.HighQuality);
+        RenderOptions.SetBitmapScalingMode(Picture = new Image { Stretch = System.Windows.Media.Stretch.Uniform, MaxWidth = SearchCapturesWindow.ThumbnailSize.Width, MaxHeight = SearchCapturesWindow.ThumbnailSize.Height }, BitmapScalingMode.HighQuality);
         Highlights = new HighlightLayer(result.Highlights);
         var canvas = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         canvas.Children.Add(Picture);
         canvas.Children.Add(Highlights);
-        var tile = new Grid { Width = 216, Height = 136, ClipToBounds = true };
+        var tile = new Grid { Width = SearchCapturesWindow.ThumbnailSize.Width, Height = SearchCapturesWindow.ThumbnailSize.Height, ClipToBounds = true };
         tile.Children.Add(new Border { CornerRadius = new System.Windows.CornerRadius(6), Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x10, 0x80, 0x80, 0x80)) });
         tile.Children.Add(canvas);
         if (unsaved)
@@ -56,8 +56,8 @@ internal sealed class SearchTile : Button
 
         // Clipping to the same 6-pixel radius as the backing border keeps the picture and badge
         // corners from poking past the rounded tile.
-        tile.Clip = new RectangleGeometry(new Rect(0, 0, 216, 136), 6, 6);
-        var content = new StackPanel { Width = 216 };
+        tile.Clip = new RectangleGeometry(new Rect(0, 0, SearchCapturesWindow.ThumbnailSize.Width, SearchCapturesWindow.ThumbnailSize.Height), 6, 6);
+        var content = new StackPanel { Width = SearchCapturesWindow.ThumbnailSize.Width };
         content.Children.Add(tile);
         var date = new TextBlock { Text = file.Date.ToString("g"), FontSize = 12, Margin = new Thickness(2, 6, 2, 0), TextTrimming = TextTrimming.CharacterEllipsis };
         date.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
