@@ -99,12 +99,12 @@ internal sealed class CaptureFlight
     public static void KeepReady(Preferences preferences)
     {
         if (preferences.CaptureAnimation == CaptureAnimation.None) Release();
-        else Dispatcher.CurrentDispatcher.BeginInvoke((Action)Prepare, DispatcherPriority.ApplicationIdle);
+        else Dispatcher.CurrentDispatcher.BeginInvoke(Prepare, DispatcherPriority.ApplicationIdle);
         preferences.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName != nameof(preferences.CaptureAnimation)) return;
             if (preferences.CaptureAnimation == CaptureAnimation.None) Release();
-            else Dispatcher.CurrentDispatcher.BeginInvoke((Action)Prepare, DispatcherPriority.ApplicationIdle);
+            else Dispatcher.CurrentDispatcher.BeginInvoke(Prepare, DispatcherPriority.ApplicationIdle);
         };
     }
 
@@ -132,9 +132,9 @@ internal sealed class CaptureFlight
             || source.Width < 2 || source.Height < 2
             || cardPicture.Width < 2 || cardPicture.Height < 2) return null;
 
-        var made = Ready();
+        var spare = Ready();
         // A window made here is closed when its run ends, never kept as the spare.
-        var window = made ?? new FlightWindow(closeAfter: true);
+        var window = spare ?? new FlightWindow(closeAfter: true);
         var flight = new CaptureFlight(window, requested);
         try { window.Fly(flight, animation, picture, covers, source, cardPicture, cardFrame, cardOnRight); return flight; }
         catch
@@ -148,8 +148,8 @@ internal sealed class CaptureFlight
         {
             // A spare is requested only when none was handed over. Prepare keeps any spare that is
             // still usable, even one busy with its own run.
-            if (made is null && window.Dispatcher.CheckAccess())
-                window.Dispatcher.BeginInvoke((Action)Prepare, DispatcherPriority.ApplicationIdle);
+            if (spare is null && window.Dispatcher.CheckAccess())
+                window.Dispatcher.BeginInvoke(Prepare, DispatcherPriority.ApplicationIdle);
         }
     }
 }
@@ -228,7 +228,7 @@ internal sealed class FlightWindow : Window
         Native.SetWindowLongPtr(handle, Native.GWL_EXSTYLE, new IntPtr(style | Native.WS_EX_TRANSPARENT | Native.WS_EX_LAYERED));
         // A WS_EX_LAYERED window is not drawn until its layered attributes are set. Alpha 255
         // keeps it fully opaque.
-        _ = SetLayeredWindowAttributes(handle, 0, 255, 2); // LWA_ALPHA
+        _ = SetLayeredWindowAttributes(handle, 0, 255, Native.LWA_ALPHA);
     }
 
     private IntPtr Filter(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
@@ -287,10 +287,9 @@ internal sealed class FlightWindow : Window
         // tick, so the first frame's setup cost is not counted as movement.
         if (_clock is null) { _clock = new(); _stage.Show(0); return; } // The first frame is skipped
 
-        bool engaged = _clock.IsRunning;
         // The clock is not running only on the second tick, so StartDelay is set once, from the
         // request to the first moving frame.
-        if (!engaged) { _clock.Start(); flight.Moving(); }
+        if (!_clock.IsRunning) { _clock.Start(); flight.Moving(); }
 
         double elapsed = _clock.Elapsed.TotalSeconds;
         double duration = _stage.Duration;

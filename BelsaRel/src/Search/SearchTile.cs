@@ -30,7 +30,7 @@ internal sealed class SearchTile : Button
     {
         Result = result;
         var file = result.Item.File;
-        var fresh = file.UnsavedKey is not null;   // a capture that exists only in the editor
+        var unsaved = file.UnsavedKey is not null;   // a capture that exists only in the editor
         Focusable = true;   // Enter and double-click open the tile
         // The bare ContentPresenter template strips the Button's own chrome, so Paint alone draws
         // the hover and focus look.
@@ -41,23 +41,23 @@ internal sealed class SearchTile : Button
         // The picture is capped at the tile's 216 by 136 and keeps its aspect ratio. The highlight
         // layer shares its centered grid, so the layer matches the picture's size, not the
         // letterboxed tile.
-        RenderOptions.SetBitmapScalingMode(Picture = new Image { Stretch = System.Windows.Media.Stretch.Uniform, MaxWidth = 216, MaxHeight = 136 }, BitmapScalingMode.HighQuality);
+        RenderOptions.SetBitmapScalingMode(Picture = new Image { Stretch = System.Windows.Media.Stretch.Uniform, MaxWidth = SearchCapturesWindow.ThumbnailSize.Width, MaxHeight = SearchCapturesWindow.ThumbnailSize.Height }, BitmapScalingMode.HighQuality);
         Highlights = new HighlightLayer(result.Highlights);
         var canvas = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         canvas.Children.Add(Picture);
         canvas.Children.Add(Highlights);
-        var tile = new Grid { Width = 216, Height = 136, ClipToBounds = true };
+        var tile = new Grid { Width = SearchCapturesWindow.ThumbnailSize.Width, Height = SearchCapturesWindow.ThumbnailSize.Height, ClipToBounds = true };
         tile.Children.Add(new Border { CornerRadius = new System.Windows.CornerRadius(6), Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x10, 0x80, 0x80, 0x80)) });
         tile.Children.Add(canvas);
-        if (fresh)
+        if (unsaved)
         {
             tile.Children.Add(NotSavedBadge());
         }
 
         // Clipping to the same 6-pixel radius as the backing border keeps the picture and badge
         // corners from poking past the rounded tile.
-        tile.Clip = new RectangleGeometry(new Rect(0, 0, 216, 136), 6, 6);
-        var content = new StackPanel { Width = 216 };
+        tile.Clip = new RectangleGeometry(new Rect(0, 0, SearchCapturesWindow.ThumbnailSize.Width, SearchCapturesWindow.ThumbnailSize.Height), 6, 6);
+        var content = new StackPanel { Width = SearchCapturesWindow.ThumbnailSize.Width };
         content.Children.Add(tile);
         var date = new TextBlock { Text = file.Date.ToString("g"), FontSize = 12, Margin = new Thickness(2, 6, 2, 0), TextTrimming = TextTrimming.CharacterEllipsis };
         date.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
@@ -69,7 +69,7 @@ internal sealed class SearchTile : Button
             content.Children.Add(Note);
         }
 
-        var frame = new Border
+        _back = new Border
         {
             Child = content,
             Padding = new Thickness(5),
@@ -78,7 +78,6 @@ internal sealed class SearchTile : Button
             BorderThickness = new Thickness(2),
             BorderBrush = Brushes.Transparent
         };
-        _back = frame;
         Content = _back;
         MouseEnter += (_, _) => Paint();
         MouseLeave += (_, _) => Paint();
@@ -91,8 +90,8 @@ internal sealed class SearchTile : Button
         // handling sees it.
         PreviewKeyDown += (_, e) => { if (e.Key != Key.Enter) return; e.Handled = true; window.Open(file); };
         // An unsaved capture has no file name to show, so the label and its date name it instead.
-        var name = fresh ? $"{Strings.Editor_NotSaved}, {file.Date:g}" : Path.GetFileName(file.Path);
-        ToolTip = fresh ? $"{Strings.Editor_NotSaved}\n{file.Date:g}" : $"{name}\n{file.Date:g}";
+        var name = unsaved ? $"{Strings.Editor_NotSaved}, {file.Date:g}" : Path.GetFileName(file.Path);
+        ToolTip = unsaved ? $"{Strings.Editor_NotSaved}\n{file.Date:g}" : $"{name}\n{file.Date:g}";
         AutomationProperties.SetName(this, name);
         // When a tile has both highlights and a date-only match, the highlight help text wins.
         if (result.Highlights.Count > 0) { AutomationProperties.SetHelpText(this, Strings.Search_Highlighted); }
@@ -102,9 +101,9 @@ internal sealed class SearchTile : Button
         ContextMenu.Items.Add(Item(Strings.Search_OpenInEditor, () => window.Open(file)));
         // Showing in Explorer and moving to the recycle bin are offered only for captures that
         // were saved.
-        if (!fresh) { ContextMenu.Items.Add(Item(Strings.Settings_ShowInExplorer, () => window.Reveal(file))); }
+        if (!unsaved) { ContextMenu.Items.Add(Item(Strings.Settings_ShowInExplorer, () => window.Reveal(file))); }
         ContextMenu.Items.Add(Item(Strings.Editor_RecentCopy, () => window.Copy(file)));
-        if (!fresh)
+        if (!unsaved)
         {
             ContextMenu.Items.Add(new Separator());
             ContextMenu.Items.Add(Item(Strings.Editor_MoveToRecycleBin, () => window.Recycle(file)));
