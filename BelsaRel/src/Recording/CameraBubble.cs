@@ -217,7 +217,7 @@ internal sealed class CameraBubble
             (Strings.Camera_RoundedRectangle, Shape.RoundedRectangle),
         })
         {
-            shape.Items.Add(Ui(title, _preferences.CameraShape == value,
+            shape.Items.Add(Item(title, _preferences.CameraShape == value,
                 () => _preferences.CameraShape = value));
         }
 
@@ -232,17 +232,17 @@ internal sealed class CameraBubble
             (Strings.Camera_Large, Size.Large),
         })
         {
-            size.Items.Add(Ui(title, _preferences.CameraSize == value,
+            size.Items.Add(Item(title, _preferences.CameraSize == value,
                 () => _preferences.CameraSize = value));
         }
 
         menu.Items.Add(shape);
         menu.Items.Add(size);
-        menu.Items.Add(Ui(Strings.Camera_Mirror, _preferences.CameraMirrored,
+        menu.Items.Add(Item(Strings.Camera_Mirror, _preferences.CameraMirrored,
             () => _preferences.CameraMirrored = !_preferences.CameraMirrored));
         menu.Items.Add(new System.Windows.Controls.Separator());
         // Hiding does nothing when OnHide is not set.
-        menu.Items.Add(Ui(Strings.Camera_Hide, false, () => OnHide?.Invoke()));
+        menu.Items.Add(Item(Strings.Camera_Hide, false, () => OnHide?.Invoke()));
         return menu;
     }
 
@@ -250,7 +250,7 @@ internal sealed class CameraBubble
     /// Only a checked item is made checkable, so that it shows its mark. The state is read when the
     /// menu is built, which happens on every right-click.
     /// </summary>
-    internal static System.Windows.Controls.MenuItem Ui(string title, bool on, Action action)
+    internal static System.Windows.Controls.MenuItem Item(string title, bool on, Action action)
     {
         var item = new System.Windows.Controls.MenuItem
         {
