@@ -194,10 +194,10 @@ internal sealed class CameraBubble
 
         // The feed is always requested at 1.5 times the Large width in pixels, so changing the
         // bubble size never needs a restart. For example, a width of 200 at scale 1.5 gives 450.
-        var size = (int)Math.Round(CameraBubbleGeometry.Width(Size.Large) * _monitor.Scale * 1.5);
+        var width = (int)Math.Round(CameraBubbleGeometry.Width(Size.Large) * _monitor.Scale * 1.5);
         var started = await _feed.StartAsync(
             _deviceId,
-            size,
+            width,
             frame => { if (!_closed) _window.ShowFrame(frame); });
         // Only the latest start updates the placeholder, and a failed start shows it.
         if (!_closed && start == _feedStarts) _window.ShowUnavailable(!started);
