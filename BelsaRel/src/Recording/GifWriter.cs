@@ -373,22 +373,22 @@ internal sealed partial class GifWriter : IDisposable
         {
             // The PROPVARIANT holds a raw pointer that the GC does not track, so the bytes are
             // copied to unmanaged memory.
-            var pin = Marshal.AllocCoTaskMem(value.Length);
+            var buffer = Marshal.AllocCoTaskMem(value.Length);
             try
             {
-                Marshal.Copy(value, 0, pin, value.Length);
+                Marshal.Copy(value, 0, buffer, value.Length);
                 var v = new PropVariant
                 {
                     Type = VtUI1Vector,
                     Count = (uint)value.Length,
-                    Elements = pin
+                    Elements = buffer
                 };
                 // The buffer is freed as soon as this returns, so the writer must not keep the
                 // pointer.
                 writer.SetMetadataByName(name, ref v);
             }
             finally
-                { Marshal.FreeCoTaskMem(pin); }
+                { Marshal.FreeCoTaskMem(buffer); }
         }
     }
 }
