@@ -16,7 +16,7 @@ internal sealed partial class KeystrokeCapsule : Grid
     /// <summary>
     /// Sizes at scale 1.
     /// </summary>
-    private const double TextSize = 22, PaddingX = 20, PaddingY = 11, Margin0 = 28, Radius = 26;
+    private const double TextSize = 22, PaddingX = 20, PaddingY = 11, CapsuleMargin = 28, Radius = 26;
     private readonly Grid _capsule;
     /// <summary>
     /// This border draws only the shadow, layered beneath the translucent pill.
@@ -66,13 +66,13 @@ internal sealed partial class KeystrokeCapsule : Grid
         var scale = Scale = ScaleFor(area);
         _text.FontSize = TextSize * scale;
         _pill.Padding = new Thickness(PaddingX * scale, PaddingY * scale);
-        _capsule.Margin = new Thickness(Margin0 * scale);
+        _capsule.Margin = new Thickness(CapsuleMargin * scale);
         _pill.CornerRadius = _shadow.CornerRadius = new CornerRadius(Radius * scale);
         // Blur follows the scaled horizontal padding so the shadow grows with the pill.
         _shadow.BoxShadow = new BoxShadows(new BoxShadow { OffsetY = 3 * scale, Blur = PaddingX * scale, Color = Color.FromArgb(0x4D, 0, 0, 0) });
         // Leaves the scaled margin on both sides: 260 wide at scale 1 gives 260 - 56 = 204, and
         // never less than 1.
-        _capsule.MaxWidth = Math.Max(1, Width - Margin0 * 2 * scale);
+        _capsule.MaxWidth = Math.Max(1, Width - CapsuleMargin * 2 * scale);
     }
 
     public static readonly Size FullSize = new(260, 112);

@@ -18,7 +18,7 @@ namespace BelsaRel.Recording;
 internal sealed class RecordingOverlay
 {
     /// <summary>Caption sizes in DIPs, as the caption is drawn at scale 1.</summary>
-    private const double TextSize = 22, PaddingX = 20, PaddingY = 11, Margin0 = 28, Radius = 26;
+    private const double TextSize = 22, PaddingX = 20, PaddingY = 11, CaptionMargin = 28, Radius = 26;
     private const double Ring = 44;
 
     private readonly MonitorInfo _monitor;
@@ -57,7 +57,7 @@ internal sealed class RecordingOverlay
             Child = _text,
             Background = new SolidColorBrush(Color.FromArgb(0xBF, 0, 0, 0)),
             Padding = new Thickness(PaddingX, PaddingY, PaddingX, PaddingY),
-            Margin = new Thickness(Margin0),
+            Margin = new Thickness(CaptionMargin),
             CornerRadius = new CornerRadius(Radius),
             Opacity = 0,
             HorizontalAlignment = position is KeystrokePosition.Left ? HorizontalAlignment.Left
