@@ -453,7 +453,7 @@ public sealed class RecordingSession
 
     private void WindowMoved(Rectangle frame)
     {
-        Rectangle Rectangle(Rectangle value) => System.Drawing.Rectangle.Intersect(value, _monitor.Bounds);
+        Rectangle OnMonitor(Rectangle value) => Rectangle.Intersect(value, _monitor.Bounds);
         _region = frame;
         _overlay?.Move(frame);
         _camera?.WindowMoved(frame);
@@ -462,7 +462,7 @@ public sealed class RecordingSession
         if (_phase is Phase.Setup or Phase.Countdown && _frame != null)
         {
             WindowClosing.CloseSafely(_frame);
-            _frame = new RegionFrameWindow(_monitor, Rectangle(frame), RegionFrameWindow.FrameStyle.Dimmed);
+            _frame = new RegionFrameWindow(_monitor, OnMonitor(frame), RegionFrameWindow.FrameStyle.Dimmed);
             _frame.Show();
         }
         UpdateOverlayPlaces();
