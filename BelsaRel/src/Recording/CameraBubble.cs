@@ -254,7 +254,7 @@ internal sealed class CameraBubble
     {
         var item = new System.Windows.Controls.MenuItem
         {
-            Header = (object?)title,
+            Header = title,
             IsCheckable = on,
             IsChecked = on
         };

@@ -95,7 +95,7 @@ internal sealed class OverlayCompositor : IDisposable
             bitmap?.Dispose();
             // Scaling the DPI makes the layer, laid out at its own width, fill the bitmap: 260
             // wide into 520 pixels gives scale 2, or 192 DPI.
-            var scale = root.Bounds.Width is > 0 ? (double)size.Width / root.Bounds.Width : 1d;
+            var scale = root.Bounds.Width is > 0 ? size.Width / root.Bounds.Width : 1d;
             bitmap = new RenderTargetBitmap(size, new Vector(96 * scale, 96 * scale));
             _layers[root] = bitmap;
         }

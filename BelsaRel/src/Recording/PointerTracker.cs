@@ -45,7 +45,7 @@ internal sealed class PointerTracker : IPathMethodHandler, IDisposable
         {
             var x = Interlocked.Read(ref _x);
             // Reads x then y, so it can briefly pair a new y with the previous x.
-            return x == long.MinValue ? X11.Pointer : (PixelPoint?)new PixelPoint((int)x, (int)Interlocked.Read(ref _y));
+            return x == long.MinValue ? X11.Pointer : new PixelPoint((int)x, (int)Interlocked.Read(ref _y));
         }
     }
 

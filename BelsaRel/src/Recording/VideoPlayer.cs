@@ -100,7 +100,7 @@ internal sealed partial class VideoPlayer : IDisposable
             long nanoseconds;
             // While a seek is pending, report its target so a scrub position doesn't jump back.
             // Example: 1,500,000,000 ns / 100 = 15,000,000 ticks, which is 1.5 s.
-            if ((_nextSeek ?? _seekingTo) is { } seeking) return TimeSpan.FromTicks((long)seeking / 100);
+            if ((_nextSeek ?? _seekingTo) is { } seeking) return TimeSpan.FromTicks(seeking / 100);
             if (gst_element_query_position(_pipeline, FormatTime, out nanoseconds) == 0 || nanoseconds < 0)
                 return TimeSpan.Zero;
             return TimeSpan.FromTicks(nanoseconds / 100);
@@ -177,7 +177,7 @@ internal sealed partial class VideoPlayer : IDisposable
         {
             if (!settled) return;
             _seekingTo = null;
-            if (_nextSeek is { } pending) SeekTo((long)pending);
+            if (_nextSeek is { } pending) SeekTo(pending);
             return;
         }
         if (!settled) return;
