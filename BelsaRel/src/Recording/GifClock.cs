@@ -27,7 +27,7 @@ internal sealed class GifClock
         // Taken from what has been written, not from the last frameEnd: ends at 33 and 66 ms give
         // 3 then 4. When the minimum lifts a delay, later frames absorb the surplus, though none
         // drops below 2.
-        long delay = Math.Clamp(total - _written, MinDelay, 65535);
+        long delay = Math.Clamp(total - _written, MinDelay, ushort.MaxValue);
         _written += delay;
         return (ushort)delay;
     }

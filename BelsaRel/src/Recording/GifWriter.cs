@@ -201,7 +201,7 @@ internal sealed partial class GifWriter : IDisposable
                 frameEncoder.GetMetadataQueryWriter(out var meta);
                 Keep(meta);
                 // Clamped so the cast to ushort cannot wrap: 0 becomes 2, 70000 becomes 65535.
-                Wic.SetUInt16(meta, "/grctlext/Delay", (ushort)Math.Clamp(delayHundredths, 2, 65535));
+                Wic.SetUInt16(meta, "/grctlext/Delay", (ushort)Math.Clamp(delayHundredths, 2, ushort.MaxValue));
 
                 // One byte per pixel and no row padding, so the stride is the width and the size
                 // is width * height.
