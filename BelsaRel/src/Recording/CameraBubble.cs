@@ -107,11 +107,10 @@ internal sealed class CameraBubble
     /// Sizes the bubble and places its window, with room for the shadow.
     private void Layout()
     {
-        var shape = _preferences.CameraShape;
         _window.Apply(
             _frame.Width,
             _frame.Height,
-            CameraBubbleGeometry.CornerRadius(shape, _frame.Width, _frame.Height),
+            CameraBubbleGeometry.CornerRadius(_preferences.CameraShape, _frame.Width, _frame.Height),
             _preferences.CameraMirrored);
 
         // The window is the frame plus ShadowRoom on every side, converted back to pixels. For

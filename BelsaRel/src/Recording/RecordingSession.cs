@@ -346,8 +346,7 @@ public sealed class RecordingSession
             var file = await recorder.FinishAsync(_gifFromVideo ? null : progress);
             if (_gifFromVideo)
                 file = await GifFromVideoAsync(file, progress);
-            var item = await RecordingStore.MakeAsync(file, _format, gif ? 1 : _monitor.Scale, _date);
-            End(item);
+            End(await RecordingStore.MakeAsync(file, _format, gif ? 1 : _monitor.Scale, _date));
         }
         catch (Exception ex) { Fail(ex.Message); }
     }
@@ -423,10 +422,9 @@ public sealed class RecordingSession
 
     private VideoRecorder.WindowSource WindowSource()
     {
-        var (width, height) = WindowRecording.OutputSize(_region.Width, _region.Height);
         // _output must be set before Place is called, because Place maps each overlay into this
         // output size.
-        _output = (width, height);
+        _output = WindowRecording.OutputSize(_region.Width, _region.Height);
         var places = new System.Collections.Generic.List<(nint, Box)>();
         foreach (var (handle, bounds) in OverlayWindows())
             places.Add((handle, Place(bounds)));
