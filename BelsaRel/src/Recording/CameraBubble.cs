@@ -107,11 +107,10 @@ internal sealed class CameraBubble
     /// Sizes the bubble and places its window, with room for the shadow.
     private void Layout()
     {
-        var shape = _preferences.CameraShape;
         _window.Apply(
             _frame.Width,
             _frame.Height,
-            CameraBubbleGeometry.CornerRadius(shape, _frame.Width, _frame.Height),
+            CameraBubbleGeometry.CornerRadius(_preferences.CameraShape, _frame.Width, _frame.Height),
             _preferences.CameraMirrored);
 
         // The window is the frame plus ShadowRoom on every side, converted back to pixels. For
@@ -194,10 +193,10 @@ internal sealed class CameraBubble
 
         // The feed is always requested at 1.5 times the Large width in pixels, so changing the
         // bubble size never needs a restart. For example, a width of 200 at scale 1.5 gives 450.
-        var size = (int)Math.Round(CameraBubbleGeometry.Width(Size.Large) * _monitor.Scale * 1.5);
+        var width = (int)Math.Round(CameraBubbleGeometry.Width(Size.Large) * _monitor.Scale * 1.5);
         var started = await _feed.StartAsync(
             _deviceId,
-            size,
+            width,
             frame => { if (!_closed) _window.ShowFrame(frame); });
         // Only the latest start updates the placeholder, and a failed start shows it.
         if (!_closed && start == _feedStarts) _window.ShowUnavailable(!started);
@@ -217,7 +216,7 @@ internal sealed class CameraBubble
             (Strings.Camera_RoundedRectangle, Shape.RoundedRectangle),
         })
         {
-            shape.Items.Add(Ui(title, _preferences.CameraShape == value,
+            shape.Items.Add(Item(title, _preferences.CameraShape == value,
                 () => _preferences.CameraShape = value));
         }
 
@@ -232,17 +231,17 @@ internal sealed class CameraBubble
             (Strings.Camera_Large, Size.Large),
         })
         {
-            size.Items.Add(Ui(title, _preferences.CameraSize == value,
+            size.Items.Add(Item(title, _preferences.CameraSize == value,
                 () => _preferences.CameraSize = value));
         }
 
         menu.Items.Add(shape);
         menu.Items.Add(size);
-        menu.Items.Add(Ui(Strings.Camera_Mirror, _preferences.CameraMirrored,
+        menu.Items.Add(Item(Strings.Camera_Mirror, _preferences.CameraMirrored,
             () => _preferences.CameraMirrored = !_preferences.CameraMirrored));
         menu.Items.Add(new System.Windows.Controls.Separator());
         // Hiding does nothing when OnHide is not set.
-        menu.Items.Add(Ui(Strings.Camera_Hide, false, () => OnHide?.Invoke()));
+        menu.Items.Add(Item(Strings.Camera_Hide, false, () => OnHide?.Invoke()));
         return menu;
     }
 
@@ -250,11 +249,11 @@ internal sealed class CameraBubble
     /// Only a checked item is made checkable, so that it shows its mark. The state is read when the
     /// menu is built, which happens on every right-click.
     /// </summary>
-    internal static System.Windows.Controls.MenuItem Ui(string title, bool on, Action action)
+    internal static System.Windows.Controls.MenuItem Item(string title, bool on, Action action)
     {
         var item = new System.Windows.Controls.MenuItem
         {
-            Header = (object?)title,
+            Header = title,
             IsCheckable = on,
             IsChecked = on
         };

@@ -201,7 +201,7 @@ internal sealed partial class GifWriter : IDisposable
                 frameEncoder.GetMetadataQueryWriter(out var meta);
                 Keep(meta);
                 // Clamped so the cast to ushort cannot wrap: 0 becomes 2, 70000 becomes 65535.
-                Wic.SetUInt16(meta, "/grctlext/Delay", (ushort)Math.Clamp(delayHundredths, 2, 65535));
+                Wic.SetUInt16(meta, "/grctlext/Delay", (ushort)Math.Clamp(delayHundredths, 2, ushort.MaxValue));
 
                 // One byte per pixel and no row padding, so the stride is the width and the size
                 // is width * height.
@@ -373,22 +373,22 @@ internal sealed partial class GifWriter : IDisposable
         {
             // The PROPVARIANT holds a raw pointer that the GC does not track, so the bytes are
             // copied to unmanaged memory.
-            var pin = Marshal.AllocCoTaskMem(value.Length);
+            var buffer = Marshal.AllocCoTaskMem(value.Length);
             try
             {
-                Marshal.Copy(value, 0, pin, value.Length);
+                Marshal.Copy(value, 0, buffer, value.Length);
                 var v = new PropVariant
                 {
                     Type = VtUI1Vector,
                     Count = (uint)value.Length,
-                    Elements = pin
+                    Elements = buffer
                 };
                 // The buffer is freed as soon as this returns, so the writer must not keep the
                 // pointer.
                 writer.SetMetadataByName(name, ref v);
             }
             finally
-                { Marshal.FreeCoTaskMem(pin); }
+                { Marshal.FreeCoTaskMem(buffer); }
         }
     }
 }
