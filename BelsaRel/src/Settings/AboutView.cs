@@ -15,7 +15,7 @@ namespace BelsaRel.Settings;
 // shrinks it for tighter hosts.
 public sealed class AboutView : StackPanel
 {
-    private readonly int _footer;
+    private readonly int _footerStart;
 
     public AboutView(bool compact)
     {
@@ -86,7 +86,7 @@ public sealed class AboutView : StackPanel
         }
         // Recorded just before the actions are added. TakeFooter moves every child from this index
         // on, so anything inserted above later must come before this line.
-        _footer = Children.Count;
+        _footerStart = Children.Count;
         Children.Add(actions);
         var links = new StackPanel
         {
@@ -114,12 +114,12 @@ public sealed class AboutView : StackPanel
             Margin = new Thickness(Margin.Left, 0, Margin.Right, Margin.Bottom),
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        while (Children.Count > _footer)
+        while (Children.Count > _footerStart)
         {
-            var child = Children[_footer];
+            var child = Children[_footerStart];
             // Removing at the same index shifts the next child into it, which preserves the
             // original order.
-            Children.RemoveAt(_footer);
+            Children.RemoveAt(_footerStart);
             footer.Children.Add(child);
         }
         Margin = new Thickness(Margin.Left, Margin.Top, Margin.Right, 0);
