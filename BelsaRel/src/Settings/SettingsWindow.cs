@@ -203,14 +203,14 @@ namespace BelsaRel.Settings
             privacyText.Margin = new Thickness(0, 4, 0, 8);
             privacy.Children.Add(privacyText);
             privacy.Children.Add(SettingsParts.Link(Strings.About_PrivacyPolicy, () => Open(privacyPolicy), privacyPolicy));
-            var agreement = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
+            var credits = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
             // Empty strings are skipped so they leave no blank line.
             foreach (var line in new[] { AppInfo.Copyright, Strings.About_MadeInSwitzerland }.Where((l) => l.Length > 0))
             {
                 var text = SettingsParts.Sub(line);
                 text.FontSize = 12;
                 text.Margin = new Thickness(2, 1, 0, 1);
-                agreement.Children.Add(text);
+                credits.Children.Add(text);
             }
             var page = SettingsParts.About(AppIcons.Logo(84),
                                            "Capture",
@@ -218,7 +218,7 @@ namespace BelsaRel.Settings
                                            Strings.About_Tagline,
                                            SettingsParts.Group(Strings.Settings_Links, links.ToArray()),
                                            SettingsParts.Group(Strings.Settings_TabPrivacy, privacy),
-                                           agreement);
+                                           credits);
             // Gives assistive technology the page's section title as its name.
             System.Windows.Automation.AutomationProperties.SetName(page, SectionTitle(SettingsSection.About));
             return page;
@@ -511,11 +511,11 @@ namespace BelsaRel.Settings
             {
                 choice.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding(nameof(Preferences.RecordShowKeystrokes)));
             }
-            var passwords = SettingsKit.Footer(Strings.Overlays_AllKeysWarning);
-            passwords.SetResourceReference(TextBlock.ForegroundProperty, "SystemFillColorCautionBrush");
+            var passwordNote = SettingsKit.Footer(Strings.Overlays_AllKeysWarning);
+            passwordNote.SetResourceReference(TextBlock.ForegroundProperty, "SystemFillColorCautionBrush");
             // The warning shows only when keystrokes are shown and every key is recorded.
             void RefreshPasswordNote() =>
-                passwords.Visibility = preferences.RecordShowKeystrokes && preferences.KeystrokeMode == KeystrokeMode.AllKeys ? Visibility.Visible : Visibility.Collapsed;
+                passwordNote.Visibility = preferences.RecordShowKeystrokes && preferences.KeystrokeMode == KeystrokeMode.AllKeys ? Visibility.Visible : Visibility.Collapsed;
             RefreshPasswordNote();
             PropertyChangedEventHandler keystrokesChanged = (_, e) =>
             {
@@ -550,7 +550,7 @@ namespace BelsaRel.Settings
                                                      SettingsKit.Row(Strings.Overlays_Keys, null, keys),
                                                      SettingsKit.Row(Strings.Overlays_Position, null, position)),
                                     SettingsKit.Footer(Strings.Overlays_KeystrokesNote),
-                                    passwords,
+                                    passwordNote,
                                     SettingsKit.Header(Strings.Overlays_Camera),
                                     SettingsKit.Card(SettingsKit.SwitchRow(Strings.Overlays_ShowCamera, nameof(Preferences.RecordShowCamera)),
                                                      access,
