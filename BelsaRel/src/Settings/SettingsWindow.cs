@@ -485,8 +485,8 @@ namespace BelsaRel.Settings
             var microphone = new ContentControl { Focusable = false };
             void Refresh()
             {
-                camera.Content = StatusText(Device.Camera);
-                microphone.Content = StatusText(Device.Microphone);
+                camera.Content = AccessStatus(Device.Camera);
+                microphone.Content = AccessStatus(Device.Microphone);
             }
             Refresh();
             // Coming back from System Settings is the moment the state can have changed
@@ -565,7 +565,7 @@ namespace BelsaRel.Settings
 
         // What each row shows for a device: a button to allow access while it is not
         // granted, and a checkmark once it is.
-        internal static FrameworkElement StatusText(Device device)
+        internal static FrameworkElement AccessStatus(Device device)
         {
             // Until access is granted, the row offers a button that opens the privacy settings for
             // that device.
@@ -592,7 +592,7 @@ namespace BelsaRel.Settings
             // SelectedValue through null and write a null CameraDeviceId, losing the stored
             // camera. It is attached again only after the stored choice is selected. Removing it
             // on the first call, when it was never attached, does nothing.
-            box.SelectionChanged -= Select;
+            box.SelectionChanged -= StoreCamera;
             box.Items.Clear();
             // "" is the choice, not "no selection"
             box.Items.Add(new ComboBoxItem
@@ -624,10 +624,10 @@ namespace BelsaRel.Settings
             box.SelectedValuePath = "Tag";
             // A null stored id selects the automatic entry.
             box.SelectedValue = preferences.CameraDeviceId ?? "";
-            box.SelectionChanged += Select;
+            box.SelectionChanged += StoreCamera;
         }
 
-        internal static void Select(object sender, SelectionChangedEventArgs e)
+        internal static void StoreCamera(object sender, SelectionChangedEventArgs e)
         {
             // "" and a missing selection are both stored as null, which means automatic.
             var id = (sender as ComboBox)?.SelectedValue as string ?? "";
