@@ -608,8 +608,7 @@ namespace BelsaRel.Settings
                                   Tag = id,
                               });
             }
-            // Item1 is the device id.
-            if (preferences.CameraDeviceId is { } chosen && cameras.All((c) => c.Item1 != chosen))
+            if (preferences.CameraDeviceId is { } chosen && cameras.All((c) => c.Id != chosen))
             {
                 // Keep a device that is unplugged for now selected rather than overwriting
                 // the stored choice with the automatic one.
