@@ -215,14 +215,14 @@ public sealed class ReviewWindow : Window {
 	void Thank(string text) {
 		// Set first, so a later close keeps no draft and SendAsync returns at once.
 		_done = true;
-		var ok = new StackPanel { Margin = new Thickness(24, 20, 24, 24) };
-		ok.Children.Add(Heading(Strings.Review_ThanksTitle));
-		ok.Children.Add(new TextBlock { Text = text, FontSize = 14, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(52, 4, 0, 0) });
+		var thanks = new StackPanel { Margin = new Thickness(24, 20, 24, 24) };
+		thanks.Children.Add(Heading(Strings.Review_ThanksTitle));
+		thanks.Children.Add(new TextBlock { Text = text, FontSize = 14, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(52, 4, 0, 0) });
 		var close = new Button { Content = Strings.Common_Close, MinWidth = 96, IsDefault = true, IsCancel = true };
 		if (Application.Current?.TryFindResource("AccentButtonStyle") is Style accent) close.Style = accent;
 		close.Click += (_, _) => this.CloseSafely();
 		// Replaces the whole content; the form and its inputs are gone from then on.
-		Compose(ok, close);
+		Compose(thanks, close);
 		// Close is both default and cancel, so Enter and Escape both close the window.
 		close.Focus();
 	}
