@@ -14,14 +14,14 @@ public static partial class ReviewRules
     public const int MaxName = 40;
 
     /// <summary>What a name may not contain, so it cannot be an e-mail address.</summary>
-    public const string RuleMark = "@";
+    public const string ForbiddenInName = "@";
 
     /// <summary>The first part of the draft that cannot be sent (rating, then name, then text), or null when it may be sent.</summary>
     public static ReviewField? Problem(ReviewDraft draft)
     {
         if (draft.Rating is < 1 or > 5) return ReviewField.Rating;
         var name = CleanName(draft.Name);
-        if (name.Contains(RuleMark, StringComparison.Ordinal) || Length(name) > MaxName) return ReviewField.Name;
+        if (name.Contains(ForbiddenInName, StringComparison.Ordinal) || Length(name) > MaxName) return ReviewField.Name;
         var length = Length(CleanText(draft.Text));
         if (length is < MinLength or > MaxLength) return ReviewField.Text;
         return null;

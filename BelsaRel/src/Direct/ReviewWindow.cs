@@ -178,7 +178,7 @@ public sealed class ReviewWindow : Window {
 		var (error, focus) = part switch {
 			ReviewField.Rating => (Strings.Review_ErrorRating, (UIElement)_rating),
 			ReviewField.Name => (string.Format(CultureInfo.CurrentCulture,
-				Strings.Review_ErrorName, ReviewRules.RuleMark, ReviewRules.MaxName), _name),
+				Strings.Review_ErrorName, ReviewRules.ForbiddenInName, ReviewRules.MaxName), _name),
 			ReviewField.Text => (string.Format(CultureInfo.CurrentCulture,
 				Strings.Review_ErrorText, ReviewRules.MinLength, ReviewRules.MaxLength), _text),
 			// The service may reject a field this build does not know.
