@@ -140,7 +140,7 @@ public static class DirectApp
                 if (quit.WaitOne())
                 {
                     // Quitting touches the application, so it is handed to the UI thread.
-                    app.Dispatcher.BeginInvoke((Action)InstallerAskedToQuit);
+                    app.Dispatcher.BeginInvoke(InstallerAskedToQuit);
                 }
             }
             catch (ObjectDisposedException)

@@ -90,7 +90,7 @@ internal static class InstallationIdSettings
                 ShowNote();
                 return;
             }
-            note.Dispatcher.BeginInvoke((Action)ShowNote);
+            note.Dispatcher.BeginInvoke(ShowNote);
         }
 
         settings.PropertyChanged += OnSettingChanged;

@@ -125,7 +125,7 @@ internal static class SettingsSyncSection
         Action changed = () =>
         {
             if (keep.Dispatcher.CheckAccess()) Load();
-            else keep.Dispatcher.BeginInvoke(new Action(Load));
+            else keep.Dispatcher.BeginInvoke(Load);
         };
         engine.StatusChanged += changed;
         if (owner is not null) owner.Closed += (_, _) => engine.StatusChanged -= changed;

@@ -530,7 +530,7 @@ namespace BelsaRel.Settings
             var size = SettingsKit.Choice<CameraSize>(nameof(Preferences.CameraSize), [(Strings.Camera_Small, CameraSize.Small), (Strings.Camera_Medium, CameraSize.Medium), (Strings.Camera_Large, CameraSize.Large)], 180);
             var mirror = SettingsKit.Switch(nameof(Preferences.CameraMirrored));
             // Settings rows carry no per-row IsEnabled, so tie each control to the switch.
-            foreach (System.Windows.Controls.Control control in new System.Windows.Controls.Control[] { camera, shape, size, mirror })
+            foreach (var control in new System.Windows.Controls.Control[] { camera, shape, size, mirror })
             {
                 control.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding(nameof(Preferences.RecordShowCamera)));
             }
