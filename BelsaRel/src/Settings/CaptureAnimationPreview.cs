@@ -59,8 +59,7 @@ internal sealed class AnimationPreview : Border
         _scene.Children.Add(_restingLayer);
         _scene.Children.Add(_pointer);
         _scene.Children.Add(_motionLayer);
-        var viewbox = new Viewbox { Child = _scene, Stretch = Stretch.Uniform };
-        Child = viewbox;
+        Child = new Viewbox { Child = _scene, Stretch = Stretch.Uniform };
         Loaded += (_, _) => Start();
         Unloaded += (_, _) => Stop();
         // Shows the first frame at once, so the preview is not blank before Loaded starts the
