@@ -67,7 +67,7 @@ internal static class WindowKit
                 // Copied because previous is one variable reassigned on every pass; the handlers
                 // below must keep this pair's row.
                 var before = previous;
-                void place()
+                void UpdateDivider()
                 {
                     // With rows A, B and C where B is hidden, both dividers next to B hide, so A
                     // and C meet with no rule between them.
@@ -75,14 +75,14 @@ internal static class WindowKit
                 }
                 before.PropertyChanged += (_, args) =>
                 {
-                    if (args.Property == Visual.IsVisibleProperty) place();
+                    if (args.Property == Visual.IsVisibleProperty) UpdateDivider();
                 };
                 row.PropertyChanged += (_, args) =>
                 {
-                    if (args.Property == Visual.IsVisibleProperty) place();
+                    if (args.Property == Visual.IsVisibleProperty) UpdateDivider();
                 };
                 // Sets the starting state; the handlers only react to later changes.
-                place();
+                UpdateDivider();
                 stack.Children.Add(divider);
             }
             stack.Children.Add(row);
