@@ -77,10 +77,10 @@ public sealed class TextWindow : Window
         ("PipeWire", "MIT", "https://pipewire.org"),
     ];
 
-    internal static Control ComponentCard((string, string, string)[] items)
+    internal static Control ComponentCard((string Name, string License, string Link)[] items)
     {
         var card = WindowKit.Card(items
-            .Select(c => (Control)WindowKit.Row(c.Item1, c.Item2, AboutView.Link(c.Item3.Replace("https://", ""), () => FileManager.Open(c.Item3), 0), null))
+            .Select(c => (Control)WindowKit.Row(c.Name, c.License, AboutView.Link(c.Link.Replace("https://", ""), () => FileManager.Open(c.Link), 0), null))
             .ToArray());
         card.Margin = new(0, 8, 0, 0);
         return card;
