@@ -203,14 +203,14 @@ namespace BelsaRel.Settings
             privacyText.Margin = new Thickness(0, 4, 0, 8);
             privacy.Children.Add(privacyText);
             privacy.Children.Add(SettingsParts.Link(Strings.About_PrivacyPolicy, () => Open(privacyPolicy), privacyPolicy));
-            var agreement = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
+            var credits = new StackPanel { Margin = new Thickness(0, 18, 0, 0) };
             // Empty strings are skipped so they leave no blank line.
             foreach (var line in new[] { AppInfo.Copyright, Strings.About_MadeInSwitzerland }.Where((l) => l.Length > 0))
             {
                 var text = SettingsParts.Sub(line);
                 text.FontSize = 12;
                 text.Margin = new Thickness(2, 1, 0, 1);
-                agreement.Children.Add(text);
+                credits.Children.Add(text);
             }
             var page = SettingsParts.About(AppIcons.Logo(84),
                                            "Capture",
@@ -218,7 +218,7 @@ namespace BelsaRel.Settings
                                            Strings.About_Tagline,
                                            SettingsParts.Group(Strings.Settings_Links, links.ToArray()),
                                            SettingsParts.Group(Strings.Settings_TabPrivacy, privacy),
-                                           agreement);
+                                           credits);
             // Gives assistive technology the page's section title as its name.
             System.Windows.Automation.AutomationProperties.SetName(page, SectionTitle(SettingsSection.About));
             return page;
@@ -485,8 +485,8 @@ namespace BelsaRel.Settings
             var microphone = new ContentControl { Focusable = false };
             void Refresh()
             {
-                camera.Content = StatusText(Device.Camera);
-                microphone.Content = StatusText(Device.Microphone);
+                camera.Content = AccessStatus(Device.Camera);
+                microphone.Content = AccessStatus(Device.Microphone);
             }
             Refresh();
             // Coming back from System Settings is the moment the state can have changed
@@ -511,11 +511,11 @@ namespace BelsaRel.Settings
             {
                 choice.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding(nameof(Preferences.RecordShowKeystrokes)));
             }
-            var passwords = SettingsKit.Footer(Strings.Overlays_AllKeysWarning);
-            passwords.SetResourceReference(TextBlock.ForegroundProperty, "SystemFillColorCautionBrush");
+            var passwordNote = SettingsKit.Footer(Strings.Overlays_AllKeysWarning);
+            passwordNote.SetResourceReference(TextBlock.ForegroundProperty, "SystemFillColorCautionBrush");
             // The warning shows only when keystrokes are shown and every key is recorded.
             void RefreshPasswordNote() =>
-                passwords.Visibility = preferences.RecordShowKeystrokes && preferences.KeystrokeMode == KeystrokeMode.AllKeys ? Visibility.Visible : Visibility.Collapsed;
+                passwordNote.Visibility = preferences.RecordShowKeystrokes && preferences.KeystrokeMode == KeystrokeMode.AllKeys ? Visibility.Visible : Visibility.Collapsed;
             RefreshPasswordNote();
             PropertyChangedEventHandler keystrokesChanged = (_, e) =>
             {
@@ -530,7 +530,7 @@ namespace BelsaRel.Settings
             var size = SettingsKit.Choice<CameraSize>(nameof(Preferences.CameraSize), [(Strings.Camera_Small, CameraSize.Small), (Strings.Camera_Medium, CameraSize.Medium), (Strings.Camera_Large, CameraSize.Large)], 180);
             var mirror = SettingsKit.Switch(nameof(Preferences.CameraMirrored));
             // Settings rows carry no per-row IsEnabled, so tie each control to the switch.
-            foreach (System.Windows.Controls.Control control in new System.Windows.Controls.Control[] { camera, shape, size, mirror })
+            foreach (var control in new System.Windows.Controls.Control[] { camera, shape, size, mirror })
             {
                 control.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding(nameof(Preferences.RecordShowCamera)));
             }
@@ -550,7 +550,7 @@ namespace BelsaRel.Settings
                                                      SettingsKit.Row(Strings.Overlays_Keys, null, keys),
                                                      SettingsKit.Row(Strings.Overlays_Position, null, position)),
                                     SettingsKit.Footer(Strings.Overlays_KeystrokesNote),
-                                    passwords,
+                                    passwordNote,
                                     SettingsKit.Header(Strings.Overlays_Camera),
                                     SettingsKit.Card(SettingsKit.SwitchRow(Strings.Overlays_ShowCamera, nameof(Preferences.RecordShowCamera)),
                                                      access,
@@ -565,7 +565,7 @@ namespace BelsaRel.Settings
 
         // What each row shows for a device: a button to allow access while it is not
         // granted, and a checkmark once it is.
-        internal static FrameworkElement StatusText(Device device)
+        internal static FrameworkElement AccessStatus(Device device)
         {
             // Until access is granted, the row offers a button that opens the privacy settings for
             // that device.
@@ -592,7 +592,7 @@ namespace BelsaRel.Settings
             // SelectedValue through null and write a null CameraDeviceId, losing the stored
             // camera. It is attached again only after the stored choice is selected. Removing it
             // on the first call, when it was never attached, does nothing.
-            box.SelectionChanged -= Select;
+            box.SelectionChanged -= StoreCamera;
             box.Items.Clear();
             // "" is the choice, not "no selection"
             box.Items.Add(new ComboBoxItem
@@ -608,8 +608,7 @@ namespace BelsaRel.Settings
                                   Tag = id,
                               });
             }
-            // Item1 is the device id.
-            if (preferences.CameraDeviceId is { } chosen && cameras.All((c) => c.Item1 != chosen))
+            if (preferences.CameraDeviceId is { } chosen && cameras.All((c) => c.Id != chosen))
             {
                 // Keep a device that is unplugged for now selected rather than overwriting
                 // the stored choice with the automatic one.
@@ -624,10 +623,10 @@ namespace BelsaRel.Settings
             box.SelectedValuePath = "Tag";
             // A null stored id selects the automatic entry.
             box.SelectedValue = preferences.CameraDeviceId ?? "";
-            box.SelectionChanged += Select;
+            box.SelectionChanged += StoreCamera;
         }
 
-        internal static void Select(object sender, SelectionChangedEventArgs e)
+        internal static void StoreCamera(object sender, SelectionChangedEventArgs e)
         {
             // "" and a missing selection are both stored as null, which means automatic.
             var id = (sender as ComboBox)?.SelectedValue as string ?? "";
