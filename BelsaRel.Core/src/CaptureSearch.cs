@@ -105,7 +105,7 @@ public static class CaptureSearch
         {
             SearchEntry? entry = entryOf(file.Path);
             var boxes = new List<(int Line, int Start, int Length)>();
-            var viaCodePlain = new List<string>();
+            var codeTerms = new List<string>();
             var codeBoxes = new List<OcrBox>();
             // Counts terms found in the text or a code. A term met only by the date does not add
             // to it.
@@ -132,7 +132,7 @@ public static class CaptureSearch
                     Compare.IndexOf(codes, Compact(term).Text, Comparison) >= 0)
                 {
                     matched++;
-                    viaCodePlain.Add(term);
+                    codeTerms.Add(term);
                     codeBoxes.AddRange(CodeBoxesOf(entry!, term));
                     continue;
                 }
@@ -150,7 +150,7 @@ public static class CaptureSearch
             // gets none.
             var excerpt = entry == null ? null :
                 boxes.Count > 0 ? Excerpt(entry, boxes) :
-                viaCodePlain.Count > 0 ? CodesExcerpt(entry.Codes!, viaCodePlain) : null;
+                codeTerms.Count > 0 ? CodesExcerpt(entry.Codes!, codeTerms) : null;
             hits.Add(new(file, entry, overlay, excerpt, matched, terms.Count));
         }
         return hits.OrderByDescending(h => h.TextTerms).ThenByDescending(h => h.File.Date).ToList();
@@ -405,12 +405,12 @@ public static class CaptureSearch
                 yield return date.ToString(format, culture);
             // The culture's short date both with two-digit day and month and
             // with one-digit ones, each with a four- and a two-digit year.
-            var format2 = culture.DateTimeFormat.ShortDatePattern;
-            // For a short pattern "M/d/yyyy", days is "MM/dd/yyyy". For "dd.MM.yyyy", months
+            var shortPattern = culture.DateTimeFormat.ShortDatePattern;
+            // For a short pattern "M/d/yyyy", twoDigit is "MM/dd/yyyy". For "dd.MM.yyyy", oneDigit
             // becomes "d.M.yyyy".
-            string days = SingleDay.Replace(SingleMonth.Replace(format2, "MM"), "dd");
-            string months = format2.Replace("dd", "d").Replace("MM", "M");
-            foreach (string pattern in new[] { days, months })
+            string twoDigit = SingleDay.Replace(SingleMonth.Replace(shortPattern, "MM"), "dd");
+            string oneDigit = shortPattern.Replace("dd", "d").Replace("MM", "M");
+            foreach (string pattern in new[] { twoDigit, oneDigit })
             {
                 yield return date.ToString(pattern, culture);
                 // A pattern without yyyy yields the same string twice.
