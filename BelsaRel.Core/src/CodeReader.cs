@@ -58,10 +58,10 @@ public static class CodeReader
 
                 // Only a code whose bars were measured is reported. The margin grows with the bar
                 // step: a step of 6 gives 16 pixels.
-                if (Bars(pixels, w, h, s, result.Text) is CodeBox found1)
+                if (Bars(pixels, w, h, s, result.Text) is CodeBox bars)
                 {
-                    found.Add(new FoundCode(result.Text, result.BarcodeFormat, found1.Clamped(w, h)));
-                    Blank(pixels, w, h, Grown(found1, (s.Step * 2) + 4));
+                    found.Add(new FoundCode(result.Text, result.BarcodeFormat, bars.Clamped(w, h)));
+                    Blank(pixels, w, h, Grown(bars, (s.Step * 2) + 4));
                 }
                 else
                 {
@@ -248,7 +248,7 @@ public static class CodeReader
 
         var seen = new bool[grid.Length];
         var regions = new List<(int, int, int, int)>();
-        var stack = new Queue<int>();
+        var queue = new Queue<int>();
         for (int start = 0; start < grid.Length; start++)
         {
             if (!grid[start] || seen[start])
@@ -258,10 +258,10 @@ public static class CodeReader
 
             int x0 = cw, y0 = ch, x1 = 0, y1 = 0;
             seen[start] = true;
-            stack.Enqueue(start);
-            while (stack.Count > 0)
+            queue.Enqueue(start);
+            while (queue.Count > 0)
             {
-                int i = stack.Dequeue();
+                int i = queue.Dequeue();
                 int cx = i % cw, cy = i / cw;
                 x0 = Math.Min(x0, cx); x1 = Math.Max(x1, cx);
                 y0 = Math.Min(y0, cy); y1 = Math.Max(y1, cy);
@@ -283,7 +283,7 @@ public static class CodeReader
                         }
 
                         seen[j] = true;
-                        stack.Enqueue(j);
+                        queue.Enqueue(j);
                     }
                 }
             }
@@ -333,14 +333,14 @@ public static class CodeReader
             float t = points.Min(p => p.Y), b = points.Max(p => p.Y);
             // The longer spread of the points is taken as the run of bars. A tie counts as
             // horizontal.
-            bool across = r - l >= b - t;
-            double length = across ? r - l : b - t;
+            bool horizontal = r - l >= b - t;
+            double length = horizontal ? r - l : b - t;
             if (length < 8)
             {
                 return null;
             }
 
-            return across
+            return horizontal
                 ? new LinearScan(true, points.Average(p => p.Y), l, length)
                 : new LinearScan(false, points.Average(p => p.X), t, length);
         }
