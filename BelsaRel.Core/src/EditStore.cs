@@ -251,7 +251,7 @@ public sealed class EditStore
 	/// </summary>
 	public void TidyUp(DateTime? now = null)
 	{
-		var deadline = now ?? DateTime.Now;
+		var current = now ?? DateTime.Now;
 		if (!Directory.Exists(Folder))
 			return;
 
@@ -267,7 +267,7 @@ public sealed class EditStore
 					throw new FormatException();
 
 				// Inside the grace period a record is kept whatever its file now holds.
-				if (deadline - saved <= KeepsOrphansFor)
+				if (current - saved <= KeepsOrphansFor)
 					continue;
 
 				// The file still hashes to this key, so the record is reachable and is kept
@@ -279,7 +279,7 @@ public sealed class EditStore
 			catch
 			{
 				// A record that cannot be read still gets its grace period, counted from its folder.
-				if (deadline - Directory.GetCreationTime(directory) <= KeepsOrphansFor)
+				if (current - Directory.GetCreationTime(directory) <= KeepsOrphansFor)
 					continue;
 			}
 
