@@ -70,20 +70,20 @@ public sealed record GifStructure(
                     var label = data[position + 1];
                     // This is the position of the length byte of the first sub-block, which is the
                     // extension's own fixed header.
-                    var blockSize = position + 2;
+                    var header = position + 2;
                     // The header holds the packed byte, then the delay low and high bytes. A
                     // length of at least four keeps both delay bytes inside the block.
-                    if (label == 0xF9 && data[blockSize] >= 4) // the graphic control extension
+                    if (label == 0xF9 && data[header] >= 4) // the graphic control extension
                     {
-                        delay = data[blockSize + 2] | (data[blockSize + 3] << 8);
+                        delay = data[header + 2] | (data[header + 3] << 8);
                     }
 
-                    if (label == 0xFF && data[blockSize] == 11 &&
-                        Encoding.ASCII.GetString(data.Slice(blockSize + 1, 11)) == "NETSCAPE2.0")
+                    if (label == 0xFF && data[header] == 11 &&
+                        Encoding.ASCII.GetString(data.Slice(header + 1, 11)) == "NETSCAPE2.0")
                     {
                         // The first data sub-block follows the 11-byte identifier. Sub-block id 1
                         // carries the 16-bit little-endian loop count.
-                        var sub = blockSize + 12;
+                        var sub = header + 12;
                         if (data[sub] >= 3 && data[sub + 1] == 1)
                         {
                             loopCount = data[sub + 2] | (data[sub + 3] << 8);
@@ -92,7 +92,7 @@ public sealed record GifStructure(
 
                     // Skipping from the header's length byte passes the header and all data
                     // sub-blocks, since the header is length-prefixed too.
-                    position = SkipSubBlocks(data, blockSize);
+                    position = SkipSubBlocks(data, header);
                     break;
 
                 case 0x2C: // the image descriptor
