@@ -288,7 +288,7 @@ public static partial class GifWriter
 		{
 			// For the first half of the palette the box to split is chosen by population times range,
 			// after that by range alone.
-			var biggestPopulationLoss = boxes.Count < maxColours / 2;
+			var byPopulation = boxes.Count < maxColours / 2;
 			var split = -1;
 			var bestLoss = 0.0;
 			for (var i = 0; i < boxes.Count; i++)
@@ -299,7 +299,7 @@ public static partial class GifWriter
 				if (box.Length < 2 || box.LongestRange == 0)
 					continue;
 
-				var loss = biggestPopulationLoss
+				var loss = byPopulation
 					? (double)box.Population * box.LongestRange
 					: box.LongestRange;
 				if (loss > bestLoss)
@@ -342,21 +342,21 @@ public static partial class GifWriter
 		for (var b = 0; b < boxes.Count; b++)
 		{
 			var box = boxes[b];
-			long r = 0, g = 0, bAvg = 0;
+			long red = 0, green = 0, blue = 0;
 			for (var cell = box.Start; cell < box.Start + box.Length; cell++)
 			{
 				var key = cells[cell];
-				r += sumR[key];
-				g += sumG[key];
-				bAvg += sumB[key];
+				red += sumR[key];
+				green += sumG[key];
+				blue += sumB[key];
 			}
 
 			// The floor of one guards the division. Adding half the population first rounds to
 			// nearest: sums of 5 over 2 pixels give 3.
 			var population = Math.Max(1L, box.Population);
-			means[b * 3] = (int)((r + population / 2) / population);
-			means[b * 3 + 1] = (int)((g + population / 2) / population);
-			means[b * 3 + 2] = (int)((bAvg + population / 2) / population);
+			means[b * 3] = (int)((red + population / 2) / population);
+			means[b * 3 + 1] = (int)((green + population / 2) / population);
+			means[b * 3 + 2] = (int)((blue + population / 2) / population);
 			palette[b * 3] = (byte)means[b * 3];
 			palette[b * 3 + 1] = (byte)means[b * 3 + 1];
 			palette[b * 3 + 2] = (byte)means[b * 3 + 2];
@@ -366,13 +366,13 @@ public static partial class GifWriter
 		var nearest = new short[HistogramSize];
 		Array.Fill(nearest, (short)-1);
 		var boxCount = boxes.Count;
-		var at2 = 0;
+		var pixel = 0;
 		var alphaAt = 3;
-		while (at2 < indices.Length)
+		while (pixel < indices.Length)
 		{
 			if (rgba[alphaAt] < TransparentBelow)
 			{
-				at2++;
+				pixel++;
 				alphaAt += 4;
 				continue;
 			}
@@ -408,8 +408,8 @@ public static partial class GifWriter
 				nearest[key] = (short)index;
 			}
 
-			indices[at2] = (byte)index;
-			at2++;
+			indices[pixel] = (byte)index;
+			pixel++;
 			alphaAt += 4;
 		}
 
