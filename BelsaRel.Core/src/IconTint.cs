@@ -14,7 +14,7 @@ public static class IconTint
         // Reads come from this copy, so pixels already darkened never change the saturation or
         // blue tests of later pixels.
         var source = (byte[])bgra.Clone();
-        var markedEdges = new bool[width * height];
+        var marked = new bool[width * height];
 
         // The gray target depends on each pixel's own brightness, and the blue channel keeps
         // a small cast so the shadow doesn't turn flat gray.
@@ -32,10 +32,10 @@ public static class IconTint
                 // Low-saturation pixels blend toward gray; saturated pixels pass through unchanged.
                 var strength = Math.Clamp(1 - (saturation - 0.05) / 0.07, 0, 1);
                 // Near-white pixels directly below a marked pixel extend the marked region.
-                var fromAbove = blue >= red && min >= 0.96 && y > 0 && markedEdges[i / 4 - width];
+                var fromAbove = blue >= red && min >= 0.96 && y > 0 && marked[i / 4 - width];
                 if (IsSelectionBlue(source, i) || fromAbove)
                 {
-                    markedEdges[i / 4] = true;
+                    marked[i / 4] = true;
                     continue;
                 }
                 if (strength == 0) continue;
@@ -61,8 +61,8 @@ public static class IconTint
         if (bgra[i + 3] < 255 || blue < green || blue < red || blue < 200) return false;
         // For example, blue 255 with the weaker channel at 200 gives 55/255, about 0.22, which is
         // kept.
-        var roundness = (double)(blue - Math.Min(red, green)) / blue;
-        return roundness is >= 0.08 and <= 0.45;
+        var lead = (double)(blue - Math.Min(red, green)) / blue;
+        return lead is >= 0.08 and <= 0.45;
     }
 
     private static byte ToByte(double value) => (byte)Math.Round(255 * Math.Clamp(value, 0, 1));
