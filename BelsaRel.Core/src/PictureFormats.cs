@@ -103,7 +103,7 @@ public static class PictureFormats
                 q += size;
             }
 
-            (int Width, int Height)? width = null;
+            (int Width, int Height)? dimensions = null;
             var rotation = 0;
             for (var q = iprpStart; q + 8 <= iprpEnd;)
             {
@@ -116,7 +116,7 @@ public static class PictureFormats
                     var version = data[at];
                     // Bit 0 of the flags selects 16-bit association entries. The top bit of each
                     // entry is the essential flag and is masked off.
-                    var f3 = data[at + 3];
+                    var flags = data[at + 3];
                     var count = ReadU32(data, at + 4);
                     at += 8;
 
@@ -129,7 +129,7 @@ public static class PictureFormats
                         for (var a = 0; a < associations; a++)
                         {
                             int index;
-                            if ((f3 & 1) != 0) { index = ReadU16(data, at) & 0x7FFF; at += 2; }
+                            if ((flags & 1) != 0) { index = ReadU16(data, at) & 0x7FFF; at += 2; }
                             else { index = data[at] & 0x7F; at += 1; }
 
                             // Associations for other items, and indexes outside the list, are read
@@ -141,7 +141,7 @@ public static class PictureFormats
                             // ispe is a full box: width and height follow four bytes of version
                             // and flags.
                             if (type == "ispe")
-                                width = ((int)ReadU32(data, dataStart + 4), (int)ReadU32(data, dataStart + 8));
+                                dimensions = ((int)ReadU32(data, dataStart + 4), (int)ReadU32(data, dataStart + 8));
                             else if (type == "irot")
                                 rotation = data[dataStart] & 0x3;
                         }
@@ -152,7 +152,7 @@ public static class PictureFormats
 
             // A 32-bit size above int.MaxValue becomes negative when cast and is rejected here
             // along with zero.
-            if (width is not (var w, var h) || w <= 0 || h <= 0)
+            if (dimensions is not (var w, var h) || w <= 0 || h <= 0)
                 return null;
             return rotation % 2 == 1 ? (h, w) : (w, h);
         }
