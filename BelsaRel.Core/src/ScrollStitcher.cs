@@ -124,7 +124,7 @@ public sealed class ScrollStitcher
         // Example: 1000 px wide gives a 40 px gutter; 200 px wide gives 20 px.
         int gutter = (int)Math.Min(image.Width / 10.0, 40);
         int usableWidth = image.Width - gutter;
-        var ramp = new byte[_columns * height];
+        var signature = new byte[_columns * height];
         var pixels = image.Pixels;
         int stride = image.Stride;
         for (int y = 0; y < height; y++)
@@ -144,10 +144,10 @@ public sealed class ScrollStitcher
                     // each value in 0–255.
                     sum += pixels[i + 2] * 77 + pixels[i + 1] * 150 + pixels[i] * 29 >> 8;
                 }
-                ramp[y * _columns + c] = (byte)(sum / (to - from));
+                signature[y * _columns + c] = (byte)(sum / (to - from));
             }
         }
-        return new Frame(image, ramp);
+        return new Frame(image, signature);
     }
 
     private double MeanDifference(byte[] previous, byte[] current,
@@ -159,10 +159,10 @@ public sealed class ScrollStitcher
         long total = 0, samples = 0;
         for (int i = 0; i < count; i += step)
         {
-            int privateRow = (previousRow + i) * columns;
+            int previousOffset = (previousRow + i) * columns;
             int currentOffset = (currentRow + i) * columns;
             for (int c = 0; c < columns; c++)
-                total += Math.Abs(previous[privateRow + c] - current[currentOffset + c]);
+                total += Math.Abs(previous[previousOffset + c] - current[currentOffset + c]);
             samples += columns;
         }
         return (double)total / Math.Max(samples, 1);
@@ -216,10 +216,10 @@ public sealed class ScrollStitcher
             {
                 // Previous row y+shift pairs with current row y, which means the content moved up
                 // by shift.
-                int privateRow = (top + y + shift) * columns;
+                int previousOffset = (top + y + shift) * columns;
                 int currentOffset = (top + y) * columns;
                 for (int c = 0; c < columns; c++) total += Math.Abs(
-                    previousSignature[privateRow + c] - currentSignature[currentOffset + c]);
+                    previousSignature[previousOffset + c] - currentSignature[currentOffset + c]);
                 samples += columns;
                 if (total > cutoff) { exceeded = true; break; }
             }
