@@ -193,16 +193,16 @@ public sealed class RecentEdits
             var images = new Dictionary<string, byte[]>();
             if (obj["images"] is JsonArray imageList)
             {
-                foreach (var node in imageList.Select(n => (string?)n))
+                foreach (var name in imageList.Select(n => (string?)n))
                 {
                     // One bad name fails the whole read rather than dropping that image. A missing
                     // image file also ends in null.
-                    if (string.IsNullOrEmpty(node) || node != Path.GetFileName(node))
+                    if (string.IsNullOrEmpty(name) || name != Path.GetFileName(name))
                     {
                         return null;
                     }
 
-                    images[node] = File.ReadAllBytes(Path.Combine(ImagesFolder(id), node));
+                    images[name] = File.ReadAllBytes(Path.Combine(ImagesFolder(id), name));
                 }
             }
 
