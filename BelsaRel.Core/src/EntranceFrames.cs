@@ -110,9 +110,9 @@ public static class EntranceFrames
                 var pos = LerpPoint(startCenter, center, AnimationEasing.BackOut(raiseT, 0.6));
                 // Starting from 1.04 continues the swell the first phase ended on, so nothing
                 // jumps at t = 0.22.
-                var size = AnimationEasing.Lerp(start.Width * 1.04, final.Width, raiseEased);
-                var height1 = AnimationEasing.Lerp(start.Height * 1.04, final.Height, raiseEased);
-                return [new Sprite(SpriteKind.Picture, AnimBox.At(pos, size, height1)) { Shadow = 1 - raiseEased }];
+                var raiseWidth = AnimationEasing.Lerp(start.Width * 1.04, final.Width, raiseEased);
+                var raiseHeight = AnimationEasing.Lerp(start.Height * 1.04, final.Height, raiseEased);
+                return [new Sprite(SpriteKind.Picture, AnimBox.At(pos, raiseWidth, raiseHeight)) { Shadow = 1 - raiseEased }];
             case Entrance.Card:
                 // A white-framed card fades in below, then flies into place,
                 // shedding its frame over the second half of the flight.
