@@ -22,13 +22,13 @@ public static class OcrTiling
         // Only captures under 2500×1500 are doubled. The factor is then lowered so the scaled
         // width stays within the widest limit. For example, width 10400 gives factor 0.5.
         var factor = height < 1500 && width < 2500 ? 2d : 1d;
-        var widest = Math.Min(maxDimension, (double)Widest);
+        var widest = Math.Min(maxDimension, Widest);
         if (width * factor > widest) factor = widest / width;
         var scaledWidth = Math.Max(1, (int)Math.Round(width * factor));
         var scaledHeight = Math.Max(1, (int)Math.Round(height * factor));
 
         var strips = new List<Strip>();
-        var tallest = (int)Math.Min(maxDimension, (double)Tallest);
+        var tallest = (int)Math.Min(maxDimension, Tallest);
         if (scaledHeight <= tallest)
         {
             strips.Add(new Strip(0, scaledHeight, 0, scaledHeight));

@@ -88,7 +88,7 @@ public static class SmartFill
         }
 
         // A working copy of the image where the selection is unknown until it is filled.
-        var work = (double[])Array.ConvertAll(rgba, b => (double)b);
+        var work = Array.ConvertAll(rgba, b => (double)b);
         var known = new bool[imageWidth * imageHeight];
         Array.Fill(known, true);
         for (int yy = y0; yy < y1; yy++) for (int xx = x0; xx < x1; xx++) known[yy * imageWidth + xx] = false;
