@@ -48,8 +48,7 @@ public static class CodeReader
 
             if (CodeFormats.IsLinear(result.BarcodeFormat))
             {
-                var scan = LinearScan.Of(result.ResultPoints);
-                if (scan is not LinearScan s)
+                if (LinearScan.Of(result.ResultPoints) is not LinearScan s)
                 {
                     // A scan shorter than 8 pixels gives nothing to blank, and the next pass would
                     // find the same code, so the search stops.
