@@ -6,7 +6,7 @@ using BelsaRel.Core;
 namespace BelsaRel.Editor;
 
 /// <summary>One searchable source of captures: the recents catalog (a local folder) or the cloud library.
-/// Each owns its own warm index, so switching sources never rebuilds (§各庫各自索引——切換即用). Provider-specific capabilities
+/// Each owns its own warm index, so switching sources never rebuilds. Provider-specific capabilities
 /// (pin/star/cloud flag) are read off the concrete <see cref="RecentFile"/>; this interface only
 /// carries what's common to every source (list, thumbnail, open, reveal, liveness, file lookup for the filter row).</summary>
 internal interface ICaptureSearchSource
