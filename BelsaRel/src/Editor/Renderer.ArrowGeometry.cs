@@ -24,16 +24,16 @@ internal sealed class ArrowGeometry : IDisposable
 
     public static ArrowGeometry? Make(Point start, Point end, Point? control, ArrowStyle style, double width, double scale)
     {
-        Point[] Head(Point tip, Point to, double length, double halfWidth)
+        Point[] Head(Point tip, Point direction, double length, double halfWidth)
         {
             // The direction is a unit vector pointing into the tip. The barbs sit halfWidth either
             // side of the point that is length behind the tip, in the order barb, tip, barb.
-            Point trailing = new(tip.X - to.X * length, tip.Y - to.Y * length);
+            Point trailing = new(tip.X - direction.X * length, tip.Y - direction.Y * length);
             return
             [
-                new Point(trailing.X - to.Y * halfWidth, trailing.Y + to.X * halfWidth),
+                new Point(trailing.X - direction.Y * halfWidth, trailing.Y + direction.X * halfWidth),
                 tip,
-                new Point(trailing.X + to.Y * halfWidth, trailing.Y - to.X * halfWidth),
+                new Point(trailing.X + direction.Y * halfWidth, trailing.Y - direction.X * halfWidth),
             ];
         }
 
@@ -89,7 +89,7 @@ internal sealed class ArrowGeometry : IDisposable
         bool taper = style == ArrowStyle.Tapered;
         double trailing = style == ArrowStyle.Tapered ? Math.Max(width * 0.2, 0.7 * scale) : width * 0.3;
         double atHead = taper ? width * 0.62 : width * 0.3;
-        double archShaftWidth = taper ? width * 0.8 : width;
+        double shaftWidth = taper ? width * 0.8 : width;
         double shaftStart = pointsBothWays ? reach : 0;
         double shaftEnd = total - reach;
 
@@ -140,7 +140,7 @@ internal sealed class ArrowGeometry : IDisposable
         {
             Outline = Closed(outline),
             Shaft = Open(shaftPoints),
-            ShaftWidth = archShaftWidth,
+            ShaftWidth = shaftWidth,
             Heads = heads,
             HeadLength = headLength,
             HeadHalfWidth = headHalfWidth,
