@@ -66,22 +66,22 @@ internal static class EyedropperCursor
         {
             // This scales every drawing call up to the Pop below. The two must stay paired.
             dc.PushTransform(new ScaleTransform(scale, scale));
-            var pipetteGeometry = Geometry.Parse(
+            var bulbGeometry = Geometry.Parse(
                 "M11.3,5.5 L13.9,2.9 A2.3,2.3 0 0 1 17.1,6.1 L14.5,8.7 Z");
-            var dropletGeometry = new GeometryGroup();
-            dropletGeometry.Children.Add(Geometry.Parse("M10.2,4.8 L15.2,9.8"));
-            dropletGeometry.Children.Add(Geometry.Parse(
+            var tubeGeometry = new GeometryGroup();
+            tubeGeometry.Children.Add(Geometry.Parse("M10.2,4.8 L15.2,9.8"));
+            tubeGeometry.Children.Add(Geometry.Parse(
                 "M12,7.4 L5.6,13.8 L4.9,15.1 L3.6,16.4 M12.6,8 L6.2,14.4 L4.9,15.1"));
 
             // White halo first, then the glyph in black.
             var halo = Outline(Brushes.White, 3.4);
             // The halo pen is 1.8 units wider than the glyph pen, so 0.9 units of white show past
             // each black edge. It must be drawn before the black.
-            dc.DrawGeometry(Brushes.White, halo, pipetteGeometry);
-            dc.DrawGeometry(null, halo, dropletGeometry);
+            dc.DrawGeometry(Brushes.White, halo, bulbGeometry);
+            dc.DrawGeometry(null, halo, tubeGeometry);
             var glyph = Outline(Brushes.Black, 1.6);
-            dc.DrawGeometry(Brushes.Black, null, pipetteGeometry);
-            dc.DrawGeometry(null, glyph, dropletGeometry);
+            dc.DrawGeometry(Brushes.Black, null, bulbGeometry);
+            dc.DrawGeometry(null, glyph, tubeGeometry);
             dc.Pop();
         }
 
