@@ -66,12 +66,10 @@ internal static class EyedropperCursor
         {
             // This scales every drawing call up to the Pop below. The two must stay paired.
             dc.PushTransform(new ScaleTransform(scale, scale));
-            var bulbGeometry = Geometry.Parse(
-                "M11.3,5.5 L13.9,2.9 A2.3,2.3 0 0 1 17.1,6.1 L14.5,8.7 Z");
+            var bulbGeometry = Geometry.Parse(Icons.EyedropperBulb);
             var tubeGeometry = new GeometryGroup();
-            tubeGeometry.Children.Add(Geometry.Parse("M10.2,4.8 L15.2,9.8"));
-            tubeGeometry.Children.Add(Geometry.Parse(
-                "M12,7.4 L5.6,13.8 L4.9,15.1 L3.6,16.4 M12.6,8 L6.2,14.4 L4.9,15.1"));
+            tubeGeometry.Children.Add(Geometry.Parse(Icons.EyedropperCollar));
+            tubeGeometry.Children.Add(Geometry.Parse(Icons.EyedropperTube));
 
             // White halo first, then the glyph in black.
             var halo = Outline(Brushes.White, 3.4);

@@ -141,7 +141,7 @@ internal static class SimplifyBars
 // A stamp in the palette: its symbol and an optional label.
 internal sealed record StampEntry(string Symbol, string? Text)
 {
-    public bool IsKeyCap => Symbol == "keycap";
+    public bool IsKeyCap => Symbol == Stamps.KeyCap;
 
     /// <summary>
     /// Only a null Text falls back to the symbol's title. An empty Text is kept as it is.
