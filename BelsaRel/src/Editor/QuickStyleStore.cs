@@ -150,7 +150,7 @@ internal sealed class QuickStyleStore {
       if (json["color"]?.GetValue<string>() is not { } color || json["size"] is not { } sizeNode) return null;
       var size = sizeNode.GetValue<double>();
       var style = new QuickStyle(EditorStateJson.Color(color),
-        Math.Clamp(size, 1d, 30d),
+        Math.Clamp(size, SizePresets.Minimum, SizePresets.Maximum),
         json["shadow"]?.GetValue<bool>() ?? true) {
         TextStyle = json["textStyle"]?.GetValue<string>() is { } textStyle
           ? (Enum.TryParse<TextStyle>(textStyle, true, out var parsed) && Enum.IsDefined(parsed) ? parsed : TextStyle.Outline)

@@ -15,8 +15,8 @@ internal static class SizePresets
     /// <summary>Index of the preset equal to <paramref name="size"/> (within rounding), or <c>-1</c> for a non-standard value.</summary>
     public static int IndexOf(double size) => Array.FindIndex(Values, value => Math.Abs(value - size) < 0.001);
 
-    /// <summary>The size rounded and clamped to the range 1 to <see cref="Maximum"/>.</summary>
-    public static double Clamp(double size) => Math.Clamp(Geo.Round(size), 1, Maximum);
+    /// <summary>The size rounded and clamped to the range <see cref="Minimum"/> to <see cref="Maximum"/>.</summary>
+    public static double Clamp(double size) => Math.Clamp(Geo.Round(size), Minimum, Maximum);
 }
 
 /// <summary>A straight line from <see cref="Start"/> to <see cref="End"/>.</summary>
