@@ -13,14 +13,14 @@ internal sealed class PictureLibrary
     // Each picture lives once, keyed by its data, so the same image added
     // again lands on the same entry. The decoded image is kept beside the
     // data and is decoded again from the data when it is not held.
-    private readonly Dictionary<string, (byte[] Data, BitmapSource? Preview)> _pictures = [];
+    private readonly Dictionary<string, (byte[] Data, BitmapSource? Decoded)> _pictures = [];
 
     public string Add(byte[] data, BitmapSource? image = null)
     {
         var key = EditStore.Key(data);
         // Adding the same data again keeps the entry unless it holds no decoded image. In that
         // case the image passed in, even a null one, takes its place.
-        if (!_pictures.TryGetValue(key, out var held) || held.Preview is null)
+        if (!_pictures.TryGetValue(key, out var held) || held.Decoded is null)
         {
             _pictures[key] = (data, image);
         }
@@ -50,7 +50,7 @@ internal sealed class PictureLibrary
             return null;
         }
 
-        if (picture.Preview is null)
+        if (picture.Decoded is null)
         {
             var decoded = PictureFiles.Decode(picture.Data);
             // A failed decode caches nothing, so the next call tries to decode again.
@@ -61,7 +61,7 @@ internal sealed class PictureLibrary
             }
         }
 
-        return picture.Preview;
+        return picture.Decoded;
     }
 
     /// <summary>
