@@ -221,14 +221,14 @@ internal static class ImageEdits
         var red = Premultiply(color.R, alpha);
         for (var y = clipped.Y; y < clipped.Y + clipped.Height; y++)
         {
-            var x = (y * width + clipped.X) * 4;
+            var destination = (y * width + clipped.X) * 4;
             for (var i = 0; i < clipped.Width; i++)
             {
-                pixels[x] = blue;
-                pixels[x + 1] = green;
-                pixels[x + 2] = red;
-                pixels[x + 3] = alpha;
-                x += 4;
+                pixels[destination] = blue;
+                pixels[destination + 1] = green;
+                pixels[destination + 2] = red;
+                pixels[destination + 3] = alpha;
+                destination += 4;
             }
         }
     }
