@@ -43,11 +43,11 @@ internal sealed record OcrLine(string Text, Rect Box, IReadOnlyList<OcrWord> Wor
             }
 
             // A match inside one word gets a share of its width, by character offset.
-            double perChar = Math.Max(word.End - word.Start, 1);
+            double wordLength = Math.Max(word.End - word.Start, 1);
             // For a word at chars 10..20, X=50 and width 100, a hit over 12..15 gives x0 = 50 +
             // 100·2/10 = 70 and x1 = 100.
-            double x0 = word.Box.X + word.Box.Width * (from - word.Start) / perChar;
-            double x1 = word.Box.X + word.Box.Width * (to - word.Start) / perChar;
+            double x0 = word.Box.X + word.Box.Width * (from - word.Start) / wordLength;
+            double x1 = word.Box.X + word.Box.Width * (to - word.Start) / wordLength;
 
             rect.Union(new Rect(x0, word.Box.Y, x1 - x0, word.Box.Height));
         }

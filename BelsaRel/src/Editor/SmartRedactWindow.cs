@@ -226,9 +226,9 @@ internal sealed class SmartRedactWindow : Window
     private IEnumerable<SensitiveMatch> Chosen()
     {
         // Only matches whose kind has a ticked box are taken.
-        var kinds = _found.Where(m => _checks.TryGetValue(m.Kind, out var check) && check.IsChecked == true);
+        var kindMatches = _found.Where(m => _checks.TryGetValue(m.Kind, out var check) && check.IsChecked == true);
         // Search matches count only while their own box is ticked.
-        return kinds.Concat(_findCheck.IsChecked == true ? _findMatches : Array.Empty<SensitiveMatch>());
+        return kindMatches.Concat(_findCheck.IsChecked == true ? _findMatches : Array.Empty<SensitiveMatch>());
     }
 
     private void UpdateRedact()
