@@ -130,9 +130,9 @@ internal static class Stamps
     {
         // Example: a height of 128 gives 2 per unit, so the face is inset 8 on each side and 112
         // tall, and the strip is inset 18 across, 16 down and 84 tall.
-        var pointSize = rect.Height / 64; // one unit of a 64-unit design height
-        var face = new Rect(rect.X + 4 * pointSize, rect.Y + 4 * pointSize, Math.Max(rect.Width - 8 * pointSize, 0), 56 * pointSize);
-        var strip = new Rect(rect.X + 9 * pointSize, rect.Y + 8 * pointSize, Math.Max(rect.Width - 18 * pointSize, 0), 42 * pointSize);
+        var unit = rect.Height / 64; // one unit of a 64-unit design height
+        var face = new Rect(rect.X + 4 * unit, rect.Y + 4 * unit, Math.Max(rect.Width - 8 * unit, 0), 56 * unit);
+        var strip = new Rect(rect.X + 9 * unit, rect.Y + 8 * unit, Math.Max(rect.Width - 18 * unit, 0), 42 * unit);
 
         // The strip lies wholly inside the face, so even-odd fill leaves the strip as a hole and
         // the face draws as a rim around it.
@@ -140,12 +140,12 @@ internal static class Stamps
         // The horizontal corner radius is clamped to half the width.
         if (face.Width > 0 && strip.Width > 0)
         {
-            group.Children.Add(new RectangleGeometry(face, Math.Min(11 * pointSize, face.Width / 2), 11 * pointSize));
-            group.Children.Add(new RectangleGeometry(strip, Math.Min(7 * pointSize, strip.Width / 2), 7 * pointSize));
+            group.Children.Add(new RectangleGeometry(face, Math.Min(11 * unit, face.Width / 2), 11 * unit));
+            group.Children.Add(new RectangleGeometry(strip, Math.Min(7 * unit, strip.Width / 2), 7 * unit));
         }
         group.Freeze();
         // This radius matches the one used for the strip above, so a separately drawn strip lines
         // up.
-        return (group, strip, Math.Min(7 * pointSize, strip.Width / 2));
+        return (group, strip, Math.Min(7 * unit, strip.Width / 2));
     }
 }

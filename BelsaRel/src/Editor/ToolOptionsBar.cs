@@ -613,12 +613,12 @@ sealed class ToolOptionsBar : Border
         if (tool == Tool.Magnify) annotation = annotation with { Magnification = 1.5 };
 
         // Text and counters are measured and centred in a square large enough to hold them.
-        const double ink = 60;
+        const double square = 60;
         // The square is at least 60 units, with 4 units of room on each side of the text. A 80 ×
         // 30 footprint gives a side of 88.
         var size = (shape is TextShape or CounterShape)
-            ? Max(Max(annotation.Bounds.Width + 8, annotation.Bounds.Height + 8), ink)
-            : ink;
+            ? Max(Max(annotation.Bounds.Width + 8, annotation.Bounds.Height + 8), square)
+            : square;
         if (shape is TextShape or CounterShape)
         {
             var footprint = annotation.Bounds;
