@@ -107,10 +107,10 @@ internal static class CanvasEdits
             case Editor.CalloutShape shape:
                 // Only the bubble moves, without turning. The tail is a point and is mapped
                 // exactly.
-                var part = annotation.CalloutBubble;
+                var bubble = annotation.CalloutBubble;
                 return annotation with
                 {
-                    Shape = shape with { Rect = Geo.Translated(shape.Rect, P(Geo.Center(part)) - Geo.Center(part)), Tail = P(shape.Tail) },
+                    Shape = shape with { Rect = Geo.Translated(shape.Rect, P(Geo.Center(bubble)) - Geo.Center(bubble)), Tail = P(shape.Tail) },
                 };
             case Editor.MagnifyShape shape:
                 return annotation with { Shape = new Editor.MagnifyShape(Rc(shape.Source), P(shape.Center)) };

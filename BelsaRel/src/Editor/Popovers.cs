@@ -63,17 +63,17 @@ sealed class Popovers(Action closed)
     /// </summary>
     public bool CloseAll()
     {
-        var was = false;
+        var wasOpen = false;
 
         foreach (var (popup, _, _) in _items)
             if (popup.IsOpen)
             {
                 popup.IsOpen = false;
 
-                was = true;
+                wasOpen = true;
             }
 
-        return was;
+        return wasOpen;
     }
 
     public void CloseFor(ButtonBase button)
