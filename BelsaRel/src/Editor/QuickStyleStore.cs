@@ -149,7 +149,7 @@ internal sealed class QuickStyleStore {
       // Color and size are required; a missing one rejects the entry.
       if (json["color"]?.GetValue<string>() is not { } color || json["size"] is not { } sizeNode) return null;
       var size = sizeNode.GetValue<double>();
-      var style = new QuickStyle(EditorStateJson.Color(color),
+      return new QuickStyle(EditorStateJson.Color(color),
         Math.Clamp(size, SizePresets.Minimum, SizePresets.Maximum),
         json["shadow"]?.GetValue<bool>() ?? true) {
         TextStyle = json["textStyle"]?.GetValue<string>() is { } textStyle
@@ -163,7 +163,6 @@ internal sealed class QuickStyleStore {
         FillOpacity = json["fillOpacity"]?.GetValue<double>() is { } fillOpacity
           ? Math.Clamp(fillOpacity, 0, 1) : null,
       };
-      return style;
     } catch {
       return null;
     }

@@ -28,9 +28,8 @@ internal static class SimplifyBars
         Rect padded = Geo.Integral(Geo.Inset(new Rect(
             box.X / scale, box.Y / scale, box.Width / scale, box.Height / scale), -1, -1));
         // Returns Rect.Empty when the padded box falls wholly outside the image.
-        Rect clipped = Rect.Intersect(new Rect(
+        return Rect.Intersect(new Rect(
             padded.X * scale, padded.Y * scale, padded.Width * scale, padded.Height * scale), image);
-        return clipped;
     }
 
     /// <summary>

@@ -195,7 +195,6 @@ internal static class SmartRedact
             rects.Add(match.Rect);
         }
 
-        var annotations = new List<Annotation>(rects.Select(r => Cover(style, r, scale)));
-        return annotations;
+        return new List<Annotation>(rects.Select(r => Cover(style, r, scale)));
     }
 }

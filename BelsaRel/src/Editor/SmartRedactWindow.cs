@@ -100,7 +100,7 @@ internal sealed class SmartRedactWindow : Window
             Children = { cancel, _redact },
         };
 
-        var stack = new StackPanel
+        Content = new StackPanel
         {
             Margin = new Thickness(20),
             Spacing = 10,
@@ -116,7 +116,6 @@ internal sealed class SmartRedactWindow : Window
                 buttons,
             },
         };
-        Content = stack;
 
         KeyDown += (_, e) =>
         {

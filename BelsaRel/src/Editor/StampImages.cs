@@ -39,7 +39,6 @@ internal static class StampImages
             // below the face centre.
             canvas.DrawText(label, (float)(face.Center.X - width / 2), (float)(face.Center.Y + font.Size * 0.35), font, paint);
         }
-        var bitmap = s_made[(symbol, text, color)] = Foundation.Images.FromSkia(surface);
-        return bitmap;
+        return s_made[(symbol, text, color)] = Foundation.Images.FromSkia(surface);
     }
 }
