@@ -149,8 +149,8 @@ internal sealed class QuickStyleStore {
       // Color and size are required; a missing one rejects the entry.
       if (json["color"]?.GetValue<string>() is not { } color || json["size"] is not { } sizeNode) return null;
       var size = sizeNode.GetValue<double>();
-      var style = new QuickStyle(EditorStateJson.Color(color),
-        Math.Clamp(size, 1d, 30d),
+      return new QuickStyle(EditorStateJson.Color(color),
+        Math.Clamp(size, SizePresets.Minimum, SizePresets.Maximum),
         json["shadow"]?.GetValue<bool>() ?? true) {
         TextStyle = json["textStyle"]?.GetValue<string>() is { } textStyle
           ? (Enum.TryParse<TextStyle>(textStyle, true, out var parsed) && Enum.IsDefined(parsed) ? parsed : TextStyle.Outline)
@@ -163,7 +163,6 @@ internal sealed class QuickStyleStore {
         FillOpacity = json["fillOpacity"]?.GetValue<double>() is { } fillOpacity
           ? Math.Clamp(fillOpacity, 0, 1) : null,
       };
-      return style;
     } catch {
       return null;
     }

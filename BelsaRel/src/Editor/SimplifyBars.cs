@@ -28,9 +28,8 @@ internal static class SimplifyBars
         Rect padded = Geo.Integral(Geo.Inset(new Rect(
             box.X / scale, box.Y / scale, box.Width / scale, box.Height / scale), -1, -1));
         // Returns Rect.Empty when the padded box falls wholly outside the image.
-        Rect clipped = Rect.Intersect(new Rect(
+        return Rect.Intersect(new Rect(
             padded.X * scale, padded.Y * scale, padded.Width * scale, padded.Height * scale), image);
-        return clipped;
     }
 
     /// <summary>
@@ -141,7 +140,7 @@ internal static class SimplifyBars
 // A stamp in the palette: its symbol and an optional label.
 internal sealed record StampEntry(string Symbol, string? Text)
 {
-    public bool IsKeyCap => Symbol == "keycap";
+    public bool IsKeyCap => Symbol == Stamps.KeyCap;
 
     /// <summary>
     /// Only a null Text falls back to the symbol's title. An empty Text is kept as it is.

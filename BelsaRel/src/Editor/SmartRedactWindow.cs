@@ -100,7 +100,7 @@ internal sealed class SmartRedactWindow : Window
             Children = { cancel, _redact },
         };
 
-        var stack = new StackPanel
+        Content = new StackPanel
         {
             Margin = new Thickness(20),
             Spacing = 10,
@@ -116,7 +116,6 @@ internal sealed class SmartRedactWindow : Window
                 buttons,
             },
         };
-        Content = stack;
 
         KeyDown += (_, e) =>
         {
@@ -226,9 +225,9 @@ internal sealed class SmartRedactWindow : Window
     private IEnumerable<SensitiveMatch> Chosen()
     {
         // Only matches whose kind has a ticked box are taken.
-        var kinds = _found.Where(m => _checks.TryGetValue(m.Kind, out var check) && check.IsChecked == true);
+        var kindMatches = _found.Where(m => _checks.TryGetValue(m.Kind, out var check) && check.IsChecked == true);
         // Search matches count only while their own box is ticked.
-        return kinds.Concat(_findCheck.IsChecked == true ? _findMatches : Array.Empty<SensitiveMatch>());
+        return kindMatches.Concat(_findCheck.IsChecked == true ? _findMatches : Array.Empty<SensitiveMatch>());
     }
 
     private void UpdateRedact()
