@@ -184,8 +184,8 @@ internal sealed class ArrowPath
         var headLength = HeadLengthFor(total, width, scale, doubleHead);
         // The corridor stops 0.84 head lengths before the tip, in front of the base at 1.0, so the
         // head triangle covers the joint.
-        var headalf = headLength * 0.6;
-        var shaftlen = headLength * 0.84;
+        var headHalfWidth = headLength * 0.6;
+        var corridorInset = headLength * 0.84;
 
         // The outline corridor: half-widths interpolated linearly in image units from the
         // back of the arrow to the head.
@@ -199,8 +199,8 @@ internal sealed class ArrowPath
         var shaftWidth = tapered ? width * 0.8 : width;
 
         // The corridor starts behind the back head (if any) and ends in front of the head.
-        var pstart = doubleHead ? shaftlen : 0.0;
-        var pend = total - shaftlen;
+        var pstart = doubleHead ? corridorInset : 0.0;
+        var pend = total - corridorInset;
 
         // A straight corridor needs only its two ends.
         var steps = control is null ? 1 : OutlinePoints;
@@ -221,9 +221,9 @@ internal sealed class ArrowPath
             spine.Add(point);
         }
 
-        var head = Head(end, DirectionAt(total), headLength, headalf);
+        var head = Head(end, DirectionAt(total), headLength, headHalfWidth);
         var backward = DirectionAt(0);
-        var head2 = doubleHead ? Head(start, -backward, headLength, headalf) : [];
+        var head2 = doubleHead ? Head(start, -backward, headLength, headHalfWidth) : [];
 
         // The second edge is walked back from head to tail so the outline is one non-crossing
         // loop.
@@ -256,7 +256,7 @@ internal sealed class ArrowPath
 
         var heads = Polygon(doubleHead ? [head, head2] : [head]);
 
-        return new ArrowPath(Polygon([outline]), shaftGeometry, shaftWidth, heads, headLength, headalf);
+        return new ArrowPath(Polygon([outline]), shaftGeometry, shaftWidth, heads, headLength, headHalfWidth);
     }
 
     private static Geometry Polygon(IEnumerable<IReadOnlyList<Point>> figures)
