@@ -51,9 +51,9 @@ internal static class BeforeAfterGif
             // The fit scale keeps the aspect ratio. For a 1000×800 canvas and a 500×500 picture it
             // is min(2, 1.6) = 1.6, which draws 800×800 at left 100, top 0. Max(…, 1) stops a
             // zero-sized picture from dividing by zero.
-            var fraction = fit ? Math.Min((double)width / Math.Max(picture.PixelWidth, 1), (double)height / Math.Max(picture.PixelHeight, 1)) : 1;
-            var drawWidth = picture.PixelWidth * fraction;
-            var drawHeight = picture.PixelHeight * fraction;
+            var fitScale = fit ? Math.Min((double)width / Math.Max(picture.PixelWidth, 1), (double)height / Math.Max(picture.PixelHeight, 1)) : 1;
+            var drawWidth = picture.PixelWidth * fitScale;
+            var drawHeight = picture.PixelHeight * fitScale;
             // Flooring puts the picture's corner on a whole pixel.
             var left = Math.Floor((width - drawWidth) / 2);
             var top = Math.Floor((height - drawHeight) / 2);
