@@ -96,15 +96,15 @@ internal sealed class EditorBottomBar : Border
         saveAs.Click += (_, _) => actions.SaveAs();
         save.ContextMenu = new ContextMenu { Items = { saveAs } };
         _more = Ui.IconButton("\uE712", Strings.Editor_MoreTooltip);
-        MenuItem sendItem = new() { Header = Strings.Editor_SaveAsMenu,
-                                    InputGestureText = saveAs.InputGestureText };
-        sendItem.Click += (_, _) => actions.SaveAs();
+        MenuItem saveAsItem = new() { Header = Strings.Editor_SaveAsMenu,
+                                      InputGestureText = saveAs.InputGestureText };
+        saveAsItem.Click += (_, _) => actions.SaveAs();
         MenuItem gifItem = new() { Header = Strings.Editor_ExportGif };
         gifItem.Click += (_, _) => ShowGifSheet();
         MenuItem codesItem = new() { Header = Strings.Codes_ReadCodes };
         codesItem.Click += (_, _) => actions.ReadCodes();
         _moreMenu = new ContextMenu { PlacementTarget = _more, Placement = PlacementMode.Top,
-                                      Items = { sendItem, new Separator(), codesItem, gifItem } };
+                                      Items = { saveAsItem, new Separator(), codesItem, gifItem } };
         _more.ContextMenu = _moreMenu;
         // Other popovers are closed first, and the placement is set again on every open so the
         // menu always rises above this button.
