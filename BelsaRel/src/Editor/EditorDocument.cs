@@ -106,9 +106,9 @@ internal sealed class EditorDocument
         BitmapSource screenshot = PictureWithoutMarkup();
         // The part of the original screenshot that is still inside the crop. If nothing of it
         // remains, the whole render is used instead.
-        Rect removedPart = Rect.Intersect(
+        Rect originalPart = Rect.Intersect(
             CanvasEdits.OriginalRect(State.ImageEdits, Sources.BaseWidth, Sources.BaseHeight), crop);
-        BitmapSource screenshotPart = IsArea(removedPart) ? Part(screenshot, removedPart, crop) : screenshot;
+        BitmapSource screenshotPart = IsArea(originalPart) ? Part(screenshot, originalPart, crop) : screenshot;
 
         EditorState withoutMarkup = WithoutMarkup(State);
         // The render holds the picture with no border or shadow, plus each masking annotation that
@@ -146,13 +146,13 @@ internal sealed class EditorDocument
         // At least 1×1, so an empty clip gives a blank one-pixel image rather than a zero-sized
         // bitmap.
         int width = Math.Max(inBitmap.Width, 1), height = Math.Max(inBitmap.Height, 1);
-        byte[] one = new byte[width * height * 4];
+        byte[] slice = new byte[width * height * 4];
         for (int row = 0; row < inBitmap.Height; row++)
-            Buffer.BlockCopy(all, ((inBitmap.Y + row) * rendered.PixelWidth + inBitmap.X) * 4, one,
+            Buffer.BlockCopy(all, ((inBitmap.Y + row) * rendered.PixelWidth + inBitmap.X) * 4, slice,
                 row * width * 4, inBitmap.Width * 4);
         // DPI scales with the capture, for example 192 at Scale 2. The slice then keeps the same
         // size in points as on screen.
-        return ImageEdits.Image(one, width, height, 96 * Scale, 96 * Scale);
+        return ImageEdits.Image(slice, width, height, 96 * Scale, 96 * Scale);
     }
 
     private BitmapSource? OwnPicture(PictureShape picture)
