@@ -1,6 +1,3 @@
-global using DocumentTool = BelsaRel.Editor.Tool;
-global using EditorTool = BelsaRel.Editor.Tool;
-
 using System.Windows;
 using System.Windows.Media;
 using BelsaRel.Resources;

@@ -172,12 +172,12 @@ sealed class EditorWindow : Window
         };
         _canvas = new CanvasView(_document);
         _toolbar = new EditorToolbar(_document, RecentToggle(), ShowSmartRedact, Simplify, new ImageActions(
-            step => Orient(step), new Action(AddNewCapture), AddPictureFromFile,
-            AddRecentPicture, new Action(() => _canvas?.EndTextEditing()), new Action(() => _canvas?.Focus())));
+            step => Orient(step), AddNewCapture, AddPictureFromFile,
+            AddRecentPicture, () => _canvas?.EndTextEditing(), () => _canvas?.Focus()));
         _bottomBar = new EditorBottomBar(_document, new EditorActions(
-            CopyImage, SaveImage, SaveImageAs, PinImage, ShareImage, DragImage, new Action(() => _canvas.Focus()),
+            CopyImage, SaveImage, SaveImageAs, PinImage, ShareImage, DragImage, () => _canvas.Focus(),
             ExportGif, ReadCodes));
-        _toolOptions = new ToolOptionsBar(_document, QuickStyleStore.Shared, new Action(() => _canvas.Focus()));
+        _toolOptions = new ToolOptionsBar(_document, QuickStyleStore.Shared, () => _canvas.Focus());
         _bottomBar.BorderThickness = new Thickness();
         _backgroundPanel = new BackgroundPanel(_document);
         // The badge is about to be replaced, so a pending fade aimed at the old badge is stopped.
@@ -400,7 +400,7 @@ sealed class EditorWindow : Window
         _toolOptions.Refresh();
         // The background panel stays hidden in the Cursor tool, whatever ShowsBackgroundPanel
         // says.
-        bool showsPanel = _document.ShowsBackgroundPanel && _document.Tool != DocumentTool.Cursor;
+        bool showsPanel = _document.ShowsBackgroundPanel && _document.Tool != Tool.Cursor;
         _backgroundPanel.Visibility = showsPanel ? Visibility.Visible : Visibility.Collapsed;
         if (showsPanel) _backgroundPanel.Refresh();
         _canvas.Refresh();
@@ -447,7 +447,7 @@ sealed class EditorWindow : Window
         // This allows only one panel at a time, and none while the Cursor tool is active or a
         // simplify is running.
         if (_document is not { } document || _canvasArea == null || _smartRedact != null
-            || document.Tool == DocumentTool.Cursor || document.IsSimplifying) return;
+            || document.Tool == Tool.Cursor || document.IsSimplifying) return;
         ClosePopups();
         _canvas?.EndTextEditing();
 
@@ -467,7 +467,7 @@ sealed class EditorWindow : Window
 
     async void Simplify()
     {
-        if (_document is not { } document || document.Tool == DocumentTool.Cursor || document.IsSimplifying) return;
+        if (_document is not { } document || document.Tool == Tool.Cursor || document.IsSimplifying) return;
         _canvas?.EndTextEditing();
         // The await can outlive the capture: if ShowContent has switched documents meanwhile, the
         // "none found" badge is skipped.
@@ -495,7 +495,7 @@ sealed class EditorWindow : Window
 
     void Orient(ImageOrientation step)
     {
-        if (_document == null || _document.Tool == DocumentTool.Cursor) return;
+        if (_document == null || _document.Tool == Tool.Cursor) return;
         ClosePopups();
         _canvas?.EndTextEditing();
         _document.Orient(step);
@@ -918,7 +918,7 @@ sealed class EditorWindow : Window
 
             // Canvas pixels to screen pixels.
             System.Drawing.RectangleF union = located.Select(code => code.Box).Aggregate(System.Drawing.RectangleF.Union);
-            System.Drawing.Rectangle anchor = canvas.ScreenRect(new((double)union.X, (double)union.Y, (double)union.Width, (double)union.Height));
+            System.Drawing.Rectangle anchor = canvas.ScreenRect(new(union.X, union.Y, union.Width, union.Height));
             // The panel goes on the monitor containing the centre of the union of all codes.
             MonitorInfo screen = MonitorInfo.FromPoint(new(anchor.X + anchor.Width / 2, anchor.Y + anchor.Height / 2));
             List<FoundCode> codes = [];

@@ -128,7 +128,7 @@ internal sealed class ImageTools
     public void OpenCanvasSize()
     {
         // The canvas-size popup does not open while the text tool is active.
-        if (_document.Tool == EditorTool.Text)
+        if (_document.Tool == Tool.Text)
         {
             return;
         }
@@ -143,7 +143,7 @@ internal sealed class ImageTools
     public void Refresh()
     {
         // The text tool disables both buttons and closes anything they opened.
-        bool enabled = _document.Tool != EditorTool.Text;
+        bool enabled = _document.Tool != Tool.Text;
         ImageButton.IsEnabled = AddPictureButton.IsEnabled = enabled;
         if (!enabled)
         {
