@@ -7,7 +7,6 @@ using System.Windows.Media;
 using BelsaRel.Core;
 using BelsaRel.Foundation;
 using BelsaRel.Resources;
-using DrawingColor = System.Windows.Media.Color;
 
 namespace BelsaRel.Editor;
 
@@ -247,7 +246,7 @@ internal sealed class BackgroundPanel : Border
                 Height = 34,
                 CornerRadius = new CornerRadius(7),
                 Background = brush,
-                BorderBrush = ColorMath.Brush(DrawingColor.FromArgb(40, 128, 128, 128)),
+                BorderBrush = ColorMath.Brush(Color.FromArgb(40, 128, 128, 128)),
                 BorderThickness = new Thickness(1),
             },
             CornerRadius = new CornerRadius(9),
