@@ -222,8 +222,7 @@ internal sealed class ArrowPath
         }
 
         var head = Head(end, DirectionAt(total), headLength, headHalfWidth);
-        var backward = DirectionAt(0);
-        var head2 = doubleHead ? Head(start, -backward, headLength, headHalfWidth) : [];
+        var head2 = doubleHead ? Head(start, -DirectionAt(0), headLength, headHalfWidth) : [];
 
         // The second edge is walked back from head to tail so the outline is one non-crossing
         // loop.

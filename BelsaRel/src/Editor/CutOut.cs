@@ -179,9 +179,7 @@ static class CutOut
         switch (annotation.Shape)
         {
             case ArrowShape arrow:
-                var current = annotation with { };
-                current.Shape = new ArrowShape(shift(arrow.Start), shift(arrow.End), arrow.Control is { } c ? shift(c) : null);
-                return current;
+                return annotation with { Shape = new ArrowShape(shift(arrow.Start), shift(arrow.End), arrow.Control is { } c ? shift(c) : null) };
             case LineShape line:
                 return annotation with { Shape = new LineShape(shift(line.Start), shift(line.End)) };
             case StrokeShape stroke:

@@ -55,9 +55,8 @@ return null;
 // The key comes from the content, so a moved or renamed file still finds its kept edits, but a
 // changed one does not.
 var key = Key( bytes );
-var keptInStore = (store ?? Store).EditFor(key);
 
-if( keptInStore is { } kept
+if( (store ?? Store).EditFor(key) is { } kept
     && Decode( kept.Original ) is { } original
     && EditorStateJson.Deserialize( kept.State ) is { } saved )
 {
