@@ -670,7 +670,7 @@ internal sealed class EditorDocument
         // Snapping to whole pixels can round past the image edge, so the result is clipped again.
         Rect rounded = Rect.Intersect(Geo.Integral(crop), image);
         // A crop covering the whole image is stored as no crop.
-        Mutate(state => state with { Crop = rounded == image ? null : (Rect?)rounded });
+        Mutate(state => state with { Crop = rounded == image ? null : rounded });
         // Runs after the mutation. The Tool setter clears the draft and returns to the tool used
         // before cropping.
         Tool = _previousTool;
