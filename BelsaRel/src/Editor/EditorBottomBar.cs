@@ -53,7 +53,7 @@ internal sealed class EditorBottomBar : Border
             _sizes[i].Click += (_, _) => document.SetSize(size);
         }
         presets.Margin = new Thickness(10, 0, 8, 0);
-        _sizeSlider = Ui.UndoSlider(document, 1, 30, 72,
+        _sizeSlider = Ui.UndoSlider(document, SizePresets.Minimum, SizePresets.Maximum, 72,
         value => _document.SetSize(SizePresets.Clamp(value)), () => _syncing);
         _sizeSlider.LargeChange = 3;
         _sizeSlider.ToolTip = Strings.Editor_SizeTooltip;
