@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
-using WpfWndow = System.Windows.Window;
 namespace BelsaRel.Foundation;
 
 /// <summary>
@@ -38,7 +37,7 @@ internal static class AppAccent
         SystemEvents.UserPreferenceChanged += (_, _) =>
             app.Dispatcher.BeginInvoke((System.Action)Refresh, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         // Windows loaded after a theme flip re-read the stock brushes — pin each one.
-        EventManager.RegisterClassHandler(typeof(WpfWndow),
+        EventManager.RegisterClassHandler(typeof(Window),
             FrameworkElement.LoadedEvent, new RoutedEventHandler((_, _) => Refresh()));
     }
 
