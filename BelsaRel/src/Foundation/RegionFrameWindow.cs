@@ -79,7 +79,7 @@ public sealed class RegionFrameWindow : Window
         {
             // A 2-DIP pen is centred on its path, so an edge 2 DIPs out covers 1 to 3 DIPs outside
             // the region and never the region's own pixels.
-            var recti = Rect.Inflate(_region, 2, 2);
+            var outline = Rect.Inflate(_region, 2, 2);
             switch (Appearance)
             {
                 case FrameStyle.Dimmed:
@@ -91,7 +91,7 @@ public sealed class RegionFrameWindow : Window
                     // the line without covering the region.
                     outside.Children.Add(new RectangleGeometry(Rect.Inflate(_region, 3, 3)));
                     context.DrawGeometry(new SolidColorBrush(Color.FromArgb(72, 0, 0, 0)), null, outside);
-                    context.DrawRectangle(null, new Pen(new SolidColorBrush(WindowHelpers.AccentColor), 2), recti);
+                    context.DrawRectangle(null, new Pen(new SolidColorBrush(WindowHelpers.AccentColor), 2), outline);
                     break;
 
                 case FrameStyle.Recording:
@@ -103,7 +103,7 @@ public sealed class RegionFrameWindow : Window
                         // 2.5 × 2 = 5 DIPs of gap.
                         DashStyle = new DashStyle(new[] { 4.0, 2.5 }, 0),
                     };
-                    context.DrawRectangle(null, dash, recti);
+                    context.DrawRectangle(null, dash, outline);
                     break;
             }
         }
