@@ -146,7 +146,7 @@ public static class ScrollRoom
                 if (content.Margin != margin) content.Margin = margin;
             }
         }
-        double needed = Needed(viewer, presenter,
+        double neededRight = Needed(viewer, presenter,
             viewer.Template.FindName("PART_VerticalScrollBar", viewer) as System.Windows.Controls.Primitives.ScrollBar,
             viewer.ComputedVerticalScrollBarVisibility, vertical: true,
             added.Right, margin.Right);
@@ -155,16 +155,16 @@ public static class ScrollRoom
             viewer.ComputedHorizontalScrollBarVisibility, vertical: false,
             added.Bottom, margin.Bottom);
         // With no change the margin is left alone, which stops the layout loop.
-        if (needed == added.Right && neededBottom == added.Bottom)
+        if (neededRight == added.Right && neededBottom == added.Bottom)
             return;
         Thickness current = presenter.Margin;
         // The previous amount is taken off before the new one is added. With right 10, previously
         // added 12 and needed 8, the new right is 6.
         presenter.Margin = new Thickness(
             current.Left, current.Top,
-            current.Right - added.Right + needed,
+            current.Right - added.Right + neededRight,
             current.Bottom - added.Bottom + neededBottom);
-        viewer.SetValue(AddedProperty, new Thickness(0, 0, needed, neededBottom));
+        viewer.SetValue(AddedProperty, new Thickness(0, 0, neededRight, neededBottom));
     }
 
     static double Needed(
