@@ -28,8 +28,8 @@ public static class QtKeys
     public static int[] Variants(HotKey key)
     {
         // 0 means the key has no Qt code, and the empty result makes SetAsync return false.
-        var symbol = Combined(key);
-        if (symbol == 0) return Array.Empty<int>();
+        var combined = Combined(key);
+        if (combined == 0) return Array.Empty<int>();
         if (key.Modifiers.HasFlag(KeyModifiers.Shift) && EvdevKey(key.Key) is uint code && Xkb.Shifted(code) is char shifted)
         {
             // Shift is dropped and Control, Alt and Meta are kept; a shifted symbol '!' with
@@ -40,9 +40,9 @@ public static class QtKeys
                 | (key.Modifiers.HasFlag(KeyModifiers.Meta) ? MetaModifier : 0);
             // When both codes are equal, only one is returned, so the same code is never sent
             // twice.
-            if (unshifted != symbol) return new[] { symbol, unshifted };
+            if (unshifted != combined) return new[] { combined, unshifted };
         }
-        return new[] { symbol };
+        return new[] { combined };
     }
 
     /// <summary>
