@@ -55,9 +55,9 @@ public sealed class KGlobalAccel : IDisposable
             // path to return.
             await accel.RegisterAsync("_belsarel", ComponentName);
             // The component's object path, from which the signal is watched.
-            var components = await Bus.CallAsync(Service, ObjectPath, Interface, "getComponent", "s", (ref MessageWriter w) => w.WriteString(Component),
+            var componentPath = await Bus.CallAsync(Service, ObjectPath, Interface, "getComponent", "s", (ref MessageWriter w) => w.WriteString(Component),
                 (Message m, object? _) => m.GetBodyReader().ReadObjectPathAsString());
-            accel._watch = await Bus.Session.WatchSignalAsync(Service, components, "org.kde.kglobalaccel.Component", "globalShortcutPressed",
+            accel._watch = await Bus.Session.WatchSignalAsync(Service, componentPath, "org.kde.kglobalaccel.Component", "globalShortcutPressed",
                 (Message m, object? _) => { var r = m.GetBodyReader(); return (r.ReadString(), r.ReadString()); },
                 (Notification<(string context, string action)> m) =>
                 {
@@ -104,7 +104,7 @@ public sealed class KGlobalAccel : IDisposable
         // A key with no Qt code cannot be bound; the action stays registered, but its keys are
         // left as they were.
         if (key.HasValue && variants.Length == 0) return false;
-        var set = await Bus.CallAsync(Service, ObjectPath, Interface, "setShortcutKeys", "asa(ai)u",
+        var assignedCodes = await Bus.CallAsync(Service, ObjectPath, Interface, "setShortcutKeys", "asa(ai)u",
             (ref MessageWriter w) =>
             {
                 WriteActionId(ref w, action, friendly);
@@ -130,7 +130,7 @@ public sealed class KGlobalAccel : IDisposable
             });
         // Any one variant counts as success; a Shift chord asks for two codes, and either may be
         // the one assigned.
-        return key is null || System.Linq.Enumerable.Any(variants, set.Contains);
+        return key is null || System.Linq.Enumerable.Any(variants, assignedCodes.Contains);
     }
 
     public async Task UnregisterAsync(string action)
