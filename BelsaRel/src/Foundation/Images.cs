@@ -51,7 +51,7 @@ public static class Images
 
     public static SKBitmap ToSkia(Bitmap bitmap) {
         var size = bitmap.PixelSize;
-        var opaque = new SKBitmap(new SKImageInfo(size.Width, size.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul));
+        var bgra = new SKBitmap(new SKImageInfo(size.Width, size.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul));
         var alpha = bitmap.AlphaFormat switch
         {
             AlphaFormat.Unpremul => SKAlphaType.Unpremul,
@@ -65,10 +65,10 @@ public static class Images
             // Pixels are read in the bitmap's own format, then drawn so Skia converts them to
             // unpremultiplied BGRA. The caller disposes the result.
             bitmap.CopyPixels(new Avalonia.PixelRect(size), copy.GetPixels(), copy.ByteCount, copy.RowBytes);
-            using var canvas = new SKCanvas(opaque);
+            using var canvas = new SKCanvas(bgra);
             canvas.Clear(SKColors.Transparent);
             canvas.DrawBitmap(copy, 0, 0);
-            return opaque;
+            return bgra;
         }
         finally
         {
