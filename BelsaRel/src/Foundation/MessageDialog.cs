@@ -59,9 +59,8 @@ public sealed class MessageDialog : Window
             dialog.Topmost = true;
             dialog.ShowInTaskbar = true;
         }
-        SystemSound? sound = Sound(image);
         // Played before ShowDialog, which blocks until the dialog closes.
-        sound?.Play();
+        Sound(image)?.Play();
         dialog.ShowDialog();
         return dialog._result;
     }
