@@ -24,28 +24,28 @@ public static class SensitiveText
 
     private static readonly Regex EmailPattern = new(
         @"(?<![A-Za-z0-9._%+-])[A-Za-z0-9._%+-]+@[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)*\.[A-Za-z]{2,}(?![A-Za-z0-9-])",
-        RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        Options);
     private static readonly Regex WebPattern = new(
-        @"(?i)\b(?:https?://|www\.)[^\s<>""'“”‘’]+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"(?i)\b(?:https?://|www\.)[^\s<>""'“”‘’]+", Options);
     private static readonly Regex Ipv4Pattern = new(
         @"(?<![0-9.])(?:(?:25[0-5]|2[0-4][0-9]|1[0-9]{2}|[1-9]?[0-9])\.){3}(?:25[0-5]|2[0-4][0-9]|1[0-9]{2}|[1-9]?[0-9])(?![0-9]|\.[0-9])",
-        RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        Options);
     private static readonly Regex Ipv6Pattern = new(
-        @"(?<![\w:.])[0-9A-Fa-f.]*:[0-9A-Fa-f:.]*(?![\w:])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"(?<![\w:.])[0-9A-Fa-f.]*:[0-9A-Fa-f:.]*(?![\w:])", Options);
     private static readonly Regex IbanPattern = new(
-        @"(?<![A-Z0-9])[A-Z]{2}[0-9]{2}(?: ?[A-Z0-9]){11,30}(?![A-Z0-9])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"(?<![A-Z0-9])[A-Z]{2}[0-9]{2}(?: ?[A-Z0-9]){11,30}(?![A-Z0-9])", Options);
     private static readonly Regex CardPattern = new(
-        @"(?<![0-9])[0-9](?:[ -]?[0-9]){12,18}(?![0-9])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"(?<![0-9])[0-9](?:[ -]?[0-9]){12,18}(?![0-9])", Options);
     private static readonly Regex PhonePattern = new(
-        @"(?<![\w+])(?:\+|\(|\b)[0-9][0-9 ().\-/]{5,22}[0-9](?![0-9])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"(?<![\w+])(?:\+|\(|\b)[0-9][0-9 ().\-/]{5,22}[0-9](?![0-9])", Options);
     private static readonly Regex DateYearFirst = new(
-        @"(?<![0-9])([0-9]{4})([-./])([0-9]{1,2})\2([0-9]{1,2})(?![0-9])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"(?<![0-9])([0-9]{4})([-./])([0-9]{1,2})\2([0-9]{1,2})(?![0-9])", Options);
     private static readonly Regex DateYearLast = new(
-        @"(?<![0-9])([0-9]{1,2})([-./])([0-9]{1,2})\2([0-9]{4}|[0-9]{2})(?![0-9])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"(?<![0-9])([0-9]{1,2})([-./])([0-9]{1,2})\2([0-9]{4}|[0-9]{2})(?![0-9])", Options);
     private static readonly Regex DoubleSeparator = new(
-        @"[ .\-/][ .\-/]|[.\-/][ ]|[ ][.\-/]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"[ .\-/][ .\-/]|[.\-/][ ]|[ ][.\-/]", Options);
     private static readonly Regex NorthAmerican = new(
-        @"^\(?[2-9][0-9]{2}\)?[ .\-]?[0-9]{3}[ .\-][0-9]{4}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        @"^\(?[2-9][0-9]{2}\)?[ .\-]?[0-9]{3}[ .\-][0-9]{4}$", Options);
 
     private static readonly Regex UuidPattern = new(
         @"(?<![0-9A-Za-z])[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}(?![0-9A-Za-z])", Options);

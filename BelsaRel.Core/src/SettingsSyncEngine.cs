@@ -195,7 +195,7 @@ public sealed class SettingsSyncEngine : IDisposable
         try
         {
             // Only our subfolder. The cloud folder itself has thousands of entries, watching those is pointless
-            var dir = Path.Combine(folder, "BelsaRel Settings");
+            var dir = Path.Combine(folder, SettingsFile.Folder);
             // Created first because FileSystemWatcher throws when its directory does not exist.
             Directory.CreateDirectory(dir);
             _watcher = new FileSystemWatcher(dir, _appId + ".json")
