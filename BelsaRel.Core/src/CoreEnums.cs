@@ -6,6 +6,7 @@ public enum TornSides
 	Bottom,
 	Right,
 	All,
+	Left,
 }
 
 /// <summary>What kind of personal data SensitiveText found.</summary>

@@ -39,7 +39,7 @@ public static class EdgeGeometry
             sides == TornSides.All,
             sides is TornSides.All or TornSides.Right,
             sides == TornSides.Bottom || sides == TornSides.All,
-            sides == TornSides.All,
+            sides is TornSides.All or TornSides.Left,
         ];
         (double X, double Y)[] corner =
         [

@@ -90,7 +90,7 @@ public sealed class RecentEdits
 
     /// <summary>
     /// Persist the editor's current state and decoded images. Images whose file
-    /// already has the same length are left in place, so a text tweak writes
+    /// already holds the same bytes are left in place, so a text tweak writes
     /// one small state file rather than copying every image again.
     /// </summary>
     public void Update(string id, string stateJson,
@@ -128,8 +128,8 @@ public sealed class RecentEdits
                 }
 
                 var path = Path.Combine(folder, name);
-                // An equal length counts as unchanged; the bytes are not compared.
-                if (!File.Exists(path) || new FileInfo(path).Length != data.Length)
+                // A file that already holds these bytes is not written again.
+                if (!File.Exists(path) || !File.ReadAllBytes(path).AsSpan().SequenceEqual(data))
                 {
                     WriteAtomically(path, data);
                 }

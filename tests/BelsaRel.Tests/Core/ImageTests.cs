@@ -50,6 +50,17 @@ public class ImageTests
 	}
 
 	[Fact]
+	public void ATornSideIsRoughAndTheOthersStayStraight()
+	{
+		// Teeth are 6 deep here, so a rough side's points lie within 6 of it and a straight one's on it.
+		var left = EdgeGeometry.TornOutline(0, 0, 300, 200, TornSides.Left);
+		Assert.Contains(left, p => p.X > 0 && p.X <= 6);
+		Assert.DoesNotContain(left, p => p.X > 6 && p.X < 300);
+		var all = EdgeGeometry.TornOutline(0, 0, 300, 200, TornSides.All);
+		Assert.Contains(all, p => p.X >= 294 && p.X < 300 && p.Y > 6 && p.Y < 194);
+	}
+
+	[Fact]
 	public void OrientationsAreReadFromDegreesAndFlips()
 	{
 		Assert.Equal(ImageOrientation.RotateRight, ImageOrientation.From(90, false, false));

@@ -86,6 +86,8 @@ public sealed class StoreTests : IDisposable
 		var entry = edits.Read(id)!;
 		Assert.Equal("""{"a":1}""", entry.State);
 		Assert.Equal(["layer.png"], entry.Images.Keys);
+		edits.Update(id, "{}", new Dictionary<string, byte[]> { ["layer.png"] = [3] });
+		Assert.Equal([3], edits.Read(id)!.Images["layer.png"]);
 		Assert.Null(edits.Read("../" + id[3..]));
 	}
 
